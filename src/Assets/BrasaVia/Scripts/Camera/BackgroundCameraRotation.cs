@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace BrasaVia.Camera
+namespace BrasaVia.Cameras
 {
     /// <summary>
     /// Verbindet BackgroundCamera mit der Main-Kamera/dem Spieler.
