@@ -52,7 +52,7 @@ namespace BrasaVia.Tests
             PlayerPrefs.SetInt("settings_qualityPreset", 4);
             PlayerPrefs.SetInt("settings_verticalSync", 1);
             PlayerPrefs.SetInt("settings_targetFpsIndex", 2);
-            PlayerPrefs.SetInt("settings_windowedMode", 1);
+            PlayerPrefs.SetInt("settings_windowedMode", 2);
             PlayerPrefs.SetInt("settings_resW", 1280);
             PlayerPrefs.SetInt("settings_resH", 720);
             PlayerPrefs.SetFloat("settings_generalVol", 40f);
@@ -62,7 +62,7 @@ namespace BrasaVia.Tests
             Assert.Equal(4, QualitySettings.GetQualityLevel());
             Assert.Equal(1, QualitySettings.vSyncCount);
             Assert.Equal(120, Application.targetFrameRate);
-            Assert.Equal((1280, 720, false), (Screen.width, Screen.height, Screen.fullScreen));
+            Assert.Equal((1280, 720, FullScreenMode.Windowed), (Screen.width, Screen.height, Screen.fullScreenMode));
             Assert.Equal(0.4f, AudioListener.volume, 4);
 
             PlayerPrefs.SetInt("settings_mute", 1);

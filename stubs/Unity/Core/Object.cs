@@ -102,6 +102,8 @@ namespace UnityEngine
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
             var go = new GameObject(src.name, constructing: true);
+            if (src.transform.GetType() != typeof(Transform))   // e.g. a RectTransform: the clone gets the same kind
+                go.ReplaceTransform((Transform)Activator.CreateInstance(src.transform.GetType(), true));
             go._activeSelf = src._activeSelf;
             go.tag = src.tag;
             go.layer = src.layer;

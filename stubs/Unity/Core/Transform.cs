@@ -10,7 +10,7 @@ namespace UnityEngine
         private Vector3 _localPosition;
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = Vector3.one;
-        private Transform _parent;
+        [System.NonSerialized] private Transform _parent;
         private readonly List<Transform> _children = new List<Transform>();
 
         internal void CopyFrom(Transform other)

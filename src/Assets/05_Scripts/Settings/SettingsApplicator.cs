@@ -32,7 +32,7 @@ namespace BrasaVia.Settings
             int presetIndex  = PlayerPrefs.GetInt("settings_qualityPreset",  2);
             bool vsync       = PlayerPrefs.GetInt("settings_verticalSync",    0) == 1;
             int fpsIndex     = PlayerPrefs.GetInt("settings_targetFpsIndex",  1); // Default: 60fps
-            bool windowed    = PlayerPrefs.GetInt("settings_windowedMode",    0) == 1;
+            int windowMode   = PlayerPrefs.GetInt("settings_windowedMode",    0); // 0 = Exklusiv, 1 = Randlos, 2 = Fenster
             int resW         = PlayerPrefs.GetInt("settings_resW", Screen.currentResolution.width);
             int resH         = PlayerPrefs.GetInt("settings_resH", Screen.currentResolution.height);
 
@@ -40,7 +40,8 @@ namespace BrasaVia.Settings
             QualitySettings.vSyncCount = vsync ? 1 : 0;
             ApplyTargetFps(fpsIndex);
 
-            Screen.SetResolution(resW, resH, !windowed);
+            Screen.SetResolution(resW, resH, windowMode == 2 ? FullScreenMode.Windowed
+                : windowMode == 1 ? FullScreenMode.FullScreenWindow : FullScreenMode.ExclusiveFullScreen);
         }
 
         /// <summary>Nur Audio-Einstellungen anwenden.</summary>
