@@ -79,7 +79,7 @@ namespace BrasaVia.UI
                 resolutionScaleSlider.OnValueChanged += _ => SetDirty();
 
             if (generalVolumeSlider != null)
-                generalVolumeSlider.OnValueChanged += v => { ApplyMixerVolume("MasterVolume", v); SetDirty(); };
+                generalVolumeSlider.OnValueChanged += v => { ApplyMixerVolume("MasterVolume", (muteToggle?.value ?? false) ? 0f : v); SetDirty(); };
             if (backgroundMusicSlider != null)
                 backgroundMusicSlider.OnValueChanged += v => { ApplyMixerVolume("MusicVolume", v); SetDirty(); };
             if (soundsSlider != null)

@@ -283,8 +283,8 @@ namespace BrasaVia.Settings
             if (presetDropdown != null)
             {
                 bool isCustom = PlayerPrefs.GetInt("settings_presetIsCustom", 0) == 1;
-                int presetIndex = PlayerPrefs.GetInt("settings_qualityPreset", 2);
-                presetDropdown.SetValueWithoutNotify(isCustom ? presets.Length : presetIndex);
+                int presetIndex = System.Array.FindIndex(presets, p => p != null && p.unityQualityLevel == PlayerPrefs.GetInt("settings_qualityPreset", 2));
+                presetDropdown.SetValueWithoutNotify(isCustom || presetIndex < 0 ? presets.Length : presetIndex);
             }
 
             _suppressDirty = false;

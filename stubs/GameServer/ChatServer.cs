@@ -1,0 +1,182 @@
+// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
+// issues): the chat server that the game's ChatClient connects to. One JSON object per line over TCP.
+// It accepts a token, answers ok, keeps the connection and passes chat lines on to every connected client.
+//
+// Client → server:
+//   {"type":"auth","token":"…"}
+//   {"type":"chat","channel":"global","text":"…"}
+//   {"type":"ping"}
+// Server → client:
+//   {"type":"ok","username":"Pilot-1"}
+//   {"type":"chat","channel":"global","from":"Pilot-1","text":"…"}
+//   {"type":"pong"}
+//   {"type":"error","message":"…"}
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BrasaVia.Stubs
+{
+    internal sealed class ChatServer
+    {
+        public const int MaxClients = 64;
+        public const int HistoryLimit = 100;
+        public const int MaxTextChars = 500;
+        public static readonly TimeSpan AuthTimeout = TimeSpan.FromSeconds(10);
+
+        private readonly object _gate = new object();
+        private readonly Dictionary<LineConnection, Session> _sessions = new Dictionary<LineConnection, Session>();
+        private readonly List<ChatMessageInfo> _history = new List<ChatMessageInfo>();
+        private TcpListener _listener;
+        private CancellationTokenSource _cts;
+        private int _nextUser = 1;
+
+        public int Port { get; private set; }
+
+        public void Start(int port)
+        {
+            _cts = new CancellationTokenSource();
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _ = Task.Run(() => AcceptLoop(_cts.Token));
+            _ = Task.Run(() => AuthWatch(_cts.Token));
+        }
+
+        public void Stop()
+        {
+            _cts?.Cancel();
+            try { _listener?.Stop(); } catch (Exception) { }
+            DropAll();
+        }
+
+        public void DropAll()
+        {
+            List<LineConnection> all;
+            lock (_gate) all = _sessions.Keys.ToList();
+            foreach (var c in all) c.Close();
+        }
+
+        public int ClientCount
+        {
+            get { lock (_gate) return _sessions.Values.Count(s => s.Username != null); }
+        }
+
+        public ChatMessageInfo[] History
+        {
+            get { lock (_gate) return _history.ToArray(); }
+        }
+
+        private async Task AcceptLoop(CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                TcpClient tcp;
+                try { tcp = await _listener.AcceptTcpClientAsync(ct).ConfigureAwait(false); }
+                catch (Exception) { break; }
+
+                var conn = new LineConnection(tcp);
+                bool accepted;
+                lock (_gate)
+                {
+                    accepted = _sessions.Count < MaxClients;
+                    if (accepted) _sessions[conn] = new Session { ConnectedAt = DateTime.UtcNow };
+                }
+                conn.Start(OnLine, OnClosed);
+                if (!accepted) conn.SendAndClose(Error("server full"));
+            }
+        }
+
+        private async Task AuthWatch(CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                try { await Task.Delay(1000, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { break; }
+                List<LineConnection> late;
+                lock (_gate)
+                    late = _sessions.Where(kv => kv.Value.Username == null && DateTime.UtcNow - kv.Value.ConnectedAt > AuthTimeout)
+                                    .Select(kv => kv.Key).ToList();
+                foreach (var c in late) c.Close();
+            }
+        }
+
+        private void OnClosed(LineConnection conn)
+        {
+            lock (_gate) _sessions.Remove(conn);
+        }
+
+        private void OnLine(LineConnection conn, string line)
+        {
+            JObject msg;
+            try { msg = JObject.Parse(line); }
+            catch (JsonException) { conn.Send(Error("invalid json")); return; }
+
+            string type = (string)msg["type"] ?? "";
+            lock (_gate)
+            {
+                if (!_sessions.TryGetValue(conn, out var s)) return;
+
+                if (type == "auth")
+                {
+                    string token = (string)msg["token"];
+                    if (string.IsNullOrEmpty(token)) { conn.SendAndClose(Error("token missing")); return; }
+                    if (s.Username == null) s.Username = "Pilot-" + _nextUser++;
+                    s.Token = token;
+                    conn.Send(Json(new JObject { ["type"] = "ok", ["username"] = s.Username }));
+                    return;
+                }
+                if (s.Username == null) { conn.SendAndClose(Error("auth expected")); return; }
+
+                switch (type)
+                {
+                    case "ping":
+                        conn.Send(Json(new JObject { ["type"] = "pong" }));
+                        break;
+                    case "chat":
+                    {
+                        string text = (string)msg["text"] ?? "";
+                        if (text.Length > MaxTextChars) text = text.Substring(0, MaxTextChars);
+                        string channel = (string)msg["channel"];
+                        if (string.IsNullOrEmpty(channel)) channel = "global";
+                        var entry = new ChatMessageInfo { Channel = channel, From = s.Username, Text = text };
+                        _history.Add(entry);
+                        if (_history.Count > HistoryLimit) _history.RemoveAt(0);
+                        string outLine = Json(new JObject
+                        {
+                            ["type"] = "chat", ["channel"] = channel, ["from"] = s.Username, ["text"] = text,
+                        });
+                        foreach (var kv in _sessions)
+                            if (kv.Value.Username != null) kv.Key.Send(outLine);
+                        break;
+                    }
+                    default:
+                        conn.Send(Error("unknown type '" + type + "'"));
+                        break;
+                }
+            }
+        }
+
+        private static string Json(JObject o) => o.ToString(Formatting.None);
+        private static string Error(string message) => Json(new JObject { ["type"] = "error", ["message"] = message });
+
+        private sealed class Session
+        {
+            public DateTime ConnectedAt;
+            public string Token;
+            public string Username;
+        }
+    }
+
+    /// <summary>A chat line as the chat stand-in kept it.</summary>
+    public sealed class ChatMessageInfo
+    {
+        public string Channel, From, Text;
+    }
+}
