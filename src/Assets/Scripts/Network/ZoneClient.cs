@@ -85,7 +85,7 @@ namespace BrasaVia.Network
 
         /// <summary>Spieler des Sektors aus dem letzten WorldState (id → Name), für Join/Leave.</summary>
         private readonly Dictionary<uint, string> _knownPlayers = new Dictionary<uint, string>();
-        private RemotePlayerSnapshot[] _playerSnapshots = Array.Empty<RemotePlayerSnapshot>();
+        private readonly HashSet<uint> _deadPlayers = new HashSet<uint>();
 
         private void Awake()
         {
@@ -214,7 +214,7 @@ namespace BrasaVia.Network
             IsWorldSynced = false;
             _lastWorldStateAt = -1f;
             _knownPlayers.Clear();
-            _playerSnapshots = Array.Empty<RemotePlayerSnapshot>();
+            _deadPlayers.Clear();
 
             var managed = new List<string>();
             if (welcome["managedSectors"] is JArray list)
@@ -244,7 +244,7 @@ namespace BrasaVia.Network
             IsWorldSynced = false;
             _lastWorldStateAt = -1f;
             _knownPlayers.Clear();
-            _playerSnapshots = Array.Empty<RemotePlayerSnapshot>();
+            _deadPlayers.Clear();
 
             if (conn == null) return Task.CompletedTask;
 
@@ -262,6 +262,7 @@ namespace BrasaVia.Network
             IsConnected = false;
             IsWorldSynced = false;
             _knownPlayers.Clear();
+            _deadPlayers.Clear();
             WorldEntityManager.SetServerManagedSectors(null);
 
             Debug.LogWarning($"[ZoneClient] Verbindung zum ZoneServer verloren (Zone '{ConnectedZoneId}').");
@@ -282,7 +283,7 @@ namespace BrasaVia.Network
             _sectorKey = sectorKey;
             IsWorldSynced = false;
             _knownPlayers.Clear();
-            _playerSnapshots = Array.Empty<RemotePlayerSnapshot>();
+            _deadPlayers.Clear();
             Debug.Log($"[ZoneClient] Sektorwechsel auf '{sectorKey}' gesendet.");
             return true;
         }
@@ -408,11 +409,19 @@ namespace BrasaVia.Network
                 };
                 present.Add(id);
 
-                if (id != 0 && id != _myPlayerId && !_knownPlayers.ContainsKey(id))
+                if (id == 0 || id == _myPlayerId) continue;
+                if (!_knownPlayers.ContainsKey(id))
                 {
                     string username = (string)p["username"] ?? "";
                     _knownPlayers[id] = username;
                     Debug.Log($"[ZoneClient] Spieler '{username}' (id={id}, Klasse='{(string)p["shipClass"]}') im Sektor '{sector}'.");
+                    RemotePlayerManager.Instance?.SpawnRemotePlayer(id, (string)p["shipClass"] ?? "", username, _myPlayerId);
+                }
+                bool dead = (bool?)p["dead"] ?? false;
+                if (dead != _deadPlayers.Contains(id))
+                {
+                    if (dead) _deadPlayers.Add(id); else _deadPlayers.Remove(id);
+                    RemotePlayerManager.Instance?.SetGhostDead(id, dead);
                 }
             }
             List<uint> left = null;
@@ -424,10 +433,11 @@ namespace BrasaVia.Network
                 {
                     Debug.Log($"[ZoneClient] Spieler '{_knownPlayers[id]}' (id={id}) hat den Sektor verlassen.");
                     _knownPlayers.Remove(id);
+                    _deadPlayers.Remove(id);
+                    RemotePlayerManager.Instance?.RemoveRemotePlayer(id);
                 }
             }
-            _playerSnapshots = snaps;
-            // Übergabepunkt an RemotePlayerManager (Issue 5): SpawnRemotePlayer / RemoveRemotePlayer / SetGhostDead / ApplyWorldState(_playerSnapshots, _myPlayerId).
+            RemotePlayerManager.Instance?.ApplyWorldState(snaps, _myPlayerId);
 
             // Server-Entities
             var entities = msg["entities"] as JArray ?? new JArray();

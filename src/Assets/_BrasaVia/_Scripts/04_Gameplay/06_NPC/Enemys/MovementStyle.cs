@@ -1,0 +1,5 @@
+namespace BrasaVia.Enemys
+{
+    /// <summary>Kampfbewegung der Gegner-KI (DB-Werte "orbit", "strafe", "sniper", "swarm", "stationary").</summary>
+    public enum MovementStyle { Orbit, Strafe, Sniper, Swarm, Stationary }
+}
