@@ -22,6 +22,15 @@ namespace UnityEngine
         public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
+        /// <summary>As Unity: a "One shot audio" object with a playing AudioSource, destroyed when the clip ends.</summary>
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
+        {
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            var source = go.AddComponent<AudioSource>();
+            (source.clip, source.spatialBlend, source.volume) = (clip, 1f, volume);
+            source.Play();
+            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
+        }
     }
 }

@@ -113,15 +113,15 @@ namespace BrasaVia.Items
                 return false;
             }
 
-            // Deduct credits
-            session.AddCredits(-cost);
-
             // Heilung über PlayerHealthBridge
             GameObject playerObj = GameObject.FindGameObjectWithTag("Player");
             PlayerHealthBridge healthBridge = playerObj?.GetComponent<PlayerHealthBridge>();
 
             if (healthBridge != null)
             {
+                // Deduct credits (erst wenn ein Schiff da ist, das repariert wird)
+                session.AddCredits(-cost);
+
                 // Heal zu vollem HP
                 float healAmount = session.MaxHP - session.CurrentHP;
                 healthBridge.Heal(healAmount);
