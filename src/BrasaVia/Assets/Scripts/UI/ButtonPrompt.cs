@@ -136,7 +136,7 @@ namespace BrasaVia.UI
             return button.ToLower() switch
             {
                 "cross" or "submit" or "jump" or "interact" => playstationCrossIcon,
-                "circle" or "cancel" or "back" => playstationCircleIcon,
+                "circle" or "b" or "cancel" or "back" => playstationCircleIcon,
                 "square" or "reload" => playstationSquareIcon,
                 "triangle" or "weapon" => playstationTriangleIcon,
                 _ => playstationCrossIcon
