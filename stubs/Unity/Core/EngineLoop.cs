@@ -47,7 +47,8 @@ namespace UnityEngine
             while (Time.unscaledTime < end - 1e-6f) Step();
         }
 
-        /// <summary>Steps until the condition holds; false if maxSeconds of simulated time passed first.</summary>
+        /// <summary>Steps until the condition holds, with a millisecond of real time per frame for network answers;
+        /// false if maxSeconds of simulated time passed first.</summary>
         public static bool RunUntil(Func<bool> condition, float maxSeconds = 30f)
         {
             float end = Time.unscaledTime + maxSeconds;
@@ -55,7 +56,7 @@ namespace UnityEngine
             {
                 if (Time.unscaledTime >= end) return false;
                 Step();
-                if (Context.Pending > 0 || WebRequestsInFlight > 0) Thread.Sleep(1);
+                Thread.Sleep(1);   // let sockets, web requests and other threads answer in real time
             }
             return true;
         }
@@ -78,7 +79,6 @@ namespace UnityEngine
 
         /// <summary>Other parts of the stand-in (input, screen, settings) reset themselves here.</summary>
         internal static event Action ResetHooks;
-        internal static int WebRequestsInFlight;
 
         internal static void NextFrame(Action a) => _nextFrame.Add(a);
 

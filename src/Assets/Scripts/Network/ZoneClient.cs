@@ -25,9 +25,8 @@ namespace BrasaVia.Network
     /// <c>sc_zone_host</c> / <c>sc_zone_port</c>. Der UDP-Port bleibt ungenutzt (alles über TCP).
     ///
     /// Socket-I/O läuft auf Hintergrund-Tasks; alles, was Spielobjekte berührt (WorldEntityManager,
-    /// GameSession, OnConnected/OnDisconnected), läuft auf dem Main-Thread: eingehende Nachrichten
-    /// landen in einer Queue, die jeden Frame in Update und – solange eine Verbindung besteht –
-    /// über den SynchronizationContext des Main-Threads abgearbeitet wird.
+    /// GameSession, OnConnected/OnDisconnected), läuft auf dem Main-Thread: ConnectAsync wird dort
+    /// aufgerufen und setzt dort fort, eingehende Nachrichten landen in einer Queue, die Update abarbeitet.
     ///
     /// Client → Server: hello {token, username, shipClass, sector, zoneId, hull, maxHull, energy},
     /// sector {sector}, pos {x,y,z,rx,ry,rz,tick}, heartbeat, docked, undocked, pickup {entityId},
@@ -78,10 +77,6 @@ namespace BrasaVia.Network
         private bool _destroyed;
 
         private readonly ConcurrentQueue<Action> _inbox = new ConcurrentQueue<Action>();
-        private SynchronizationContext _loopContext;
-        private int _pumpGeneration;
-        private int _pumpFrame = -1;
-        private int _mainThreadId;
 
         /// <summary>Spieler des Sektors aus dem letzten WorldState (id → Name), für Join/Leave.</summary>
         private readonly Dictionary<uint, string> _knownPlayers = new Dictionary<uint, string>();
@@ -90,20 +85,9 @@ namespace BrasaVia.Network
         private void Awake()
         {
             Instance = this;
-            _mainThreadId = Thread.CurrentThread.ManagedThreadId;
         }
 
-        private void Update()
-        {
-            Drain();
-
-            // Update läuft immer im Kontext des Main-Threads: Pumpe (wieder) anwerfen, falls sie fehlt.
-            if ((_connecting || _conn != null) && _pumpFrame < Time.frameCount - 1 && SynchronizationContext.Current != null)
-            {
-                _loopContext = SynchronizationContext.Current;
-                StartPump();
-            }
-        }
+        private void Update() => Drain();
 
         private void OnDestroy()
         {
@@ -160,11 +144,6 @@ namespace BrasaVia.Network
 
             _connecting = true;
             int generation = ++_connectGeneration;
-            if (OnMainThread && SynchronizationContext.Current != null)
-            {
-                _loopContext = SynchronizationContext.Current;
-                StartPump();
-            }
 
             Debug.Log($"[ZoneClient] Verbinde mit {host}:{tcpPort} (Sektor '{sectorKey}'"
                       + (string.IsNullOrEmpty(zoneId) ? "" : $", Zone '{zoneId}'") + ")...");
@@ -186,7 +165,7 @@ namespace BrasaVia.Network
                 error = ex.Message;
             }
 
-            return await OnLoop(() => FinishConnect(conn, welcome, error, generation, host, tcpPort, sectorKey, zoneId));
+            return FinishConnect(conn, welcome, error, generation, host, tcpPort, sectorKey, zoneId);
         }
 
         private bool FinishConnect(Connection conn, JObject welcome, string error, int generation,
@@ -489,44 +468,6 @@ namespace BrasaVia.Network
                 try { action(); }
                 catch (Exception ex) { Debug.LogException(ex); }
             }
-        }
-
-        private bool OnMainThread => Thread.CurrentThread.ManagedThreadId == _mainThreadId;
-
-        /// <summary>Solange eine Verbindung besteht oder aufgebaut wird, wird die Queue jeden Frame
-        /// auch über den SynchronizationContext des Main-Threads geleert (zusätzlich zu Update,
-        /// das auf inaktiven Objekten nicht läuft).</summary>
-        private void StartPump()
-        {
-            if (_loopContext == null) return;
-            int generation = ++_pumpGeneration;
-            var context = _loopContext;
-            context.Post(_ => Pump(generation, context), null);
-        }
-
-        private void Pump(int generation, SynchronizationContext context)
-        {
-            // Nur auf dem Main-Thread; ein fremder Kontext beendet die Pumpe (Update wirft sie neu an).
-            if (generation != _pumpGeneration || _destroyed || !OnMainThread) return;
-            _pumpFrame = Time.frameCount;
-            Drain();
-            if (_connecting || _conn != null || !_inbox.IsEmpty)
-                context.Post(_ => Pump(generation, context), null);
-        }
-
-        /// <summary>Führt f auf dem Main-Thread aus (sofort, wenn wir schon dort sind).</summary>
-        private Task<T> OnLoop<T>(Func<T> f)
-        {
-            if (OnMainThread)
-                return Task.FromResult(f());
-
-            var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Enqueue(() =>
-            {
-                try { tcs.SetResult(f()); }
-                catch (Exception ex) { tcs.SetException(ex); }
-            });
-            return tcs.Task;
         }
 
         private static void Raise(Action evt)

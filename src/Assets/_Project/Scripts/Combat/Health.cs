@@ -22,7 +22,7 @@ namespace BrasaVia.Weapons
 
         /// <summary>Anteil der aktuellen an den maximalen Hüllenpunkten (0..1).</summary>
         public event Action<float> OnHealthChanged;
-        /// <summary>Einmal beim Erreichen von 0; erst Initialize belebt wieder.</summary>
+        /// <summary>Einmal beim Erreichen von 0; Initialize oder Heal beleben wieder.</summary>
         public event Action OnDeath;
 
         private float _current;
@@ -67,12 +67,14 @@ namespace BrasaVia.Weapons
             }
         }
 
+        /// <summary>Heilt um amount; eine Heilung über 0 belebt auch wieder (z.B. Respawn eines Remote-Ghosts).</summary>
         public void Heal(float amount)
         {
             EnsureInitialized();
-            if (_dead || amount <= 0f) return;
+            if (amount <= 0f) return;
 
             _current = Mathf.Min(maxHealth, _current + amount);
+            _dead = _current <= 0f;
             OnHealthChanged?.Invoke(Fraction);
         }
 
