@@ -1,6 +1,7 @@
 // The start of BrasaVia on the engine stand-in. It does the host's part and no more: it loads the Boot scene,
 // makes the Boot object with BootController and hands it the GameSession prefab (as the Boot scene does),
-// points the sc_* server settings at the server given on the command line, runs the engine loop and prints the log.
+// points the sc_* server settings at the server given on the command line (the stand-in: stubs/GameServer),
+// runs the engine loop and prints the log.
 //   dotnet run --project examples/Boot [-- --server http://127.0.0.1:PORT] [--seconds N]
 using System;
 using System.Reflection;
@@ -23,8 +24,14 @@ public static class Program
 
         if (server != null)
         {
+            // The server stand-in listens with HTTP on its port, the zone server on the next and chat on the one after.
+            var uri = new Uri(server);
             PlayerPrefs.SetString("sc_auth_url", server);
             PlayerPrefs.SetString("sc_master_url", server);
+            PlayerPrefs.SetString("sc_zone_host", uri.Host);
+            PlayerPrefs.SetInt("sc_zone_port", uri.Port + 1);
+            PlayerPrefs.SetString("sc_chat_host", uri.Host);
+            PlayerPrefs.SetInt("sc_chat_port", uri.Port + 2);
         }
 
         bool booted = false;
