@@ -647,7 +647,8 @@ namespace BrasaVia.Tests
             tcp.Connect(_server.Host, _server.ZonePort);
             _peers.Add(tcp);
             var reader = new StreamReader(tcp.GetStream());
-            Task.Run(() => { try { while (reader.ReadLine() != null) { } } catch (Exception) { } });
+            // A thread of its own: a blocking reader on the pool would starve the server's and client's I/O.
+            Task.Factory.StartNew(() => { try { while (reader.ReadLine() != null) { } } catch (Exception) { } }, TaskCreationOptions.LongRunning);
             Send(tcp, hello);
             return tcp;
         }
