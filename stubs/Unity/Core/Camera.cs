@@ -3,8 +3,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
     public class Camera : Behaviour
     {
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;

@@ -452,6 +452,8 @@ namespace BrasaVia.Network
             public string target_type    = "";
             public int    progress;
             public bool   completed;
+            public int    spawn_ref_id;
+            public float  radius_trigger;
         }
 
         [System.Serializable]

@@ -88,6 +88,7 @@ namespace BrasaVia.Managers
 
             // --- Identität ---
             gs.UserId      = dto.userId;
+            gs.Username    = dto.username;
             gs.FactionId   = dto.factionId;
             gs.TutorialDone = dto.tutorialDone;
 
