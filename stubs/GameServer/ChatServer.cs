@@ -1,6 +1,6 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): the chat server that the game's ChatClient connects to. One JSON object per line over TCP.
-// It accepts a token, answers ok, keeps the connection and passes chat lines on to every connected client.
+// Stand-in for BrasaVia's game servers: the chat server that the game's ChatClient connects to. One JSON object per
+// line over TCP. It accepts a token, answers ok, keeps the connection and passes chat lines on to every connected
+// client.
 //
 // Client → server:
 //   {"type":"auth","token":"…"}

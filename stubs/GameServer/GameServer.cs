@@ -1,8 +1,9 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues). Not the game's code and no game server: it answers from its data (Data/*.json) and keeps what it is
-// sent. Everything listens on 127.0.0.1 only. Tests start it in-process:
+// Stand-in for BrasaVia's game servers: the HTTP backend (sc_auth_url) with the master's /assign and /status
+// (sc_master_url), the zone server and the chat server. Not the game's code and no game server: it answers from its
+// data (Data/*.json) and keeps what it is sent. Everything listens on 127.0.0.1 only. Tests start it in-process:
 //     var server = new BrasaVia.Stubs.GameServer(); server.Start();   // free ports
 //     PlayerPrefs.SetString("sc_zone_host", server.Host); PlayerPrefs.SetInt("sc_zone_port", server.ZonePort); …
+//     string token = server.CreatePlayer("Mira");                     // an account; its token for "Bearer"
 //     server.Stop();
 using System;
 using System.Net;
@@ -16,6 +17,7 @@ namespace BrasaVia.Stubs
         private ZoneServer _zone;
         private ChatServer _chat;
         private HttpBackend _http;
+        private PlayerStore _players;
 
         /// <summary>The host every part listens on.</summary>
         public string Host => "127.0.0.1";
@@ -34,7 +36,8 @@ namespace BrasaVia.Stubs
             _data = ServerData.Load();
             _zone = new ZoneServer(_data);
             _chat = new ChatServer();
-            _http = new HttpBackend(_data, _zone);
+            _players = new PlayerStore(_data);
+            _http = new HttpBackend(_data, _zone, _players);
             try
             {
                 _zone.Start(httpPort > 0 ? httpPort + 1 : 0);
@@ -62,6 +65,16 @@ namespace BrasaVia.Stubs
         }
 
         public void Dispose() => Stop();
+
+        // ── HTTP backend: stand-in-only access ────────────────────────────────
+        /// <summary>Makes an account from Data/player_template.json and returns its bearer token. A new player
+        /// (tutorialDone false) starts in the tutorial sector with the tutorial mission active; else in the faction's
+        /// home sector (1 alpha-prime, 2 void-nexus, 3 corsair-haven).</summary>
+        public string CreatePlayer(string username, int factionId = 1, bool tutorialDone = false)
+            => (_players ?? throw new InvalidOperationException("GameServer not started.")).Create(username, factionId, tutorialDone);
+
+        /// <summary>Moves the backend's clock on (skill training falls due without waiting).</summary>
+        public void AdvanceClock(TimeSpan by) => _players?.AdvanceClock(by);
 
         // ── Zone: stand-in-only access ────────────────────────────────────────
         /// <summary>Adds a server entity to a sector (kind "pickup", "npc", …); returns its entity id.</summary>

@@ -1,10 +1,25 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): the HTTP side, on http://127.0.0.1:port/. For now only what the zone flow needs:
-//   GET /sectors                 → the sector list (Data/sectors.json; currentPlayers from the zone stand-in)
-//   GET /assign?zone=…&type=…    → {tcpPort, udpPort, zoneId, zoneName, host, zoneType}: this machine's zone port
-//   GET /status                  → {"zones":[{"zoneId":"zone-1","status":"online","zoneName":"Zone 1","players":0}]}
+// Stand-in for BrasaVia's game servers: the HTTP side on http://127.0.0.1:port/, serving both what the code reaches
+// under sc_auth_url and under sc_master_url. Answers from Data/*.json; the player paths live in PlayerStore.cs.
+// "(token)": "Authorization: Bearer <token>" of an account is required, else 401 {"error":…}.
+//   GET /health                      → {"status":"ok"}
+//   GET /sectors                     → the sector list (Data/sectors.json; currentPlayers from the zone stand-in)
+//   GET /sectors/{key}/objects       → (token) [{id, sectorKey, posX, posY, posZ, rotY, objectType, objectKey, displayName,
+//                                      scale, metadata}], metadata a JSON string (Data/sector_objects.json)
+//   GET /sectors/{key}/spawns        → [{id, sectorKey, spawnType, posX, posY, posZ, radius, scale, displayLabel, spawnData,
+//                                      npc rows: npcType, npcCount, respawnSec, shipPrefab, personality, …}], spawnData a
+//                                      JSON string (Data/sector_spawns.json)
+//   GET /sectors/{key}/environment   → {skyboxName, ambientColor, fogColor, fogDensity, musicTrack, particleColor,
+//                                      particleCount, sunColor, sunIntensity} (Data/environments.json)
+//     (an unknown sector key: 404 {"error":…})
+//   GET /events/active               → [{id, name, description, eventType, scope, sectorKey, routeSectorKeys, startsAt,
+//                                      endsAt, rewardBonus, rewardXp, rewardCredits, rewardMerits, isRunning}]
+//   /api/player/…, /api/skills…, /api/missions/…, /missions/…  → PlayerStore (token)
+// Master (sc_master_url):
+//   GET /assign?zone=…&type=…        → {tcpPort, udpPort, zoneId, zoneName, host, zoneType}: this machine's zone port
+//   GET /status                      → {"zones":[{"zoneId":"zone-1","status":"online","zoneName":"Zone 1","players":0}]}
 // Anything else: 404 {"error":"not found"}.
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -18,14 +33,16 @@ namespace BrasaVia.Stubs
     {
         private readonly ServerData _data;
         private readonly ZoneServer _zone;
+        private readonly PlayerStore _players;
         private HttpListener _listener;
 
         public int Port { get; private set; }
 
-        public HttpBackend(ServerData data, ZoneServer zone)
+        public HttpBackend(ServerData data, ZoneServer zone, PlayerStore players)
         {
             _data = data;
             _zone = zone;
+            _players = players;
         }
 
         public void Start(int port)
@@ -63,9 +80,37 @@ namespace BrasaVia.Stubs
                 if (path.Length == 0) path = "/";
                 string method = req.HttpMethod.ToUpperInvariant();
 
+                string[] seg = path.Trim('/').Split('/');
+                string auth = req.Headers["Authorization"];
+                string token = auth != null && auth.StartsWith("Bearer ") && auth.Length > 7 ? auth.Substring(7).Trim() : null;
+
+                if (method == "GET" && path == "/health") { Reply(ctx, 200, new JObject { ["status"] = "ok" }); return; }
                 if (method == "GET" && path == "/sectors") { Reply(ctx, 200, Sectors()); return; }
+                if (method == "GET" && path == "/events/active") { Reply(ctx, 200, _data.Events); return; }
                 if (method == "GET" && path == "/assign") { Reply(ctx, 200, Assign(req.QueryString["zone"], req.QueryString["type"])); return; }
                 if (method == "GET" && path == "/status") { Reply(ctx, 200, Status()); return; }
+                if (method == "GET" && seg.Length == 3 && seg[0] == "sectors")
+                {
+                    string key = Uri.UnescapeDataString(seg[1]);
+                    if (seg[2] == "objects" && !_players.IsToken(token)) { Reply(ctx, 401, new JObject { ["error"] = "Nicht angemeldet" }); return; }
+                    if (!_data.Sectors.Any(s => (string)s["sectorKey"] == key)) { Reply(ctx, 404, new JObject { ["error"] = "Unbekannter Sektor" }); return; }
+                    if (seg[2] == "objects") { Reply(ctx, 200, Rows(_data.Objects, key, "metadata")); return; }
+                    if (seg[2] == "spawns") { Reply(ctx, 200, Rows(_data.Spawns, key, "spawnData")); return; }
+                    if (seg[2] == "environment") { Reply(ctx, 200, _data.Environments[key] ?? _data.Environments["default"]); return; }
+                }
+
+                JObject body = new JObject();
+                if (req.HasEntityBody)
+                {
+                    string text = new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd();
+                    if (text.Trim().Length > 0)
+                    {
+                        try { body = JObject.Parse(text); }
+                        catch (Newtonsoft.Json.JsonException) { Reply(ctx, 400, new JObject { ["success"] = false, ["error"] = "Ungültiges JSON" }); return; }
+                    }
+                }
+                var answer = _players.Handle(method, seg, token, body, req.QueryString["sectorKey"]);
+                if (answer != null) { Reply(ctx, answer.Value.status, answer.Value.body); return; }
 
                 Reply(ctx, 404, new JObject { ["error"] = "not found" });
             }
@@ -81,6 +126,18 @@ namespace BrasaVia.Stubs
             foreach (var s in list.OfType<JObject>())
                 s["currentPlayers"] = _zone.PlayerCount((string)s["sectorKey"]);
             return list;
+        }
+
+        /// <summary>A sector's rows with one nested object sent as a JSON string, as the game's JsonUtility reads it.</summary>
+        private static JArray Rows(JObject bySector, string key, string nested)
+        {
+            var rows = (JArray)(bySector[key]?.DeepClone() ?? new JArray());
+            foreach (JObject r in rows)
+            {
+                r["sectorKey"] = key;
+                r[nested] = (r[nested] ?? new JObject()).ToString(Formatting.None);
+            }
+            return rows;
         }
 
         private JObject Assign(string zone, string type)

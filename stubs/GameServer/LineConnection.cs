@@ -1,6 +1,5 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): one TCP connection that carries one JSON object per line, UTF-8, '\n'-terminated.
-// Reading and writing run on background tasks; lines are bounded in length, the send queue in size.
+// Stand-in for BrasaVia's game servers: one TCP connection that carries one JSON object per line, UTF-8,
+// '\n'-terminated. Reading and writing run on background tasks; lines are bounded in length, the send queue in size.
 using System;
 using System.Net.Sockets;
 using System.Text;

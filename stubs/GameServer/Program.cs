@@ -1,5 +1,4 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): runs the stand-in alone until it is killed.
+// Stand-in for BrasaVia's game servers: runs the stand-in alone until it is killed.
 //     dotnet run --project stubs/GameServer -- --port N     (HTTP on N, zone on N+1, chat on N+2; 0 or none: free ports)
 using System;
 using System.Globalization;

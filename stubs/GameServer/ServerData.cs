@@ -1,5 +1,5 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): its data, plain JSON in Data/ beside it (built into the assembly), read once at start.
+// Stand-in for BrasaVia's game servers: its data, plain JSON in Data/ beside it (built into the assembly), read once
+// at start: sectors, zones, sector objects/spawns/environments, events, skills, missions and the new player's template.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,18 @@ namespace BrasaVia.Stubs
 
         public string DefaultZoneId { get; private set; } = "zone-1";
 
+        /// <summary>Per sector key (Data/sector_objects.json, sector_spawns.json, environments.json with "default").</summary>
+        public JObject Objects { get; private set; }
+        public JObject Spawns { get; private set; }
+        public JObject Environments { get; private set; }
+        /// <summary>GET /events/active (Data/events.json).</summary>
+        public JArray Events { get; private set; }
+        /// <summary>{trainingTimes, skills} (Data/skills.json); {daily, missions} (Data/missions.json).</summary>
+        public JObject Skills { get; private set; }
+        public JObject Missions { get; private set; }
+        /// <summary>What a new account starts with (Data/player_template.json).</summary>
+        public JObject PlayerTemplate { get; private set; }
+
         internal sealed class ZoneInfo
         {
             public string ZoneId;
@@ -28,6 +40,13 @@ namespace BrasaVia.Stubs
         {
             var data = new ServerData();
             data.Sectors = JArray.Parse(ReadResource("sectors.json"));
+            data.Objects = JObject.Parse(ReadResource("sector_objects.json"));
+            data.Spawns = JObject.Parse(ReadResource("sector_spawns.json"));
+            data.Environments = JObject.Parse(ReadResource("environments.json"));
+            data.Events = JArray.Parse(ReadResource("events.json"));
+            data.Skills = JObject.Parse(ReadResource("skills.json"));
+            data.Missions = JObject.Parse(ReadResource("missions.json"));
+            data.PlayerTemplate = JObject.Parse(ReadResource("player_template.json"));
 
             var zones = JObject.Parse(ReadResource("zones.json"));
             data.DefaultZoneId = (string)zones["defaultZoneId"] ?? "zone-1";

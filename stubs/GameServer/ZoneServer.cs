@@ -1,8 +1,8 @@
-// Stand-in for BrasaVia's game servers (zone and chat now; the HTTP backend and the master server come in later
-// issues): the zone server that the game's ZoneClient talks to. One JSON object per line over TCP (no UDP).
-// It keeps the players and entities of each sector from what clients send (and entities that tests add), sends
-// each client the world state of its sector 20 times a second, removes a picked-up entity and tells the sector,
-// and applies fire intents with the plainest rule (10 hull per enabled weapon slot). It simulates nothing else.
+// Stand-in for BrasaVia's game servers: the zone server that the game's ZoneClient talks to. One JSON object per
+// line over TCP (no UDP). It keeps the players and entities of each sector from what clients send (and entities that
+// tests add), sends each client the world state of its sector 20 times a second, removes a picked-up entity and
+// tells the sector, and applies fire intents with the plainest rule (10 hull per enabled weapon slot). It simulates
+// nothing else.
 //
 // Client → server:
 //   {"type":"hello","token":"…","username":"…","shipClass":"…","sector":"alpha-prime","zoneId":"zone-1","hull":600,"maxHull":600,"energy":100}

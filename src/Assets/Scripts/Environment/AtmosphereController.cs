@@ -46,6 +46,7 @@ namespace BrasaVia.Environment
         public static AtmosphereController Instance { get; private set; }
 
         private string _baseUrl => PlayerPrefs.GetString("sc_auth_url", "https://auth.example");
+        private bool _ownsDust;   // Staub gehört zu diesem Prefab – auch nachdem er an die Kamera gehängt wurde
 
         private void Awake()
         {
@@ -71,7 +72,7 @@ namespace BrasaVia.Environment
             // Nur wenn das ParticleSystem Child von diesem Prefab ist:
             //   → AttachParticlesToCamera() aufrufen
             // Sonst (manuell in der Scene platziert): nicht anfassen
-            if (dustParticles != null && dustParticles.transform.IsChildOf(transform))
+            if (dustParticles != null && (_ownsDust = dustParticles.transform.IsChildOf(transform)))
             {
                 // Space Dust ist Child von diesem Prefab → prüfen ob schon Scene-Objekt
                 if (dustParticles.gameObject.scene.IsValid())
@@ -203,7 +204,7 @@ namespace BrasaVia.Environment
             // ── 1. Space Dust Particles konfigurieren ─────────────────────────
             // NUR konfigurieren wenn das Particle Prefab-Child von diesem Prefab ist
             // Wenn manuell in der Scene platziert → überspringen
-            if (dustParticles != null && dustParticles.transform.IsChildOf(transform))
+            if (dustParticles != null && _ownsDust)
             {
                 // Partikel wieder an Kamera hängen (falls durch Editor verschoben)
                 AttachParticlesToCamera();
@@ -282,7 +283,7 @@ namespace BrasaVia.Environment
 
             // Prüfen ob das Particle ein Child des AtmosphereController Prefabs ist
             // Wenn es manuell in der Scene platziert wurde, NICHT an Camera hängen
-            if (!dustParticles.transform.IsChildOf(transform))
+            if (!_ownsDust)
             {
                 Debug.Log($"[AtmosphereController] Space Dust Particles '{dustParticles.name}' ist kein Child von _SceneAtmosphere -- wird NICHT verschoben.");
                 return;

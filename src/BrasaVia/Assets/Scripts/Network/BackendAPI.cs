@@ -37,6 +37,7 @@ namespace BrasaVia.Network
             public string description  = "";
             public string sectorType   = "safe";
             public int?   controllingFaction;
+            public int?   homeFactionId;
             public float  mapX;
             public float  mapY;
             public int    difficultyTier;
@@ -91,6 +92,7 @@ namespace BrasaVia.Network
                         description       = s.description,
                         sectorType        = s.sectorType,
                         controllingFaction= s.controllingFaction,
+                        homeFactionId     = s.homeFactionId,
                         mapX              = s.mapX,
                         mapY              = s.mapY,
                         difficultyTier    = s.difficultyTier,
@@ -220,7 +222,7 @@ namespace BrasaVia.Network
             req.SetRequestHeader("Authorization", $"Bearer {token}");
             await req.SendWebRequest();
 
-            try { return JsonUtility.FromJson<TrainSkillResult>(req.downloadHandler.text); }
+            try { return JsonUtility.FromJson<TrainSkillResult>(req.downloadHandler.text) ?? new TrainSkillResult { error = req.error ?? "Leere Antwort" }; }
             catch { return new TrainSkillResult { error = req.error ?? "Unbekannter Fehler" }; }
         }
 
@@ -251,7 +253,7 @@ namespace BrasaVia.Network
             req.SetRequestHeader("Authorization", $"Bearer {token}");
             await req.SendWebRequest();
 
-            try { return JsonUtility.FromJson<CompleteSkillResult>(req.downloadHandler.text); }
+            try { return JsonUtility.FromJson<CompleteSkillResult>(req.downloadHandler.text) ?? new CompleteSkillResult { error = req.error ?? "Leere Antwort" }; }
             catch { return new CompleteSkillResult { error = req.error ?? "Unbekannter Fehler" }; }
         }
 
@@ -294,7 +296,7 @@ namespace BrasaVia.Network
             req.SetRequestHeader("Authorization", $"Bearer {token}");
             await req.SendWebRequest();
 
-            try { return JsonUtility.FromJson<WeaponGroupsResult>(req.downloadHandler.text); }
+            try { return JsonUtility.FromJson<WeaponGroupsResult>(req.downloadHandler.text) ?? new WeaponGroupsResult { error = req.error ?? "Leere Antwort" }; }
             catch { return new WeaponGroupsResult { error = req.error ?? "Unbekannter Fehler" }; }
         }
 
