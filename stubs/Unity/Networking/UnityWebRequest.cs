@@ -65,7 +65,6 @@ namespace UnityEngine.Networking
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
             var loop = EngineLoop.Context;
-            Interlocked.Increment(ref EngineLoop.WebRequestsInFlight);
             Task.Run(async () =>
             {
                 byte[] body = null; long code = 0; string err = null; Result res;
@@ -92,7 +91,6 @@ namespace UnityEngine.Networking
                 catch (Exception) { res = Result.ConnectionError; err = "Cannot connect to destination host"; }
                 loop.Post(_ =>
                 {
-                    Interlocked.Decrement(ref EngineLoop.WebRequestsInFlight);
                     responseCode = code; error = err; result = res; isDone = true;
                     if (downloadHandler != null) downloadHandler.data = body;
                     op.Complete();
