@@ -490,6 +490,7 @@ namespace BrasaVia.Tests
             uint crate = _server.AddEntity("alpha-prime", "crate");
             Assert.True(Until(() => All<WorldEntityGhost>().Any(g => g.EntityId == crate)));
             _server.WorldStatePaused = true;
+            EngineLoop.RunUntil(() => false, 3f);    // a world state already on its way arrives before the jump
             session.CurrentSectorKey = "void-nexus";
             Gsm.TransitionTo(State.LoadingSector, "jump");
             EngineLoop.Step();
