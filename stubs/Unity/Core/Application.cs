@@ -44,6 +44,11 @@ namespace UnityEngine
         static Application() => EngineLoop.ResetHooks += () => { quitRequested = false; targetFrameRate = -1; runInBackground = false; };
     }
 
+    public static class SystemInfo
+    {
+        public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
+    }
+
     public struct Resolution
     {
         public int width;

@@ -70,7 +70,7 @@ namespace BrasaVia.UI
             // das Hauptmenue wieder eingeblendet wird.
             if (settingsPanel != null)
             {
-                _fsMenuController = settingsPanel.GetComponentInChildren<FSMenuController>();
+                _fsMenuController = settingsPanel.GetComponentInChildren<FSMenuController>(true);
                 if (_fsMenuController != null)
                 {
                     _fsMenuController.OnMenuClosed += OnFSMenuClosed;

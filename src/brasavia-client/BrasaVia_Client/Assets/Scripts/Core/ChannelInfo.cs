@@ -56,7 +56,7 @@ namespace BrasaVia.Core
         private static string DetectChannel()
         {
             // Command-line: BrasaVia.exe -channel beta
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             for (int i = 0; i < args.Length - 1; i++)
             {
                 if (args[i] == "-channel")
