@@ -70,8 +70,11 @@ namespace BrasaVia.Stubs
         /// <summary>Makes an account from Data/player_template.json and returns its bearer token. A new player
         /// (tutorialDone false) starts in the tutorial sector with the tutorial mission active; else in the faction's
         /// home sector (1 alpha-prime, 2 void-nexus, 3 corsair-haven).</summary>
-        public string CreatePlayer(string username, int factionId = 1, bool tutorialDone = false)
-            => (_players ?? throw new InvalidOperationException("GameServer not started.")).Create(username, factionId, tutorialDone);
+        public string CreatePlayer(string username, int factionId = 1, bool tutorialDone = false, string password = null, string email = null)
+            => (_players ?? throw new InvalidOperationException("GameServer not started.")).Create(username, factionId, tutorialDone, password, email);
+
+        /// <summary>Feedback (/feedback) and bug reports (/bug-reports) as they arrived.</summary>
+        public System.Collections.Generic.IReadOnlyList<(string path, Newtonsoft.Json.Linq.JObject body)> Reports => _players.Reports;
 
         /// <summary>Moves the backend's clock on (skill training falls due without waiting).</summary>
         public void AdvanceClock(TimeSpan by) => _players?.AdvanceClock(by);

@@ -35,6 +35,7 @@ namespace BrasaVia.Stubs
         private sealed class Player
         {
             public JObject State;      // the load answer's own fields
+            public string Email, Password, Token;
             public JObject JumpDrive;
             public readonly Dictionary<int, Skill> Skills = new Dictionary<int, Skill>();
             public readonly List<(int playerMissionId, JObject mission, Dictionary<int, int> progress)> Active =
@@ -48,6 +49,7 @@ namespace BrasaVia.Stubs
         private readonly object _gate = new object();
         private readonly ServerData _data;
         private readonly Dictionary<string, Player> _byToken = new Dictionary<string, Player>();
+        private readonly List<Player> _players = new List<Player>();
         private int _nextUserId = 1001, _nextPlayerMissionId = 1;
         private TimeSpan _clock = TimeSpan.Zero;
 
@@ -57,12 +59,15 @@ namespace BrasaVia.Stubs
         public bool IsToken(string token) { lock (_gate) return token != null && _byToken.ContainsKey(token); }
         public void AdvanceClock(TimeSpan by) { lock (_gate) _clock += by; }
 
-        public string Create(string username, int factionId, bool tutorialDone)
+        /// <summary>Feedback and bug reports as they arrived (path, body).</summary>
+        public readonly List<(string path, JObject body)> Reports = new List<(string, JObject)>();
+
+        public string Create(string username, int factionId, bool tutorialDone, string password = null, string email = null)
         {
             if (string.IsNullOrEmpty(username)) throw new ArgumentException("username is empty", nameof(username));
             lock (_gate)
             {
-                if (_byToken.Values.Any(p => (string)p.State["username"] == username))
+                if (_players.Any(p => (string)p.State["username"] == username))
                     throw new InvalidOperationException("GameServer: player exists: " + username);
                 var t = _data.PlayerTemplate;
                 var state = (JObject)t["player"].DeepClone();
@@ -72,19 +77,27 @@ namespace BrasaVia.Stubs
                 state["username"] = username;
                 state["tutorialDone"] = tutorialDone;
                 state["lastSectorId"] = tutorialDone ? home : (string)t["tutorialSector"];
-                var p = new Player { State = state, JumpDrive = (JObject)t["jumpDrive"].DeepClone() };
+                var p = new Player { State = state, JumpDrive = (JObject)t["jumpDrive"].DeepClone(), Password = password, Email = email };
                 foreach (var d in (JObject)t["dailyProgress"]) p.Daily[int.Parse(d.Key, CultureInfo.InvariantCulture)] = (int)d.Value;
                 if (!tutorialDone) Accept(p, (int)t["tutorialMissionId"]);
-                string token = "tok-" + Guid.NewGuid().ToString("N");
-                _byToken[token] = p;
-                return token;
+                _players.Add(p);
+                return NewToken(p);
             }
+        }
+
+        private string NewToken(Player p)
+        {
+            p.Token = "tok-" + Guid.NewGuid().ToString("N");
+            _byToken[p.Token] = p;
+            return p.Token;
         }
 
         /// <summary>Answers a player path; null when the path is none of them.</summary>
         public (int status, JToken body)? Handle(string method, string[] seg, string token, JObject body, string sectorFilter)
         {
             string path = "/" + string.Join("/", seg);
+            if (method == "POST" && (seg[0] == "auth" || path == "/feedback" || path == "/bug-reports"))
+                lock (_gate) return Account(path, token, body);
             bool api = seg.Length >= 2 && seg[0] == "api" && (seg[1] == "player" || seg[1] == "skills" || seg[1] == "missions");
             if (!api && !(seg.Length >= 2 && seg[0] == "missions")) return null;
             lock (_gate)
@@ -96,6 +109,7 @@ namespace BrasaVia.Stubs
                     case "POST /api/player/save": return Save(p, body);
                     case "POST /api/player/weapon-groups": return WeaponGroups(p, body);
                     case "GET /api/player/jump-drive": return (200, p.JumpDrive.DeepClone());
+                    case "POST /api/player/faction": return Faction(p, (int?)body["factionId"] ?? 0);
                     case "POST /api/player/jump": return Jump(p, (string)body["fromSectorKey"], (string)body["toSectorKey"]);
                     case "GET /api/skills": return (200, SkillList(p));
                     case "POST /api/skills/train": return Train(p, (int?)body["skillId"] ?? 0);
@@ -110,6 +124,49 @@ namespace BrasaVia.Stubs
                     return Accept(p, mission);
                 return (404, Error("not found"));
             }
+        }
+
+        /// <summary>Login, register, logout, password reset, feedback and bug reports.</summary>
+        private (int, JToken) Account(string path, string token, JObject b)
+        {
+            string name = (string)b["username"], password = (string)b["password"], email = (string)b["email"];
+            switch (path)
+            {
+                case "/auth/login":
+                    var p = _players.FirstOrDefault(x => (string)x.State["username"] == name);
+                    if (p == null || p.Password == null || p.Password != password) return (401, Error("Benutzername oder Passwort falsch."));
+                    var s = p.State;
+                    return (200, new JObject
+                    {
+                        ["token"] = p.Token ?? NewToken(p), ["userId"] = s["userId"], ["username"] = s["username"],
+                        ["tutorialDone"] = s["tutorialDone"], ["lastSector"] = s["lastSectorId"],
+                    });
+                case "/auth/register":
+                    if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(password) || string.IsNullOrEmpty(email))
+                        return (400, Error("Benutzername, E-Mail und Passwort werden benötigt."));
+                    if (_players.Any(x => (string)x.State["username"] == name)) return (409, Error("Benutzername ist bereits vergeben."));
+                    int faction = (int?)b["factionId"] ?? 1;
+                    Create(name, faction is >= 1 and <= 3 ? faction : 1, false, password, email);
+                    return Ok(new JObject());
+                case "/auth/logout":
+                    if (token != null && _byToken.TryGetValue(token, out var q)) { _byToken.Remove(token); q.Token = null; }
+                    return Ok(new JObject());
+                case "/auth/password-reset":
+                    return _players.Any(x => x.Email != null && x.Email == email) ? Ok(new JObject()) : (404, Error("Kein Konto mit dieser E-Mail."));
+                case "/feedback":
+                case "/bug-reports":
+                    Reports.Add((path, b));
+                    return Ok(new JObject());
+            }
+            return (404, Error("not found"));
+        }
+
+        private (int, JToken) Faction(Player p, int factionId)
+        {
+            string home = (string)_data.PlayerTemplate["factionHomes"][factionId.ToString(CultureInfo.InvariantCulture)];
+            if (home == null) return (400, Error("Unbekannte Fraktion."));
+            p.State["factionId"] = factionId;
+            return Ok(new JObject { ["homeSector"] = home });
         }
 
         private static JObject Error(string error) => new JObject { ["success"] = false, ["error"] = error };
