@@ -96,6 +96,7 @@ namespace UnityEngine
             }
             place?.Invoke(clone.transform);
             EngineLoop.Register(clone);
+            if (parent != null) EngineLoop.Refresh(clone);   // under a parent Register leaves the lifecycle to the root; the clone starts its own
             return original is GameObject ? clone : mapping[original];
         }
 

@@ -318,9 +318,9 @@ namespace BrasaVia.UI
             if (playerXP != null) playerXP.text = $"XP: {session.Experience:N0} / {session.ExperienceToNextLevel:N0}";
             if (playerFaction != null) playerFaction.text = session.FactionId switch
             {
-                1 => "Kolonisten",
-                2 => "Piraten",
-                3 => "Wissenschaftler",
+                1 => "Terranische Republik",
+                2 => "Kollektiv der Leere",
+                3 => "Freie Korsaren",
                 _ => "Unbekannt"
             };
             if (playerCredits != null) playerCredits.text = $"{session.Credits:N0} Cr";

@@ -34,6 +34,9 @@ namespace BrasaVia.UI
             RefreshActiveTab();
         }
 
+        // Verdeckt TabPanelController.Start, das nach dem ersten OnEnable auf den ausgeblendeten Tab 0 zurückschalten würde.
+        private void Start() { }
+
         protected override void Awake()
         {
             base.Awake();
