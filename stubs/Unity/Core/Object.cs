@@ -96,6 +96,7 @@ namespace UnityEngine
             }
             place?.Invoke(clone.transform);
             EngineLoop.Register(clone);
+            if (parent != null) EngineLoop.Refresh(clone);   // a clone under a parent wakes as one at the root does
             return original is GameObject ? clone : mapping[original];
         }
 

@@ -136,9 +136,9 @@ namespace BrasaVia.UI
                     // Home-Sektor = volle Fraktionsfarbe
                     Color ringColor = data.homeFactionId.Value switch
                     {
-                        2 => terranColor,  // Terrans
-                        3 => cylonColor,   // Cylonen
-                        4 => corsairColor, // Korsaren
+                        1 => terranColor,  // Terrans
+                        2 => cylonColor,   // Cylonen
+                        3 => corsairColor, // Korsaren
                         _ => neutralColor
                     };
                     ringColor.a = 1f;  // Vollständig sichtbar
