@@ -155,6 +155,7 @@ namespace BrasaVia.UI
                 {
                     SlotIndex  = i,
                     WeaponName = tw.name,
+                    DisplayName = tw.name,
                     AmmoCurrent = tw.ammo,
                     AmmoMax     = tw.ammoMax,
                     IsEnabled   = tw.enabled,

@@ -44,6 +44,7 @@ namespace BrasaVia.UI
         
         private Queue<GameObject> _toastPool = new Queue<GameObject>();
         private List<GameObject> _activeToasts = new List<GameObject>();
+        private Dictionary<GameObject, Coroutine> _animations = new Dictionary<GameObject, Coroutine>();
 
         private void Start()
         {
@@ -82,6 +83,7 @@ namespace BrasaVia.UI
             {
                 GameObject oldestToast = _activeToasts[0];
                 _activeToasts.RemoveAt(0);
+                if (_animations.TryGetValue(oldestToast, out var oldAnimation)) StopCoroutine(oldAnimation);
                 ReturnToPool(oldestToast);
             }
             
@@ -93,7 +95,7 @@ namespace BrasaVia.UI
             }
             
             // Setup Toast
-            var texts = toast.GetComponentInChildren<TextMeshProUGUI>();
+            var texts = toast.GetComponentInChildren<TextMeshProUGUI>(true);
             var bgImage = toast.GetComponent<Image>();
             if (texts != null)
                 texts.text = message;
@@ -109,7 +111,7 @@ namespace BrasaVia.UI
             _activeToasts.Add(toast);
             UpdateContainerVisibility(); // Toast-Liste hat sich geändert -> Container ggf. einblenden
             
-            StartCoroutine(AnimateToast(toast, canvasGroup, duration));
+            _animations[toast] = StartCoroutine(AnimateToast(toast, canvasGroup, duration));
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
-// Unity engine stand-in for BrasaVia: Camera (holds its settings; renders nothing) and Gizmos (draw nothing).
+// Unity engine stand-in for BrasaVia: Camera (holds its settings and projects points onto the screen; renders nothing)
+// and Gizmos (draw nothing).
 using System.Linq;
 
 namespace UnityEngine
@@ -14,6 +15,15 @@ namespace UnityEngine
         public Color backgroundColor = Color.black;
         public int cullingMask = -1;
         public float depth;
+
+        /// <summary>Perspective projection onto the screen (Screen.width x Screen.height, pixels); z is the depth in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float aspect = (float)Screen.width / Screen.height;
+            return new Vector3((1f + p.x / (p.z * t * aspect)) * 0.5f * Screen.width, (1f + p.y / (p.z * t)) * 0.5f * Screen.height, p.z);
+        }
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main => AllLive(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));

@@ -69,6 +69,14 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) => new Scene(_scenes[index]);
         public static Scene GetSceneByName(string name) => new Scene(_scenes.FirstOrDefault(s => s.Name == name));
 
+        /// <summary>Moves a root object (with its children) into a loaded scene, as Unity does.</summary>
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (go == null || !scene.isLoaded) throw new ArgumentException("MoveGameObjectToScene: invalid GameObject or scene not loaded.");
+            if (go.transform.parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
+            go._scene = scene.Data;
+        }
+
         public static bool SetActiveScene(Scene scene)
         {
             if (!scene.isLoaded || !_scenes.Contains(scene.Data)) return false;

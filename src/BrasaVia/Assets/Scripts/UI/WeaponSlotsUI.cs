@@ -182,6 +182,11 @@ namespace BrasaVia.UI
                 gs.EquippedWeapons[slotIndex].IsEnabled = weapon.IsEnabled;
             }
 
+            // Auch am WeaponSystem des Spielerschiffs (dessen Slot-Liste per SlotIndex zuordnen)
+            var ws = PlayerSpawner.CurrentPlayerShip != null ? PlayerSpawner.CurrentPlayerShip.GetComponent<BrasaVia.Weapons.WeaponSystem>() : null;
+            for (int i = 0; ws != null && i < ws.SlotCount; i++)
+                if (ws.GetSlotIndex(i) == weapon.SlotIndex) ws.SetSlotEnabled(i, weapon.IsEnabled);
+
             Debug.Log($"[WeaponSlotsUI] Slot {slotIndex + 1}: {(weapon.IsEnabled ? "AKTIVIERT" : "DEAKTIVIERT")}");
         }
 

@@ -438,7 +438,8 @@ namespace BrasaVia.Network
             int pos = json.IndexOf(zonePattern, System.StringComparison.Ordinal);
             if (pos < 0) return false; // Zone nicht in der Response — ignorieren
 
-            int windowEnd = Mathf.Min(pos + 200, json.Length);
+            int entryEnd = json.IndexOf('}', pos); // nur der Eintrag dieser Zone
+            int windowEnd = Mathf.Min(pos + 200, entryEnd < 0 ? json.Length : entryEnd);
             string window = json.Substring(pos, windowEnd - pos);
             return window.Contains("\"status\":\"offline\"");
         }

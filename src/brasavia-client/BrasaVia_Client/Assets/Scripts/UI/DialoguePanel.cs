@@ -149,7 +149,7 @@ namespace BrasaVia.Dialogue
 
         private IEnumerator TypewriterRoutine(string fullText)
         {
-            if (bodyText == null) yield break;
+            if (bodyText == null) { _typewriterDone = true; yield break; }
 
             bodyText.text            = fullText;
             bodyText.maxVisibleCharacters = 0;
