@@ -96,6 +96,7 @@ namespace UnityEngine
             }
             place?.Invoke(clone.transform);
             EngineLoop.Register(clone);
+            if (parent != null) EngineLoop.Refresh(clone);   // under a live parent: Awake/OnEnable now, as in Unity
             return original is GameObject ? clone : mapping[original];
         }
 

@@ -197,8 +197,8 @@ namespace BrasaVia.UI
                 // Nutze dynamisches Submenu (überschrieben im Button)
                 if (subMenuManager != null)
                 {
+                    subMenuManager.SetSubBarVisible(true); // erst einblenden: Sub-Buttons finden ihre Teile in Awake
                     subMenuManager.PopulateSubBar(menuButton.subMenuItems, menuButton);
-                    subMenuManager.SetSubBarVisible(true);
                     _currentActiveMenuButton = menuButton;
                 }
                 else

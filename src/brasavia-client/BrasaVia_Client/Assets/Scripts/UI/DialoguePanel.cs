@@ -142,6 +142,7 @@ namespace BrasaVia.Dialogue
         {
             _skipAllRequested = true;
             _advanceRequested = true;
+            _typewriterSkip   = true; // nicht erst zu Ende tippen
             OnSkipClicked?.Invoke();
         }
 
