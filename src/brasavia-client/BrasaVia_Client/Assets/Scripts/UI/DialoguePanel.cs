@@ -142,6 +142,7 @@ namespace BrasaVia.Dialogue
         {
             _skipAllRequested = true;
             _advanceRequested = true;
+            _typewriterSkip   = true; // nicht erst zu Ende tippen
             OnSkipClicked?.Invoke();
         }
 
@@ -149,7 +150,7 @@ namespace BrasaVia.Dialogue
 
         private IEnumerator TypewriterRoutine(string fullText)
         {
-            if (bodyText == null) yield break;
+            if (bodyText == null) { _typewriterDone = true; yield break; }
 
             bodyText.text            = fullText;
             bodyText.maxVisibleCharacters = 0;
