@@ -214,24 +214,24 @@ namespace BrasaVia.UI
             if (evt.rewardBonus > 1f)
                 parts.Add($"x{evt.rewardBonus:F1} Bonus");
             if (evt.rewardXp     > 0) parts.Add($"{evt.rewardXp} XP");
-            if (evt.rewardCredits > 0) parts.Add($"{evt.rewardCredits} â‚¢");
+            if (evt.rewardCredits > 0) parts.Add($"{evt.rewardCredits} ₢");
             if (evt.rewardMerits > 0) parts.Add($"{evt.rewardMerits} Merits");
-            return parts.Count > 0 ? "\nðŸ’Ž " + string.Join(" Â· ", parts) : "";
+            return parts.Count > 0 ? "\n💎 " + string.Join(" · ", parts) : "";
         }
 
         private string GetTypeLabel(string eventType)
         {
             switch (eventType)
             {
-                case "transport_convoy": return "ðŸš¢ TRANSPORT KONVOI";
-                case "escort_mission":   return "ðŸ›¡ ESKORTE";
-                case "defend":           return "ðŸ›¡ VERTEIDIGUNG";
-                case "engage":           return "âš” ANGRIFF";
+                case "transport_convoy": return "🚢 TRANSPORT KONVOI";
+                case "escort_mission":   return "🛡 ESKORTE";
+                case "defend":           return "🛡 VERTEIDIGUNG";
+                case "engage":           return "⚔ ANGRIFF";
                 case "boss_spawn":       return "[!] BOSS SPAWN";
-                case "faction_war":      return "âš” FRAKTIONSKRIEG";
-                case "invasion":         return "ðŸ‘¾ INVASION";
-                case "resource_bonus":   return "ðŸ’Ž RESSOURCEN-BONUS";
-                case "pvp_event":        return "ðŸ”« PvP EVENT";
+                case "faction_war":      return "⚔ FRAKTIONSKRIEG";
+                case "invasion":         return "👾 INVASION";
+                case "resource_bonus":   return "💎 RESSOURCEN-BONUS";
+                case "pvp_event":        return "🔫 PvP EVENT";
                 default:                 return eventType.ToUpper();
             }
         }
