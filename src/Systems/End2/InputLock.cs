@@ -30,8 +30,8 @@ namespace BrasaVia.Utility
             Apply();
         }
 
-        // Auch ein später gespawntes Schiff übernimmt die Sperre.
-        private void Update() => Apply();
+        // Auch ein später gespawntes Schiff übernimmt die Sperre; entsperrt bleiben andere Sperren (Menü, Respawn) unberührt.
+        private void Update() { if (_locked) Apply(); }
 
         private void Apply()
         {

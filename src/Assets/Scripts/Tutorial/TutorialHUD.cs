@@ -121,6 +121,7 @@ namespace BrasaVia.Tutorial
             // Alte Items entfernen
             foreach (Transform child in checklistContainer)
                 Destroy(child.gameObject);
+            checklistContainer.DetachChildren();   // Destroy wirkt erst am Frame-Ende; CheckItem soll die neuen Zeilen treffen
 
             // Neue Items anlegen
             foreach (string itemText in items)

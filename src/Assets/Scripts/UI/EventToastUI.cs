@@ -97,7 +97,10 @@ namespace BrasaVia.UI
             {
                 _hideTimer -= Time.deltaTime;
                 if (_hideTimer <= 0f)
+                {
+                    _current = null;   // nur einmal ausblenden, nicht jeden Frame eine weitere Fade-Coroutine
                     StartCoroutine(HideToast());
+                }
             }
         }
 
