@@ -107,7 +107,7 @@ public class AsteroidScanner : MonoBehaviour
         // Debug log
         Debug.Log($"[AsteroidScanner] DEBUG: Type={asteroid.resourceType}, Color={resultColor}, Name={resourceName}");
 
-        if (asteroid.resourceType == ResourceType.Empty)
+        if (asteroid.resourceType == AsteroidResourceType.Empty)
         {
             ShowResult("<color=#FF4444>Leer</color>", Color.red);
             BrasaVia.UI.PersistentUIManager.Instance?.ShowNotification(
