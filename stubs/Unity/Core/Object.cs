@@ -96,6 +96,7 @@ namespace UnityEngine
             }
             place?.Invoke(clone.transform);
             EngineLoop.Register(clone);
+            if (parent != null) EngineLoop.Refresh(clone);   // placed under a live parent it wakes at once, as in Unity
             return original is GameObject ? clone : mapping[original];
         }
 

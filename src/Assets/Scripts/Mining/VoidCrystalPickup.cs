@@ -48,6 +48,7 @@ namespace BrasaVia.Mining
 
         private void OnTriggerEnter(Collider other)
         {
+            if (!other.CompareTag("Player") && !other.transform.root.CompareTag("Player")) return;   // nur der Spieler sammelt auf
             // Kein Cargo-System vorhanden — Debug-Meldung
             Debug.Log($"[VoidCrystalPickup] +{crystalAmount:F0} Void-Kristalle aufgesammelt (Premium-Verkauf - noch kein Cargo-System)");
             Destroy(gameObject);

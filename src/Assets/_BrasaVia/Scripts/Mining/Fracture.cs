@@ -14,7 +14,7 @@ public class Fracture : MonoBehaviour
         if (fracturedPrefab != null)
         {
             GameObject debris = Instantiate(fracturedPrefab, transform.position, transform.rotation);
-            debris.transform.localScale = transform.localScale;
+            debris.transform.localScale = transform.lossyScale;
             if (debris.GetComponent<FractureDebris>() == null) debris.AddComponent<FractureDebris>();
         }
         Destroy(gameObject);
