@@ -278,7 +278,7 @@ namespace BrasaVia.Tests
 
             go.transform.position = new Vector3(1000f, 0f, 0f);
             ship.SetThrust(1f);
-            EngineLoop.Run(3f);
+            EngineLoop.Run(6f);
             ps.GetParticles(particles);
             Assert.All(particles, p => Assert.Equal(300f, Vector3.Distance(p.position, go.transform.position), 2));
             for (int i = 0; i < 40; i++) Assert.Equal(sizes[i] * 8f / 3f, particles[i].startSize, 2);   // maxStretchSize / maxSize

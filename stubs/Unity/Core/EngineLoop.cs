@@ -27,7 +27,8 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> _destroyQueue = new List<(Object, float)>();
         private static readonly List<Action> _nextFrame = new List<Action>();
         private static float _fixedAccumulator;
-        internal static readonly LoopContext Context = new LoopContext();
+        /// <summary>Where async code continues; Reset starts a new one, so work left over from before never runs.</summary>
+        internal static LoopContext Context { get; private set; } = new LoopContext();
 
         /// <summary>Simulated seconds per frame (before Time.timeScale).</summary>
         public static float FrameStep { get; set; } = 1f / 60f;
@@ -47,16 +48,21 @@ namespace UnityEngine
             while (Time.unscaledTime < end - 1e-6f) Step();
         }
 
-        /// <summary>Steps until the condition holds, with a millisecond of real time per frame for network answers;
-        /// false if maxSeconds of simulated time passed first.</summary>
+        /// <summary>Simulated time runs at most this many times faster than real time in RunUntil.</summary>
+        private const float MaxSpeedUp = 8f;
+
+        /// <summary>Steps until the condition holds; false if maxSeconds of simulated time passed first. Simulated
+        /// time runs at most MaxSpeedUp times faster than real time, so sockets, web requests and other threads answer.</summary>
         public static bool RunUntil(Func<bool> condition, float maxSeconds = 30f)
         {
-            float end = Time.unscaledTime + maxSeconds;
+            float start = Time.unscaledTime, end = start + maxSeconds;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!condition())
             {
                 if (Time.unscaledTime >= end) return false;
                 Step();
-                Thread.Sleep(1);   // let sockets, web requests and other threads answer in real time
+                double ahead = (Time.unscaledTime - start) / MaxSpeedUp - clock.Elapsed.TotalSeconds;
+                Thread.Sleep(ahead > 0 ? (int)Math.Ceiling(ahead * 1000) : 0);
             }
             return true;
         }
@@ -69,7 +75,7 @@ namespace UnityEngine
             Coroutines.Clear();
             _destroyQueue.Clear();
             _nextFrame.Clear();
-            Context.Clear();
+            Context = new LoopContext();
             _fixedAccumulator = 0f;
             Time.ResetClock();
             SceneManager.ResetScenes();
@@ -298,7 +304,6 @@ namespace UnityEngine
             public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue((d, state));
             public override void Send(SendOrPostCallback d, object state) => d(state);
             public override SynchronizationContext CreateCopy() => this;
-            internal void Clear() { while (_queue.TryDequeue(out _)) { } }
             internal void RunPending()
             {
                 int n = _queue.Count;
