@@ -171,7 +171,7 @@ namespace BrasaVia.Core
                     ToLevel       = Level,
                     RewardCredits = 0,    // dem Client nicht bekannt
                     UnlockKey     = null,
-                    Label         = GetRankName(Level),
+                    Label         = BrasaVia.UI.ShipPanelOverview.GetRankName(Level),
                 });
             }
         }
@@ -300,21 +300,6 @@ namespace BrasaVia.Core
             Debug.Log("[GameSession] Zone-Session zurückgesetzt.");
         }
 
-        // Gleiche Rangtabelle wie ShipPanelOverview.GetRankName (dort private, daher hier nachgebildet).
-        static string GetRankName(int level) => level switch
-        {
-            <= 2  => "Rekrut",
-            <= 5  => "Fähnrich",
-            <= 10 => "Leutnant",
-            <= 15 => "Oberleutnant",
-            <= 20 => "Kapitän",
-            <= 25 => "Major",
-            <= 30 => "Kommandeur",
-            <= 35 => "Kapitän zur See",
-            <= 40 => "Kommodore",
-            <= 44 => "Konteradmiral",
-            _     => "Admiral",
-        };
 
         // =====================================================================
         //  Verschachtelte Typen

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using BrasaVia.Core;
-using BrasaVia.Health;
 using BrasaVia.Weapons;
 
 namespace BrasaVia.UI

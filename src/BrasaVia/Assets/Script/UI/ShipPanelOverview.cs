@@ -84,7 +84,7 @@ namespace BrasaVia.UI
             s.value    = val;
         }
 
-        static string GetRankName(int level) => level switch
+        internal static string GetRankName(int level) => level switch
         {
             <= 2  => "Rekrut",
             <= 5  => "Fähnrich",
