@@ -8,7 +8,6 @@ using BrasaVia.Managers;
 using BrasaVia.Network;
 using UnityEngine;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 
 namespace BrasaVia.Tests
 {
@@ -16,46 +15,12 @@ namespace BrasaVia.Tests
     /// missions, fire groups, the bearer token, save and load; then what the code does when the server is down or refuses.</summary>
     public class BackendTests : EngineTest
     {
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
-        /// <summary>Starts the stand-in and points sc_auth_url and sc_master_url at it, as a run does.</summary>
-        private GameServer Server()
-        {
-            if (_server != null) return _server;
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
-            return _server;
-        }
-
-        /// <summary>A player logged in: an account on the stand-in, its token in the GameSession.</summary>
-        private GameSession Login(string username, int factionId = 1, bool tutorialDone = true)
-        {
-            var gs = Make<GameSession>();
-            gs.Token = Server().CreatePlayer(username, factionId, tutorialDone);
-            return gs;
-        }
-
-        /// <summary>Runs an async call from inside the loop, where the game makes it, until it completes.</summary>
-        private sealed class LoopCall : MonoBehaviour
-        {
-            public Action Call;
-            private void Start() => Call();
-        }
-
+        /// <summary>An async call of the game run from inside the loop until it completes (within 60 s); its result.</summary>
         private static T Call<T>(Func<Task<T>> call)
         {
             Task<T> task = null;
-            Make<LoopCall>().Call = () => task = call();
-            Assert.True(EngineLoop.RunUntil(() => task != null && task.IsCompleted, 60f));
-            return task.GetAwaiter().GetResult();
+            OnLoop(() => task = call(), 60f);
+            return task.Result;
         }
 
         private static bool Load() => Call(ServerManager.LoadAsync);

@@ -8,7 +8,6 @@ using BrasaVia.Core;
 using BrasaVia.Data;
 using BrasaVia.Enemys;
 using BrasaVia.Network;
-using BrasaVia.Stubs;
 using BrasaVia.UI;
 using BrasaVia.Weapons;
 using TMPro;
@@ -22,17 +21,12 @@ namespace BrasaVia.Tests
     /// <summary>Player weapons, projectiles, enemy AI and shooting; remote player ghosts from the zone server.</summary>
     public class CombatTests : EngineTest
     {
-        private GameServer _server;
         private readonly List<TcpClient> _peers = new List<TcpClient>();
 
         public override void Dispose()
         {
             try { base.Dispose(); }
-            finally
-            {
-                foreach (var peer in _peers) peer.Dispose();
-                _server?.Stop();
-            }
+            finally { foreach (var peer in _peers) peer.Dispose(); }
         }
 
         // ── Player weapons (5.5, 5.6, 5.7) ───────────────────────────────────
@@ -536,8 +530,7 @@ namespace BrasaVia.Tests
 
         private static Transform Child(Transform parent, string name, Vector3 local)
         {
-            var child = new GameObject(name).transform;
-            child.SetParent(parent, false);
+            var child = Node(name, parent).transform;
             child.localPosition = local;
             return child;
         }
@@ -623,12 +616,8 @@ namespace BrasaVia.Tests
         /// ZoneClient that connects from inside the loop; returns once the first world state has arrived.</summary>
         private ZoneClient JoinZone(GameObject remoteShipPrefab, ShipDatabase database = null)
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_zone_host", _server.Host);
-            PlayerPrefs.SetInt("sc_zone_port", _server.ZonePort);
-            var manager = new GameObject("RemotePlayerManager");
-            manager.SetActive(false);
+            Server();
+            var manager = Inactive("RemotePlayerManager");
             var remote = manager.AddComponent<RemotePlayerManager>();
             Set(remote, "remoteShipPrefab", remoteShipPrefab);
             Set(remote, "shipDatabase", database);

@@ -1,21 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Reflection;
 using BrasaVia.Core;
 using BrasaVia.Data;
 using BrasaVia.Environment;
 using BrasaVia.Managers;
 using BrasaVia.UI;
-using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -24,20 +19,11 @@ namespace BrasaVia.Tests
     /// undock, the ship panel's tabs and overview, the loadout panel's slot markers and the group panel; then the rules.</summary>
     public class HangarTests : EngineTest
     {
-        private GameServer _server;
-
         public override void Dispose()
         {
             try { base.Dispose(); }
-            finally
-            {
-                _server?.Stop();
-                // A fresh process: the undock time that DockButtonUI keeps across scenes goes with it.
-                typeof(DockButtonUI).GetField("_lastUndockTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -999f);
-            }
+            finally { ResetUndockTime(); }   // a fresh process: the undock time that DockButtonUI keeps across scenes goes with it
         }
-
-        private static GameStateManager Gsm => GameStateManager.Instance;
 
         /// <summary>The session as DockingZone.RequestDock leaves it, in state Docking; with the backend, logged in
         /// and with the StatTracker of the boot.</summary>
@@ -53,33 +39,12 @@ namespace BrasaVia.Tests
             session.LastPosition = new Vector3(1200f, 0f, -300f);
             if (backend)
             {
-                _server = new GameServer();
-                _server.Start();
-                PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-                session.Token = _server.CreatePlayer("Kira", 1, true);
+                session.Token = Server().CreatePlayer("Kira", 1, true);
                 Make<StatTracker>();
             }
             Gsm.TransitionTo(State.Playing, "test");
             Gsm.TransitionTo(State.Docking, "RequestDock");
             return session;
-        }
-
-        private JObject Saved(string token)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return JObject.Parse(http.GetStringAsync(_server.HttpUrl + "/api/player/load").Result);
-        }
-
-        /// <summary>A scene object made inactive, wired by the caller as the inspector would, then activated.</summary>
-        private static T SceneObject<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var c = go.AddComponent<T>();
-            wire(c);
-            go.SetActive(true);
-            return c;
         }
 
         private static GameObject Child(string name, Component parent)
@@ -90,19 +55,6 @@ namespace BrasaVia.Tests
         }
 
         private static T Child<T>(string name, Component parent) where T : Component => Child(name, parent).AddComponent<T>();
-
-        /// <summary>Steps the loop until the condition holds, for up to 20 s of real time: the backend answers in real time.</summary>
-        private static bool Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                EngineLoop.Step();
-                System.Threading.Thread.Sleep(1);
-            }
-            return true;
-        }
 
         /// <summary>Starts a scene change through the game's loader; build puts in what that scene holds.</summary>
         private static bool LoadThrough(Action start, string sceneName, Action build)
@@ -117,7 +69,7 @@ namespace BrasaVia.Tests
             try
             {
                 start();
-                return Until(() => !SceneLoader.IsLoading && SceneManager.GetSceneByName(sceneName).isLoaded);
+                return UntilInRealTime(() => !SceneLoader.IsLoading && Loaded(sceneName));
             }
             finally { SceneManager.sceneLoaded -= Build; }
         }
@@ -210,7 +162,7 @@ namespace BrasaVia.Tests
         {
             var session = Docked(backend: true);
             EnterHangar(_ => { });
-            Assert.True(Until(() => Log.Contains("[HangarManager] ✓ Sofort-Save abgeschlossen.")));
+            Assert.True(UntilInRealTime(() => Log.Contains("[HangarManager] ✓ Sofort-Save abgeschlossen.")));
 
             int entry = Log.IndexOf("[HangarManager] Sofort-Save beim Hangar-Eintritt...");
             Assert.True(entry >= 0 && Log.LastIndexOf("[StatTracker] Position gespeichert.") > entry);
@@ -298,7 +250,7 @@ namespace BrasaVia.Tests
                     z.undockSpawnPoint.position = new Vector3(1500f, 20f, -300f);
                 });
             });
-            Assert.True(Until(() => Log.Contains("[HangarManager] ✓ Sofort-Save abgeschlossen.")));
+            Assert.True(UntilInRealTime(() => Log.Contains("[HangarManager] ✓ Sofort-Save abgeschlossen.")));
             session.SetHP(600f, 600f);                                   // repaired while docked
 
             Assert.True(LoadThrough(() => undock.onClick.Invoke(), "AlphaPrime", () => { }));

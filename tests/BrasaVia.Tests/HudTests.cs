@@ -9,12 +9,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -25,13 +23,6 @@ namespace BrasaVia.Tests
     {
         private static readonly string[] Canvases = { "combat", "indicators", "topBar", "gameplay", "social", "notifications", "debug" };
         private const string All = "combat indicators topBar gameplay social notifications";
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
 
         // ── 9.1 Set-up ──
         [Fact]
@@ -149,10 +140,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void QuestTracker_ShownWhileAnObjectiveIsOpen_HiddenDuringDialogue()
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            Make<GameSession>().Token = _server.CreatePlayer("Kira", 1, tutorialDone: false);   // with the tutorial mission
+            Login("Kira", 1, tutorialDone: false);   // with the tutorial mission
             var missions = Make<MissionManager>();
             TextMeshProUGUI objective = null;
             var hud = Hud(h =>
@@ -271,7 +259,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void Ticker_TestSwitches_ScrollEachEventInItsColour_ThenFadeOut()
         {
-            var ticker = Ui<StatusTickerUI>(t =>
+            var ticker = SceneObject<StatusTickerUI>(t =>
             {
                 t.tickerText = Child<TextMeshProUGUI>(t, "Text");
                 t.canvasGroup = t.gameObject.AddComponent<CanvasGroup>();
@@ -298,7 +286,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void TestBootstrap_MakesAndFillsASession_PinsHpEnergyXp()
         {
-            Ui<UITestBootstrap>(b => b.skillTrainingActive = true);
+            SceneObject<UITestBootstrap>(b => b.skillTrainingActive = true);
             var session = GameObject.Find("[TestGameSession]").GetComponent<GameSession>();
             Assert.Same(GameSession.Instance, session);
             Assert.Equal(("TestPilot", 1, 12, 850f, 420f, 1250L, 2000L),
@@ -322,7 +310,7 @@ namespace BrasaVia.Tests
             var session = Make<GameSession>();
             session.SetExperience(1050, 50, 200);
             Image fill = null;
-            Ui<XPBarUI>(b => Set(b, "xpFill", fill = Child<Image>(b, "Fill")));
+            SceneObject<XPBarUI>(b => Set(b, "xpFill", fill = Child<Image>(b, "Fill")));
             Assert.Equal((Image.Type.Filled, Image.FillMethod.Horizontal, 0, 0.25f), (fill.type, fill.fillMethod, fill.fillOrigin, fill.fillAmount));
             session.AddExperience(100);
             Assert.Equal(0.75f, fill.fillAmount);
@@ -336,7 +324,7 @@ namespace BrasaVia.Tests
             session.CurrentSkillTraining = new GameSession.ActiveSkillTraining { SkillName = "Bergbau", StartTime = now.AddMinutes(-30), EndTime = now.AddMinutes(30) };
             GameObject panel = null;
             Image fill = null;
-            Ui<XPBarUI>(b =>
+            SceneObject<XPBarUI>(b =>
             {
                 Set(b, "xpFill", Child<Image>(b, "Fill"));
                 Set(b, "skillTrainingPanel", panel = Child<Image>(b, "SkillTraining").gameObject);
@@ -434,7 +422,7 @@ namespace BrasaVia.Tests
         {
             Make<GameSession>().SetCredits(1500);
             GameObject panel = null;
-            var screen = Ui<PlayerDeathScreen>(d =>
+            var screen = SceneObject<PlayerDeathScreen>(d =>
             {
                 Set(d, "panel", panel = Child<Image>(d, "Panel").gameObject);
                 foreach (var text in new[] { "titleText", "messageText", "penaltyText" })
@@ -507,7 +495,7 @@ namespace BrasaVia.Tests
         /// <summary>The PersistentUI root with its seven canvases, wired as the inspector would, then activated for a frame.</summary>
         private static PersistentUIManager Hud(Action<PersistentUIManager> wire = null)
         {
-            var hud = Ui<PersistentUIManager>(h =>
+            var hud = SceneObject<PersistentUIManager>(h =>
             {
                 foreach (var name in Canvases) Set(h, name + "Canvas", Child<Canvas>(h, name + "Canvas"));
                 wire?.Invoke(h);
@@ -527,32 +515,8 @@ namespace BrasaVia.Tests
 
         private static UnityEngine.Camera MainCamera() => new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<UnityEngine.Camera>();
 
-        private static T Ui<T>(Action<T> wire) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.SetActive(false);
-            var ui = go.AddComponent<T>();
-            wire(ui);
-            go.SetActive(true);
-            return ui;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.GetComponent<T>() ?? go.AddComponent<T>();
-        }
-
         private static string Label(Transform parent, string child) => parent.Find(child).GetComponent<TMP_Text>().text;
         private static bool Shows(LevelUpPopup popup, string child) => popup.transform.Find(child).gameObject.activeSelf;
-
-        private static void Tap(ButtonControl key)
-        {
-            key.Press();
-            EngineLoop.Step();
-            key.Release();
-        }
 
         private static GameObject LevelUpPrefab()
         {
@@ -576,7 +540,7 @@ namespace BrasaVia.Tests
 
         private static DialogueManager Dialogue(out DialoguePanel panel)
         {
-            panel = Ui<DialoguePanel>(p =>
+            panel = SceneObject<DialoguePanel>(p =>
             {
                 p.panelRoot = Child<Image>(p, "Root").gameObject;
                 var root = p.panelRoot.transform;
@@ -603,7 +567,7 @@ namespace BrasaVia.Tests
             prefab.AddComponent<Button>();
             Child<Image>(prefab.transform, "BG");
             foreach (var label in new[] { "KeyLabel", "NameLabel", "AmmoLabel" }) Child<TextMeshProUGUI>(prefab.transform, label);
-            var ui = Ui<WeaponSlotsUI>(u => { u.weaponSlotsContainer = Child<Transform>(u, "Slots"); u.weaponSlotPrefab = prefab; });
+            var ui = SceneObject<WeaponSlotsUI>(u => { u.weaponSlotsContainer = Child<Transform>(u, "Slots"); u.weaponSlotPrefab = prefab; });
             EngineLoop.Step();
             return ui;
         }
@@ -623,7 +587,7 @@ namespace BrasaVia.Tests
                 ammo.dbName = w;
                 return ammo;
             }).ToArray());
-            Ui<PlayerSpawner>(s => Set(s, "playerShipPrefab", prefab));
+            SceneObject<PlayerSpawner>(s => Set(s, "playerShipPrefab", prefab));
             EngineLoop.Step();
             return PlayerSpawner.CurrentPlayerShip;
         }

@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -23,27 +22,7 @@ namespace BrasaVia.Tests
     /// training, and the faction choice (jobs 7.3, 7.9-7.13, 7.17-7.19, 7.24-7.26), against the server stand-in.</summary>
     public class LauncherTests : EngineTest
     {
-        private const string Down = "http://127.0.0.1:9";   // nothing listens: the server is unreachable
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
         // ── The host's hand ─────────────────────────────────────────────────
-
-        /// <summary>The stand-in started and sc_auth_url / sc_master_url pointed at it, as a run does.</summary>
-        private GameServer Server()
-        {
-            if (_server != null) return _server;
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
-            return _server;
-        }
 
         /// <summary>A call on the stand-in's HTTP API as another client would make it: (status, answer).</summary>
         private (int status, JObject body) Api(string method, string path, string token = null, string json = null)
@@ -56,8 +35,6 @@ namespace BrasaVia.Tests
             return ((int)res.StatusCode, JObject.Parse(res.Content.ReadAsStringAsync().Result));
         }
 
-        private JObject Saved(string token) => Api("GET", "/api/player/load", token).body;
-
         /// <summary>Trains a skill on the server as if the training had started <paramref name="ago"/> earlier; completes it if asked.</summary>
         private void ServerTrain(string token, int skillId, TimeSpan ago, bool complete)
         {
@@ -67,7 +44,8 @@ namespace BrasaVia.Tests
             if (complete) Assert.Equal(200, Api("POST", "/api/skills/complete", token, $"{{\"skillId\":{skillId}}}").status);
         }
 
-        /// <summary>What the player does (a click, a panel opened) run on the engine loop, as Unity's main thread runs it.</summary>
+        /// <summary>What the player does (a click, a panel opened) run on the engine loop, as Unity's main thread runs it: in the
+        /// Start of the next frame, before that frame's Updates.</summary>
         private sealed class LoopCall : MonoBehaviour
         {
             public Action Call;
@@ -80,11 +58,11 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
         }
 
-        /// <summary>A scene object made inactive, wired as the inspector would, then activated on the loop (unless told not to).</summary>
+        /// <summary>A scene object made inactive, wired as the inspector would, then (unlike EngineTest's SceneObject) activated on
+        /// the loop and its first frame run (unless told not to).</summary>
         private static T SceneObject<T>(Action<T> wire, bool activate = true) where T : Component
         {
-            var go = new GameObject(typeof(T).Name);
-            go.SetActive(false);
+            var go = Inactive(typeof(T).Name);
             var c = go.AddComponent<T>();
             wire(c);
             if (!activate) return c;
@@ -111,7 +89,6 @@ namespace BrasaVia.Tests
         private static TMP_Text Label(Component script, string field) => Get<TMP_Text>(script, field);
         private static string Text(Component script, string field) => Label(script, field).text;
         private static bool Shown(Component script, string field) => Get<GameObject>(script, field).activeSelf;
-        private static bool Loaded(string scene) => SceneManager.GetSceneByName(scene).isLoaded;
         private static bool SceneLoadDone(string scene) => EngineLoop.RunUntil(() => !SceneLoader.IsLoading && Loaded(scene), 10f);
 
         // ── 7.3 Play ────────────────────────────────────────────────────────

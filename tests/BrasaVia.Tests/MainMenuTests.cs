@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using BrasaVia.Core;
@@ -17,7 +16,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using Object = UnityEngine.Object;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
@@ -27,49 +25,19 @@ namespace BrasaVia.Tests
     /// wired as the inspector would, then activated; its buttons clicked; what the player sees and what reached the server.</summary>
     public class MainMenuTests : EngineTest
     {
-        private GameServer _server;
-
         public override void Dispose()
         {
             try { base.Dispose(); }
-            finally
-            {
-                _server?.Stop();
-                FreshProcess();
-            }
+            finally { FreshProcess(); }
         }
 
         // ── Host's part ──
-        private GameServer Server()
-        {
-            if (_server != null) return _server;
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
-            return _server;
-        }
-
         /// <summary>A freshly started game process: ChannelInfo has read neither the command line nor version.txt yet.
         /// A channel given here stands for "-channel x" on the command line, which a test process cannot be given.</summary>
         private static void FreshProcess(string channel = null)
         {
             typeof(ChannelInfo).GetField("_channel", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, channel);
             typeof(ChannelInfo).GetField("_version", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        }
-
-        private static GameObject Inactive(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
-        private static GameObject Node(string name, GameObject parent)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
         }
 
         private static T Ui<T>(string name, GameObject parent) where T : Component => Node(name, parent).AddComponent<T>();
@@ -556,7 +524,6 @@ namespace BrasaVia.Tests
             Assert.Equal(new[] { State.LoggingOut, State.WaitingForLogin }, states);
             Assert.Equal(("token", null, false, null), (gs.Token, gs.ZoneId, gs.IsDocked, gs.DockedStationName));
 
-            static bool Loaded(string n) => SceneManager.GetSceneByName(n).isLoaded;
             Assert.True(EngineLoop.RunUntil(() => !SceneLoader.IsLoading && Loaded("MainMenuUI"), 5f));
             Assert.Equal((true, false, true, "MainMenu"), (Loaded("MainMenu"), Loaded("AlphaPrime"), Loaded("PersistentUI"), SceneManager.GetActiveScene().name));
         }
@@ -683,10 +650,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void ServerStatus_AuthUpButSectorsDown_AuthGreen_ZonesRed_CheckTheGameServers()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();

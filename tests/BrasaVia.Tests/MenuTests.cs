@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using BrasaVia.Core;
 using BrasaVia.Network;
 using BrasaVia.UI;
@@ -11,7 +10,6 @@ using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -21,14 +19,7 @@ namespace BrasaVia.Tests
     public class MenuTests : EngineTest
     {
         private static readonly string[] Sections = { "Navigation", "Combat", "Scanner", "Station", "Hangar", "Trading", "Ship", "Settings" };
-        private GameServer _server;
         private PersistentUIManager _hud;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
 
         // ── 9.15 / 9.16 Static full-screen menu ──
         [Fact]
@@ -270,19 +261,8 @@ namespace BrasaVia.Tests
 
         // ── What the scenes, prefabs and the inspector hand over ──
 
-        /// <summary>An object of a scene: built inactive, wired as the inspector would, then activated.</summary>
-        private static T Ui<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var ui = go.AddComponent<T>();
-            wire(ui);
-            go.SetActive(true);
-            return ui;
-        }
-
         /// <summary>The static menu panel: nine bar buttons and a close button wired to the controller by method name, eight submenus.</summary>
-        private static GameObject StaticMenu() => Ui<FullScreenMenuController>("FullScreenMenu", menu =>
+        private static GameObject StaticMenu() => SceneObject<FullScreenMenuController>("FullScreenMenu", menu =>
         {
             foreach (var name in Sections.Append("Logout"))
             {
@@ -299,7 +279,7 @@ namespace BrasaVia.Tests
         private static FullScreenMenuControllerDynamic DynamicMenu(out Transform bar, Action<Transform> buttons, SubMenuManager subMenus = null)
         {
             Transform mainBar = null;
-            var menu = Ui<FullScreenMenuControllerDynamic>("FullScreenMenuDynamic", m =>
+            var menu = SceneObject<FullScreenMenuControllerDynamic>("FullScreenMenuDynamic", m =>
             {
                 buttons(mainBar = Child<Transform>(m.transform, "MainBar"));
                 Set(m, "mainBarContainer", mainBar);
@@ -325,7 +305,7 @@ namespace BrasaVia.Tests
             Child<TextMeshProUGUI>(button.transform, "Shortcut");
             Child<Image>(button.transform, "Icon");
             Transform bar = null;
-            var manager = Ui<SubMenuManager>("SubMenuManager", m =>
+            var manager = SceneObject<SubMenuManager>("SubMenuManager", m =>
             {
                 Set(m, "subBarContainer", bar = Child<Transform>(m.transform, "SubBar"));
                 Set(m, "subMenuButtonPrefab", button.gameObject);
@@ -339,7 +319,7 @@ namespace BrasaVia.Tests
         private static FullscreenMenuPanel Tabs(out GameObject[] contents)
         {
             GameObject[] c = null;
-            var panel = Ui<FullscreenMenuPanel>("FullscreenMenu", p =>
+            var panel = SceneObject<FullscreenMenuPanel>("FullscreenMenu", p =>
             {
                 var ship = Content(p.transform, "ShipContent");
                 c = new[] { ship, Content(p.transform, "InventoryContent"), Content(ship.transform, "LoadoutContent"), Content(ship.transform, "StatsContent") };
@@ -375,8 +355,7 @@ namespace BrasaVia.Tests
 
         private static InfoPanel Panel(string name)
         {
-            var panel = new GameObject(name);
-            panel.SetActive(false);
+            var panel = Inactive(name);
             var navigable = panel.AddComponent<InfoPanel>();
             Set(navigable, "localBackButton", Child<Button>(panel.transform, "Back"));
             Set(navigable, "localCloseButton", Child<Button>(panel.transform, "Close"));
@@ -388,7 +367,7 @@ namespace BrasaVia.Tests
         {
             var prefab = EngineLoop.CreatePrefab("Fighter");
             prefab.AddComponent<MouseSteering>();
-            Ui<PlayerSpawner>("PlayerSpawner", s => Set(s, "playerShipPrefab", prefab));
+            SceneObject<PlayerSpawner>("PlayerSpawner", s => Set(s, "playerShipPrefab", prefab));
             EngineLoop.Step();
             return PlayerSpawner.CurrentPlayerShip;
         }
@@ -397,22 +376,17 @@ namespace BrasaVia.Tests
         /// chat; then the state goes to Playing.</summary>
         private (ZoneClient zone, ChatClient chat) Monitored()
         {
-            _server = new GameServer();
-            _server.Start();
-            foreach (var (key, url) in new[] { ("sc_auth_url", _server.HttpUrl), ("sc_master_url", _server.HttpUrl), ("sc_zone_host", _server.Host), ("sc_chat_host", _server.Host) })
-                PlayerPrefs.SetString(key, url);
-            PlayerPrefs.SetInt("sc_zone_port", _server.ZonePort);
-            PlayerPrefs.SetInt("sc_chat_port", _server.ChatPort);
+            Server();
             var gsm = Make<GameStateManager>();
             var session = Make<GameSession>();
             (session.Token, session.CurrentSectorKey) = ("tok-1", "void-nexus");
 
-            _hud = Ui<PersistentUIManager>("PersistentUIManager", h => h.notificationsCanvas = Child<Canvas>(h.transform, "NotificationsCanvas"));
+            _hud = SceneObject<PersistentUIManager>("PersistentUIManager", h => h.notificationsCanvas = Child<Canvas>(h.transform, "NotificationsCanvas"));
             var popup = EngineLoop.CreatePrefab("DisconnectPopup").AddComponent<DisconnectPopup>();
             popup.txtTitle = Child<TextMeshProUGUI>(popup.transform, "Title");
             popup.txtInfo = Child<TextMeshProUGUI>(popup.transform, "Info");
             popup.btnReconnect = Child<Button>(popup.transform, "Reconnect");
-            Ui<ConnectionMonitor>("ConnectionMonitor", m => Set(m, "disconnectPopup", popup));
+            SceneObject<ConnectionMonitor>("ConnectionMonitor", m => Set(m, "disconnectPopup", popup));
 
             var zone = Make<ZoneClient>();
             var chat = Make<ChatClient>();
@@ -424,29 +398,6 @@ namespace BrasaVia.Tests
 
         private DisconnectPopup Popup() => _hud.notificationsCanvas.GetComponentInChildren<DisconnectPopup>(true);
         private bool Visible() => Popup() != null && Popup().gameObject.activeSelf;
-        private static bool Until(Func<bool> condition) => EngineLoop.RunUntil(condition, 20f);
-
-        /// <summary>Runs an async call from inside the loop, where the game makes it, until it completes.</summary>
-        private sealed class LoopCall : MonoBehaviour
-        {
-            public Action Call;
-            private void Start() => Call();
-        }
-
-        private static void OnLoop(Func<Task> call)
-        {
-            Task task = null;
-            Make<LoopCall>().Call = () => task = call();
-            Assert.True(EngineLoop.RunUntil(() => task != null && task.IsCompleted, 20f));
-            task.GetAwaiter().GetResult();
-        }
-
-        private static T Child<T>(Transform parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<T>() ?? go.AddComponent<T>();
-        }
 
         private static string Active(GameObject parent, string suffix)
             => string.Join(" ", parent.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf && t.name.EndsWith(suffix) && t.name != "CloseButton")
@@ -456,12 +407,5 @@ namespace BrasaVia.Tests
         private static string[] Labels(Transform container) => container.Cast<Transform>().Select(t => t.GetComponentInChildren<TMP_Text>().text).ToArray();
         private static void Click(Transform parent, string child) => parent.Find(child).GetComponent<Button>().onClick.Invoke();
         private static void Click(Transform container, int index) => container.GetChild(index).GetComponent<Button>().onClick.Invoke();
-
-        private static void Tap(UnityEngine.InputSystem.Controls.ButtonControl key)
-        {
-            key.Press();
-            EngineLoop.Step();
-            key.Release();
-        }
     }
 }

@@ -12,7 +12,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using Object = UnityEngine.Object;
 using State = BrasaVia.Core.GameStateManager.GameState;
 using Type = BrasaVia.Mining.AsteroidResourceType;
@@ -23,26 +22,7 @@ namespace BrasaVia.Tests
     /// (scene, server-configured, sector, tutorial) and the pickups the player's ship flies into.</summary>
     public class MiningTests : EngineTest
     {
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
-        // ── The host's part: scene objects, prefabs, the ship ────────────────
-
-        /// <summary>A scene object made inactive, wired as the inspector would, then activated.</summary>
-        private static T SceneObject<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var c = go.AddComponent<T>();
-            wire(c);
-            go.SetActive(true);
-            return c;
-        }
+        // ── The host's part: prefabs, the ship ───────────────────────────────
 
         /// <summary>An asteroid prefab as a field expects it: layer Asteroid, collider, renderer, Health, Asteroid, AsteroidContent.</summary>
         private static GameObject AsteroidPrefab(string name = "Asteroid")
@@ -113,8 +93,6 @@ namespace BrasaVia.Tests
             key.Press();
             EngineLoop.Step();
         }
-
-        private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
         private static void Kill(GameObject asteroid) => asteroid.GetComponent<Health>().TakeDamage(1000f);
 
@@ -264,12 +242,8 @@ namespace BrasaVia.Tests
         [Fact]
         public void AsteroidFieldSpawner_PlacedByTheSectorLoad_SpawnsTheServersFieldFlat_AndRespawnsItWhenMinedOut()
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
             var gsm = Make<GameStateManager>();
-            var session = Make<GameSession>();
-            session.Token = _server.CreatePlayer("Kira", 1, false);
+            var session = Login("Kira", 1, tutorialDone: false);
             session.CurrentSectorKey = "tutorial";
             var fieldPrefab = EngineLoop.CreatePrefab("AsteroidField");
             Set(fieldPrefab.AddComponent<AsteroidFieldSpawner>(), "asteroidPrefabs", new List<GameObject> { AsteroidPrefab() });
@@ -302,9 +276,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void SectorAsteroidSpawner_Start_BuildsTheSectorsAsteroidFieldsFromTheBackendsSpawns()
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
+            Server();
             var rock = EngineLoop.CreatePrefab("Rock_01");
             rock.AddComponent<MeshRenderer>();
             SceneObject<SectorAsteroidSpawner>("SectorAsteroids", s => s.asteroidPrefabs.Add(rock));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
 using System.Text;
 using BrasaVia.Core;
 using BrasaVia.Enemys;
@@ -17,7 +16,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -25,21 +23,15 @@ namespace BrasaVia.Tests
     /// <summary>Maps, radar, FTL jump and docking (jobs 8.1-8.16), then the rules they rest on.</summary>
     public class NavigationTests : EngineTest
     {
-        private GameServer _server;
-
-        public NavigationTests() => ResetStatics();
+        // The undock cooldown (a static) as a fresh process starts it.
+        public NavigationTests() => ResetUndockTime();
 
         public override void Dispose()
         {
-            try { ResetStatics(); base.Dispose(); }
-            finally { _server?.Stop(); }
+            try { ResetUndockTime(); }
+            finally { base.Dispose(); }
         }
 
-        // The undock cooldown (a static) as a fresh process starts it.
-        private static void ResetStatics() =>
-            typeof(DockButtonUI).GetField("_lastUndockTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -999f);
-
-        private static GameStateManager Gsm => GameStateManager.Instance;
         private static readonly string[] Homes = { "", "alpha-prime", "void-nexus", "corsair-haven" };
 
         private static GameSession Session(string sector = "alpha-prime")
@@ -55,12 +47,9 @@ namespace BrasaVia.Tests
         {
             SceneManager.LoadScene("PersistentUI");
             EngineLoop.Step();
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
+            var server = Server();
             var s = Session(tutorialDone ? Homes[faction] : "tutorial");
-            s.Token = _server.CreatePlayer("Nova", faction, tutorialDone);
+            s.Token = server.CreatePlayer("Nova", faction, tutorialDone);
             s.FactionId = faction;
             return s;
         }
@@ -82,26 +71,6 @@ namespace BrasaVia.Tests
         private static GameSession.SkillInfo Skill(string stat, bool positive, int level) =>
             new GameSession.SkillInfo { EffectStat = stat, EffectValue = 5f, EffectPositive = positive, CurrentLevel = level };
 
-        /// <summary>A scene object made inactive, wired as the inspector would, then activated.</summary>
-        private static T SceneObject<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var c = go.AddComponent<T>();
-            wire(c);
-            go.SetActive(true);
-            return c;
-        }
-
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.AddComponent<T>();
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component => Child<T>(parent.gameObject, name);
-
         private static GameObject Prefab<T>(string name) where T : Component
         {
             var p = EngineLoop.CreatePrefab(name);
@@ -113,7 +82,7 @@ namespace BrasaVia.Tests
         private static void Click(Component c) => c.GetComponent<Button>().onClick.Invoke();
 
         private static bool SceneLoadDone(string scene) =>
-            EngineLoop.RunUntil(() => !SceneLoader.IsLoading && SceneManager.GetSceneByName(scene).isLoaded, 60f);
+            EngineLoop.RunUntil(() => !SceneLoader.IsLoading && Loaded(scene), 60f);
 
         // ── Galaxy map and jump popup
         private sealed class Galaxy
@@ -626,12 +595,7 @@ namespace BrasaVia.Tests
             return ship;
         }
 
-        private static void PressF()
-        {
-            Keyboard.current.fKey.Press();
-            EngineLoop.Step();
-            Keyboard.current.fKey.Release();
-        }
+        private static void PressF() => Tap(Keyboard.current.fKey);
 
         private static void Fly(GameObject ship, float x, float z)
         {

@@ -1,17 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using BrasaVia.Core;
 using BrasaVia.Network;
 using BrasaVia.Weapons;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 
 namespace BrasaVia.Tests
 {
@@ -19,42 +16,6 @@ namespace BrasaVia.Tests
     public class NetworkTests : EngineTest
     {
         private const string Alpha = "alpha-prime";
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
-        /// <summary>Starts the stand-in and points the client settings at it, as a run does.</summary>
-        private GameServer Server()
-        {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_zone_host", _server.Host);
-            PlayerPrefs.SetInt("sc_zone_port", _server.ZonePort);
-            PlayerPrefs.SetString("sc_chat_host", _server.Host);
-            PlayerPrefs.SetInt("sc_chat_port", _server.ChatPort);
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
-            return _server;
-        }
-
-        /// <summary>Runs an async call from inside the loop, where the game makes it, until it completes.</summary>
-        private sealed class LoopCall : MonoBehaviour
-        {
-            public Action Call;
-            private void Start() => Call();
-        }
-
-        private static void OnLoop(Func<Task> call)
-        {
-            Task task = null;
-            Make<LoopCall>().Call = () => task = call();
-            Assert.True(EngineLoop.RunUntil(() => task != null && task.IsCompleted, 20f));
-            task.GetAwaiter().GetResult();
-        }
 
         private static ZoneClient Connect()
         {
@@ -70,8 +31,6 @@ namespace BrasaVia.Tests
             UnityEngine.Object.FindObjectsByType<WorldEntityGhost>(FindObjectsSortMode.None).FirstOrDefault(g => g.EntityId == id);
 
         private Stubs.ZonePlayerInfo Player(string username) => _server.GetPlayers().FirstOrDefault(p => p.Username == username);
-
-        private static bool Until(Func<bool> condition) => EngineLoop.RunUntil(condition, 20f);
 
         /// <summary>The player's ship as the game tags it: collider, rigidbody, hull.</summary>
         private static Health MakeShip(Vector3 at)
@@ -125,10 +84,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void Zone_Connect_WithNoServerListening_FailsAndSendsNothing()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             PlayerPrefs.SetString("sc_zone_host", "127.0.0.1");
             PlayerPrefs.SetInt("sc_zone_port", port);
             var zone = Make<ZoneClient>();

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using BrasaVia.Core;
 using BrasaVia.Enemys;
 using BrasaVia.Environment;
@@ -20,7 +18,6 @@ using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using State = BrasaVia.Core.GameStateManager.GameState;
 
 namespace BrasaVia.Tests
@@ -29,39 +26,13 @@ namespace BrasaVia.Tests
     /// zone streaming, missions, auto-save and enemy groups, against the server stand-in where they reach it.</summary>
     public class SectorTests : EngineTest
     {
-        private const string Down = "http://127.0.0.1:9";   // nothing listens: the backend is unreachable
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
-        /// <summary>The stand-in started and the settings pointed at it; a logged-in player's session in the sector.</summary>
+        /// <summary>The game state manager, and Kira logged in on the stand-in (settings pointed at it), her session in the sector.</summary>
         private GameSession Login(string sector = "alpha-prime", bool tutorialDone = true)
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_master_url", _server.HttpUrl);
-            PlayerPrefs.SetString("sc_zone_host", _server.Host);
-            PlayerPrefs.SetInt("sc_zone_port", _server.ZonePort);
             Make<GameStateManager>();
-            var session = Make<GameSession>();
-            session.Token = _server.CreatePlayer("Kira", 1, tutorialDone);
+            var session = Login("Kira", 1, tutorialDone);
             session.CurrentSectorKey = sector;
             return session;
-        }
-
-        private static GameStateManager Gsm => GameStateManager.Instance;
-
-        /// <summary>What the backend holds for the player (the load answer).</summary>
-        private JObject Saved(string token)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            return JObject.Parse(http.GetStringAsync(_server.HttpUrl + "/api/player/load").Result);
         }
 
         /// <summary>The player's ship in the scene, found by the PlayerSpawner as the tutorial scene has it.</summary>
@@ -74,17 +45,6 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
             Assert.Same(ship, PlayerSpawner.CurrentPlayerShip);
             return ship;
-        }
-
-        /// <summary>A scene object made inactive, wired by the caller as the inspector would, then activated.</summary>
-        private static T SceneObject<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var c = go.AddComponent<T>();
-            wire(c);
-            go.SetActive(true);
-            return c;
         }
 
         private static PrefabDatabase Database(params (string key, GameObject prefab)[] typeFallbacks)
@@ -109,24 +69,7 @@ namespace BrasaVia.Tests
             return field;
         }
 
-        /// <summary>Steps the loop in real time until the condition holds: the stand-in's threads answer in real time.</summary>
-        private static bool Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                EngineLoop.Step();
-                System.Threading.Thread.Sleep(1);
-            }
-            return true;
-        }
-
-        private static bool UntilPlaying() => Until(() => Gsm.CurrentState == State.Playing);
-
-        private static T[] All<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
-        private static bool Loaded(string scene) => SceneManager.GetSceneByName(scene).isLoaded;
+        private static bool UntilPlaying() => UntilInRealTime(() => Gsm.CurrentState == State.Playing);
 
         /// <summary>The scenes as the main menu leaves them: PersistentUI (active), MainMenu, MainMenuUI.</summary>
         private static void MenuScenes()
@@ -137,7 +80,7 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
         }
 
-        private static bool SceneLoadDone(string scene) => Until(() => !SceneLoader.IsLoading && Loaded(scene));
+        private static bool SceneLoadDone(string scene) => UntilInRealTime(() => !SceneLoader.IsLoading && Loaded(scene));
 
         // ── 6.1 Scene changes ────────────────────────────────────────────────
         [Fact]
@@ -482,13 +425,13 @@ namespace BrasaVia.Tests
             Assert.True(zone.IsConnected && zone.IsWorldSynced);
             Assert.Equal("zone-1", zone.ConnectedZoneId);
             bool At(float x, float z) => _server.GetPlayers("alpha-prime").Any(p => p.X == x && p.Z == z);
-            Assert.True(Until(() => At(10f, 20f)));
+            Assert.True(UntilInRealTime(() => At(10f, 20f)));
             ship.transform.position = new Vector3(50f, 0f, 60f);
-            Assert.True(Until(() => At(50f, 60f)));
+            Assert.True(UntilInRealTime(() => At(50f, 60f)));
 
             uint id = _server.GetPlayers().Single().Id;
             uint crate = _server.AddEntity("alpha-prime", "crate");
-            Assert.True(Until(() => All<WorldEntityGhost>().Any(g => g.EntityId == crate)));
+            Assert.True(UntilInRealTime(() => All<WorldEntityGhost>().Any(g => g.EntityId == crate)));
             _server.WorldStatePaused = true;
             EngineLoop.RunUntil(() => false, 3f);    // a world state already on its way arrives before the jump
             session.CurrentSectorKey = "void-nexus";
@@ -496,7 +439,7 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
             Assert.Empty(All<WorldEntityGhost>());   // ghosts of the old sector gone
             Assert.True(UntilPlaying());
-            Assert.True(Until(() => _server.GetPlayers("void-nexus").Any(p => p.Id == id)));
+            Assert.True(UntilInRealTime(() => _server.GetPlayers("void-nexus").Any(p => p.Id == id)));
         }
 
         [Fact]
@@ -550,7 +493,7 @@ namespace BrasaVia.Tests
             Make<StatTracker>();
             EngineLoop.Run(29f);
             Assert.DoesNotContain("[StatTracker] Auto-Save OK.", Log);
-            Assert.True(Until(() => Log.Contains("[StatTracker] Auto-Save OK.")));
+            Assert.True(UntilInRealTime(() => Log.Contains("[StatTracker] Auto-Save OK.")));
             var saved = Saved(session.Token);
             Assert.Equal((120f, 5f, -40f, 90f), ((float)saved["posX"], (float)saved["posY"], (float)saved["posZ"], (float)saved["rotY"]));
         }

@@ -152,7 +152,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void ScrollToSection_EasesTheSectionToTheViewportTop_ClampedAtTheEnd()
         {
-            var root = Root("SettingsModal");
+            var root = Inactive("SettingsModal");
             var scroll = Node("ScrollView", root.transform).AddComponent<ScrollRect>();
             scroll.viewport = Rect("Viewport", scroll.transform, 200f, 0f);
             scroll.content = Rect("Content", scroll.viewport, 1000f, 0f);
@@ -187,7 +187,7 @@ namespace BrasaVia.Tests
             var body = Node("Body", help.transform).AddComponent<TextMeshProUGUI>();
             Set(help, "titleText", title);
             Set(help, "bodyText", body);
-            var row = Root("Row_VSync").AddComponent<SettingsRowHoverInfo>();
+            var row = Inactive("Row_VSync").AddComponent<SettingsRowHoverInfo>();
             row.titleKey = "vsync_title";
             row.bodyKey = "vsync_hint";                       // no such entry: the fallback text is shown
             row.body = "Synchronisiert die Bildrate.";
@@ -210,7 +210,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void TabBar_StartsOnTheFirstTab_AndShowsOnlyTheChosenOne()
         {
-            var root = Root("CorpPanel");
+            var root = Inactive("CorpPanel");
             var bar = root.AddComponent<RecordingTabs>();
             var names = new[] { "Uebersicht", "Mitglieder", "Gruenden" };
             bar.tabs = Array.ConvertAll(names, n =>
@@ -255,7 +255,7 @@ namespace BrasaVia.Tests
         // FooterContainer with Back/Exit containers, the context footer (Apply, Restore) and the prompt text.
         private FSMenuController BuildMenu(bool show = true)
         {
-            _root = Root("FS_Menu");
+            _root = Inactive("FS_Menu");
             var t = _root.transform;
             var top = Node("TopBar", t).transform;
             var sub = Node("SubBar", t).transform;
@@ -307,20 +307,6 @@ namespace BrasaVia.Tests
         /// <summary>How far below the viewport's top edge the top of a section is (pivots at the top).</summary>
         private float TopGap(string path, RectTransform viewport) => TopGap((RectTransform)At(path).transform, viewport);
         private static float TopGap(RectTransform section, RectTransform viewport) => viewport.position.y - section.position.y;
-
-        private static GameObject Root(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
-        private static GameObject Node(string name, Transform parent)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go;
-        }
 
         /// <summary>A UI rectangle hung from the top of its parent, its top edge <paramref name="top"/> below the parent's.</summary>
         private static RectTransform Rect(string name, Transform parent, float height, float top)

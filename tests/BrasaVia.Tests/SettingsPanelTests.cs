@@ -377,12 +377,7 @@ namespace BrasaVia.Tests
             _root.SetActive(true);
         }
 
-        private T Add<T>(string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(_root.transform, false);
-            return go.AddComponent<T>();
-        }
+        private T Add<T>(string name) where T : Component => Child<T>(_root, name);
 
         private SliderWithValue Slider(string name, float min = 0f, float max = 100f)
         {

@@ -105,7 +105,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void ToggleButtonPair_ColoursTheChosenButton_RaisesTheValue_AndStoresIt()
         {
-            var root = Root("Row_Vsync");
+            var root = Inactive("Row_Vsync");
             var pair = root.AddComponent<ToggleButtonPair>();
             pair.btnOff = LabelledButton("Off", root.transform);
             pair.btnOn = LabelledButton("On", root.transform);
@@ -139,7 +139,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void Sliders_ShowTheirValue_SyncTheField_RaiseChanges_AndStoreTheValue()
         {
-            var root = Root("Row_Volume");
+            var root = Inactive("Row_Volume");
             var volume = root.AddComponent<SliderWithValue>();
             volume.slider = Node("Slider", root.transform).AddComponent<Slider>();
             volume.valueText = Node("Value", root.transform).AddComponent<TextMeshProUGUI>();
@@ -172,7 +172,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void SliderWithInput_ClampsTypedValues_AndRestoresInvalidText()
         {
-            var root = Root("Row_RenderDistance");
+            var root = Inactive("Row_RenderDistance");
             var distance = SliderWithField(root.transform);
             var raised = new List<float>();
             distance.OnValueChanged += raised.Add;
@@ -201,7 +201,7 @@ namespace BrasaVia.Tests
         /// <summary>A "&lt; value &gt;" stepper row (QualityStepper or ResolutionStepper), shown and started.</summary>
         private static T Stepper<T>(out Button prev, out Button next, out TextMeshProUGUI text) where T : Component
         {
-            var root = Root(typeof(T).Name);
+            var root = Inactive(typeof(T).Name);
             prev = Node("BtnPrev", root.transform).AddComponent<Button>();
             next = Node("BtnNext", root.transform).AddComponent<Button>();
             text = Node("Value", root.transform).AddComponent<TextMeshProUGUI>();
@@ -230,20 +230,6 @@ namespace BrasaVia.Tests
             button.gameObject.AddComponent<Image>();
             Node("Label", button.transform).AddComponent<TextMeshProUGUI>();
             return button;
-        }
-
-        private static GameObject Root(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
-        private static GameObject Node(string name, Transform parent)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go;
         }
     }
 }

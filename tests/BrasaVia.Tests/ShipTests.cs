@@ -243,7 +243,7 @@ namespace BrasaVia.Tests
         {
             Slider bar = null;
             TMP_Text text = null;
-            var hud = Hud<FuelBarUI>(ui =>
+            var hud = SceneObject<FuelBarUI>(ui =>
             {
                 ui.fuelBar = bar = Child<Slider>(ui, "FuelBar");
                 bar.fillRect = Child<Image>(bar, "Fill").rectTransform;
@@ -274,7 +274,7 @@ namespace BrasaVia.Tests
             Image fillImage = null;
             TMP_Text text = null;
             GameObject panel = null;
-            Hud<BoostIndicatorUI>(ui =>   // the HUD comes after the ship: it gets the ship at once
+            SceneObject<BoostIndicatorUI>(ui =>   // the HUD comes after the ship: it gets the ship at once
             {
                 Set(ui, "boostFillImage", fillImage = Child<Image>(ui, "Fill"));
                 Set(ui, "boostText", text = Child<TextMeshProUGUI>(ui, "Text"));
@@ -304,7 +304,7 @@ namespace BrasaVia.Tests
             TMP_Text text = null;
             Image fill = null;
             Button up = null, down = null;
-            Hud<ThrottleSliderUI>(ui =>
+            SceneObject<ThrottleSliderUI>(ui =>
             {
                 Set(ui, "throttleSlider", slider = Child<Slider>(ui, "Slider"));
                 Set(ui, "throttlePercentText", text = Child<TextMeshProUGUI>(ui, "Percent"));
@@ -338,7 +338,7 @@ namespace BrasaVia.Tests
         {
             var ship = Spawn(ShipPrefab("Fighter"));
             GameObject crosshair = null;
-            Hud<SteeringIndicatorUI>(ui =>
+            SceneObject<SteeringIndicatorUI>(ui =>
             {
                 crosshair = new GameObject("Crosshair", typeof(RectTransform));
                 crosshair.transform.SetParent(ui.transform, false);
@@ -372,7 +372,7 @@ namespace BrasaVia.Tests
             GameObject panel = null;
             TMP_Text name = null, hull = null, energy = null, distance = null;
             Image hullBar = null, energyBar = null;
-            Hud<TargetLockUI>(ui =>
+            SceneObject<TargetLockUI>(ui =>
             {
                 ui.targetPanel = panel = Child<Transform>(ui, "TargetPanel").gameObject;
                 ui.targetNameText = Child<TextMeshProUGUI>(panel.transform, "Name");
@@ -428,8 +428,7 @@ namespace BrasaVia.Tests
         /// <summary>The sector scene's PlayerSpawner, wired as the inspector would, started by the loop.</summary>
         private static GameObject Spawn(GameObject prefab, ShipDatabase db = null, Action<PlayerSpawner> wire = null)
         {
-            var go = new GameObject("PlayerSpawner");
-            go.SetActive(false);
+            var go = Inactive("PlayerSpawner");
             var spawner = go.AddComponent<PlayerSpawner>();
             Set(spawner, "playerShipPrefab", prefab);
             Set(spawner, "shipDatabase", db);
@@ -437,23 +436,6 @@ namespace BrasaVia.Tests
             go.SetActive(true);
             EngineLoop.Step();
             return PlayerSpawner.CurrentPlayerShip;
-        }
-
-        private static T Hud<T>(Action<T> wire) where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            go.SetActive(false);
-            var ui = go.AddComponent<T>();
-            wire(ui);
-            go.SetActive(true);
-            return ui;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.GetComponent<T>() ?? go.AddComponent<T>();
         }
 
         private static RemotePlayerShip RemoteShip(string name, uint id, Vector3 position, int hull, int energy)

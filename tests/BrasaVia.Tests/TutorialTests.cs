@@ -13,7 +13,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using GameServer = BrasaVia.Stubs.GameServer;
 using Quest = BrasaVia.Core.GameSession.ActiveQuest;
 
 namespace BrasaVia.Tests
@@ -23,24 +22,12 @@ namespace BrasaVia.Tests
     /// against the server stand-in. Then the rules they rest on.</summary>
     public class TutorialTests : EngineTest
     {
-        private GameServer _server;
-
-        public override void Dispose()
-        {
-            try { base.Dispose(); }
-            finally { _server?.Stop(); }
-        }
-
         // ── The host's part
 
-        /// <summary>The stand-in started, sc_auth_url pointed at it, a player logged in and in the sector.</summary>
+        /// <summary>Kira logged in on the stand-in (settings pointed at it) and in the sector.</summary>
         private GameSession Login(bool tutorialDone, string sector)
         {
-            _server = new GameServer();
-            _server.Start();
-            PlayerPrefs.SetString("sc_auth_url", _server.HttpUrl);
-            var gs = Make<GameSession>();
-            gs.Token = _server.CreatePlayer("Kira", 1, tutorialDone);
+            var gs = Login("Kira", 1, tutorialDone);
             gs.CurrentSectorKey = sector;
             return gs;
         }
@@ -52,21 +39,9 @@ namespace BrasaVia.Tests
             return JToken.Parse(http.GetStringAsync(_server.HttpUrl + path).Result);
         }
 
-        /// <summary>A scene object made inactive, wired as the inspector would, then activated.</summary>
-        private static T SceneObject<T>(string name, Action<T> wire) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            var c = go.AddComponent<T>();
-            wire(c);
-            go.SetActive(true);
-            return c;
-        }
-
         private static GameObject Child(GameObject parent, string name, bool active = true)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
+            var go = Node(name, parent);
             go.SetActive(active);
             return go;
         }
@@ -82,8 +57,8 @@ namespace BrasaVia.Tests
 
         private static void Click(Button button) => button.onClick.Invoke();
 
-        /// <summary>Runs what the scene or the player does inside the next frame, on the loop as on Unity's main thread,
-        /// so that the game's async code continues there.</summary>
+        /// <summary>Runs what the scene or the player does inside the next frame (in its Update, after the other scripts'), on the
+        /// loop as on Unity's main thread, so that the game's async code continues there.</summary>
         private sealed class Frame : MonoBehaviour
         {
             public Action Do;
@@ -743,7 +718,7 @@ namespace BrasaVia.Tests
         [Fact]
         public void Rule_ToastQueuesBehindTheShownOne_AndHidesItselfAfterTwelveSeconds()
         {
-            PlayerPrefs.SetString("sc_auth_url", "http://127.0.0.1:9");  // no server: nothing polled
+            PlayerPrefs.SetString("sc_auth_url", Down);  // no server: nothing polled
             var toast = Toast();
             EngineLoop.Run(0.5f);
             toast.ShowImmediate("Invasion!", "Void-Schwärme greifen an.", "invasion", "void-nexus");
