@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using BrasaVia.Core;
 using BrasaVia.Tutorial;
+using BrasaVia.Network;
 using BrasaVia.UI;
 using Newtonsoft.Json.Linq;
 using TMPro;
@@ -124,6 +125,7 @@ namespace BrasaVia.Tests
             Assert.Equal("Game", SceneManager.GetActiveScene().name);
             Assert.False(Loaded("MainMenu"));
             Assert.True(Loaded("PersistentUI"));
+            Assert.True(Until(() => ChatClient.Instance.IsConnected));                // the chat connects once logged in
         }
 
         [Fact]
