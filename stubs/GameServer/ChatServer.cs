@@ -14,8 +14,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -23,45 +21,14 @@ using Newtonsoft.Json.Linq;
 
 namespace BrasaVia.Stubs
 {
-    internal sealed class ChatServer
+    internal sealed class ChatServer : LineServer<ChatServer.Session>
     {
-        public const int MaxClients = 64;
         public const int HistoryLimit = 100;
         public const int MaxTextChars = 500;
         public static readonly TimeSpan AuthTimeout = TimeSpan.FromSeconds(10);
 
-        private readonly object _gate = new object();
-        private readonly Dictionary<LineConnection, Session> _sessions = new Dictionary<LineConnection, Session>();
         private readonly List<ChatMessageInfo> _history = new List<ChatMessageInfo>();
-        private TcpListener _listener;
-        private CancellationTokenSource _cts;
         private int _nextUser = 1;
-
-        public int Port { get; private set; }
-
-        public void Start(int port)
-        {
-            _cts = new CancellationTokenSource();
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = Task.Run(() => AcceptLoop(_cts.Token));
-            _ = Task.Run(() => AuthWatch(_cts.Token));
-        }
-
-        public void Stop()
-        {
-            _cts?.Cancel();
-            try { _listener?.Stop(); } catch (Exception) { }
-            DropAll();
-        }
-
-        public void DropAll()
-        {
-            List<LineConnection> all;
-            lock (_gate) all = _sessions.Keys.ToList();
-            foreach (var c in all) c.Close();
-        }
 
         public int ClientCount
         {
@@ -73,25 +40,9 @@ namespace BrasaVia.Stubs
             get { lock (_gate) return _history.ToArray(); }
         }
 
-        private async Task AcceptLoop(CancellationToken ct)
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                TcpClient tcp;
-                try { tcp = await _listener.AcceptTcpClientAsync(ct).ConfigureAwait(false); }
-                catch (Exception) { break; }
+        protected override Session NewSession(LineConnection conn) => new Session { ConnectedAt = DateTime.UtcNow };
 
-                var conn = new LineConnection(tcp);
-                bool accepted;
-                lock (_gate)
-                {
-                    accepted = _sessions.Count < MaxClients;
-                    if (accepted) _sessions[conn] = new Session { ConnectedAt = DateTime.UtcNow };
-                }
-                conn.Start(OnLine, OnClosed);
-                if (!accepted) conn.SendAndClose(Error("server full"));
-            }
-        }
+        protected override Task PeriodicLoop(CancellationToken ct) => AuthWatch(ct);
 
         private async Task AuthWatch(CancellationToken ct)
         {
@@ -107,12 +58,12 @@ namespace BrasaVia.Stubs
             }
         }
 
-        private void OnClosed(LineConnection conn)
+        protected override void OnClosed(LineConnection conn)
         {
             lock (_gate) _sessions.Remove(conn);
         }
 
-        private void OnLine(LineConnection conn, string line)
+        protected override void OnLine(LineConnection conn, string line)
         {
             JObject msg;
             try { msg = JObject.Parse(line); }
@@ -163,10 +114,7 @@ namespace BrasaVia.Stubs
             }
         }
 
-        private static string Json(JObject o) => o.ToString(Formatting.None);
-        private static string Error(string message) => Json(new JObject { ["type"] = "error", ["message"] = message });
-
-        private sealed class Session
+        internal sealed class Session
         {
             public DateTime ConnectedAt;
             public string Token;

@@ -27,8 +27,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -36,9 +34,8 @@ using Newtonsoft.Json.Linq;
 
 namespace BrasaVia.Stubs
 {
-    internal sealed class ZoneServer
+    internal sealed class ZoneServer : LineServer<ZoneServer.Session>
     {
-        public const int MaxClients = 64;
         public const int TickIntervalMs = 50;               // world state 20 times a second
         public const float DamagePerSlot = 10f;
         public const string DefaultSector = "alpha-prime";
@@ -46,9 +43,7 @@ namespace BrasaVia.Stubs
         public static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);   // as the game's comments say
         public static readonly TimeSpan RespawnDelay = TimeSpan.FromSeconds(3);
 
-        private readonly object _gate = new object();
         private readonly ServerData _data;
-        private readonly Dictionary<LineConnection, Session> _sessions = new Dictionary<LineConnection, Session>();
         private readonly Dictionary<uint, Session> _players = new Dictionary<uint, Session>();
         private readonly Dictionary<uint, Entity> _entities = new Dictionary<uint, Entity>();
         private readonly HashSet<string> _managed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -56,10 +51,7 @@ namespace BrasaVia.Stubs
         private uint _nextPlayerId = 1;
         private uint _nextEntityId = 1;
         private long _tick;
-        private TcpListener _listener;
-        private CancellationTokenSource _cts;
 
-        public int Port { get; private set; }
         public volatile bool WorldStatePaused;
 
         public ZoneServer(ServerData data)
@@ -70,49 +62,10 @@ namespace BrasaVia.Stubs
         }
 
         // ── Lifecycle ─────────────────────────────────────────────────────────
-        public void Start(int port)
-        {
-            _cts = new CancellationTokenSource();
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = Task.Run(() => AcceptLoop(_cts.Token));
-            _ = Task.Run(() => TickLoop(_cts.Token));
-        }
+        protected override Session NewSession(LineConnection conn) =>
+            new Session { Conn = conn, ConnectedAt = DateTime.UtcNow, LastSeen = DateTime.UtcNow };
 
-        public void Stop()
-        {
-            _cts?.Cancel();
-            try { _listener?.Stop(); } catch (Exception) { }
-            DropAll();
-        }
-
-        public void DropAll()
-        {
-            List<LineConnection> all;
-            lock (_gate) all = _sessions.Keys.ToList();
-            foreach (var c in all) c.Close();
-        }
-
-        private async Task AcceptLoop(CancellationToken ct)
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                TcpClient tcp;
-                try { tcp = await _listener.AcceptTcpClientAsync(ct).ConfigureAwait(false); }
-                catch (Exception) { break; }
-
-                var conn = new LineConnection(tcp);
-                bool accepted;
-                lock (_gate)
-                {
-                    accepted = _sessions.Count < MaxClients;
-                    if (accepted) _sessions[conn] = new Session { Conn = conn, ConnectedAt = DateTime.UtcNow, LastSeen = DateTime.UtcNow };
-                }
-                conn.Start(OnLine, OnClosed);
-                if (!accepted) conn.SendAndClose(Error("server full"));
-            }
-        }
+        protected override Task PeriodicLoop(CancellationToken ct) => TickLoop(ct);
 
         private async Task TickLoop(CancellationToken ct)
         {
@@ -153,7 +106,7 @@ namespace BrasaVia.Stubs
             foreach (var c in toClose) c.Close();
         }
 
-        private void OnClosed(LineConnection conn)
+        protected override void OnClosed(LineConnection conn)
         {
             lock (_gate)
             {
@@ -166,7 +119,7 @@ namespace BrasaVia.Stubs
         }
 
         // ── Messages ──────────────────────────────────────────────────────────
-        private void OnLine(LineConnection conn, string line)
+        protected override void OnLine(LineConnection conn, string line)
         {
             JObject msg;
             try { msg = JObject.Parse(line); }
@@ -419,15 +372,13 @@ namespace BrasaVia.Stubs
         private static bool SameSector(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         private static float F(JObject o, string key) => (float?)o[key] ?? 0f;
         private static int BitCount(uint v) { int n = 0; while (v != 0) { n += (int)(v & 1); v >>= 1; } return n; }
-        private static string Json(JObject o) => o.ToString(Formatting.None);
-        private static string Error(string message) => Json(new JObject { ["type"] = "error", ["message"] = message });
         private static string Hit(uint shooter, uint target, int kind, float damage, float hull, bool dead) => Json(new JObject
         {
             ["type"] = "hit", ["shooterId"] = shooter, ["targetId"] = target, ["targetKind"] = kind,
             ["damage"] = damage, ["hull"] = hull, ["dead"] = dead,
         });
 
-        private sealed class Session
+        internal sealed class Session
         {
             public LineConnection Conn;
             public Player Player;
@@ -435,7 +386,7 @@ namespace BrasaVia.Stubs
             public DateTime LastSeen;
         }
 
-        private sealed class Player
+        internal sealed class Player
         {
             public uint Id;
             public string Token, Username, ShipClass, Sector, ZoneId;
