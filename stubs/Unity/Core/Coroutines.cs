@@ -135,7 +135,6 @@ namespace UnityEngine
     {
         private bool _done;
         private Action<AsyncOperation> _completed;
-        internal Action OnActivate;
 
         public bool isDone => _done;
         public float progress { get; internal set; }
