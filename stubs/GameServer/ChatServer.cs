@@ -63,54 +63,44 @@ namespace BrasaVia.Stubs
             lock (_gate) _sessions.Remove(conn);
         }
 
-        protected override void OnLine(LineConnection conn, string line)
+        protected override void OnMessage(LineConnection conn, Session s, string type, JObject msg)
         {
-            JObject msg;
-            try { msg = JObject.Parse(line); }
-            catch (JsonException) { conn.Send(Error("invalid json")); return; }
-
-            string type = (string)msg["type"] ?? "";
-            lock (_gate)
+            if (type == "auth")
             {
-                if (!_sessions.TryGetValue(conn, out var s)) return;
+                string token = (string)msg["token"];
+                if (string.IsNullOrEmpty(token)) { conn.SendAndClose(Error("token missing")); return; }
+                if (s.Username == null) s.Username = "Pilot-" + _nextUser++;
+                s.Token = token;
+                conn.Send(Json(new JObject { ["type"] = "ok", ["username"] = s.Username }));
+                return;
+            }
+            if (s.Username == null) { conn.SendAndClose(Error("auth expected")); return; }
 
-                if (type == "auth")
+            switch (type)
+            {
+                case "ping":
+                    conn.Send(Json(new JObject { ["type"] = "pong" }));
+                    break;
+                case "chat":
                 {
-                    string token = (string)msg["token"];
-                    if (string.IsNullOrEmpty(token)) { conn.SendAndClose(Error("token missing")); return; }
-                    if (s.Username == null) s.Username = "Pilot-" + _nextUser++;
-                    s.Token = token;
-                    conn.Send(Json(new JObject { ["type"] = "ok", ["username"] = s.Username }));
-                    return;
-                }
-                if (s.Username == null) { conn.SendAndClose(Error("auth expected")); return; }
-
-                switch (type)
-                {
-                    case "ping":
-                        conn.Send(Json(new JObject { ["type"] = "pong" }));
-                        break;
-                    case "chat":
+                    string text = (string)msg["text"] ?? "";
+                    if (text.Length > MaxTextChars) text = text.Substring(0, MaxTextChars);
+                    string channel = (string)msg["channel"];
+                    if (string.IsNullOrEmpty(channel)) channel = "global";
+                    var entry = new ChatMessageInfo { Channel = channel, From = s.Username, Text = text };
+                    _history.Add(entry);
+                    if (_history.Count > HistoryLimit) _history.RemoveAt(0);
+                    string outLine = Json(new JObject
                     {
-                        string text = (string)msg["text"] ?? "";
-                        if (text.Length > MaxTextChars) text = text.Substring(0, MaxTextChars);
-                        string channel = (string)msg["channel"];
-                        if (string.IsNullOrEmpty(channel)) channel = "global";
-                        var entry = new ChatMessageInfo { Channel = channel, From = s.Username, Text = text };
-                        _history.Add(entry);
-                        if (_history.Count > HistoryLimit) _history.RemoveAt(0);
-                        string outLine = Json(new JObject
-                        {
-                            ["type"] = "chat", ["channel"] = channel, ["from"] = s.Username, ["text"] = text,
-                        });
-                        foreach (var kv in _sessions)
-                            if (kv.Value.Username != null) kv.Key.Send(outLine);
-                        break;
-                    }
-                    default:
-                        conn.Send(Error("unknown type '" + type + "'"));
-                        break;
+                        ["type"] = "chat", ["channel"] = channel, ["from"] = s.Username, ["text"] = text,
+                    });
+                    foreach (var kv in _sessions)
+                        if (kv.Value.Username != null) kv.Key.Send(outLine);
+                    break;
                 }
+                default:
+                    conn.Send(Error("unknown type '" + type + "'"));
+                    break;
             }
         }
 

@@ -51,7 +51,8 @@ namespace BrasaVia.Stubs
         protected abstract TSession NewSession(LineConnection conn);
         /// <summary>The server's own task beside the accept loop, running until ct is cancelled.</summary>
         protected abstract Task PeriodicLoop(CancellationToken ct);
-        protected abstract void OnLine(LineConnection conn, string line);
+        /// <summary>One message of a known connection, called under _gate.</summary>
+        protected abstract void OnMessage(LineConnection conn, TSession session, string type, JObject msg);
         protected abstract void OnClosed(LineConnection conn);
 
         private async Task AcceptLoop(CancellationToken ct)
@@ -71,6 +72,20 @@ namespace BrasaVia.Stubs
                 }
                 conn.Start(OnLine, OnClosed);
                 if (!accepted) conn.SendAndClose(Error("server full"));
+            }
+        }
+
+        /// <summary>Parses a line and hands it, with the connection's session, to OnMessage.</summary>
+        private void OnLine(LineConnection conn, string line)
+        {
+            JObject msg;
+            try { msg = JObject.Parse(line); }
+            catch (JsonException) { conn.Send(Error("invalid json")); return; }
+
+            string type = (string)msg["type"] ?? "";
+            lock (_gate)
+            {
+                if (_sessions.TryGetValue(conn, out var session)) OnMessage(conn, session, type, msg);
             }
         }
 

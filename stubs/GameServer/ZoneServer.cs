@@ -119,57 +119,48 @@ namespace BrasaVia.Stubs
         }
 
         // ── Messages ──────────────────────────────────────────────────────────
-        protected override void OnLine(LineConnection conn, string line)
+        protected override void OnMessage(LineConnection conn, Session s, string type, JObject msg)
         {
-            JObject msg;
-            try { msg = JObject.Parse(line); }
-            catch (JsonException) { conn.Send(Error("invalid json")); return; }
+            s.LastSeen = DateTime.UtcNow;
 
-            string type = (string)msg["type"] ?? "";
-            lock (_gate)
+            if (type == "hello") { Hello(s, msg); return; }
+            if (type == "bye") { conn.Close(); return; }
+            if (s.Player == null) { conn.Send(Error("hello expected")); return; }
+
+            var p = s.Player;
+            switch (type)
             {
-                if (!_sessions.TryGetValue(conn, out var s)) return;
-                s.LastSeen = DateTime.UtcNow;
-
-                if (type == "hello") { Hello(s, msg); return; }
-                if (type == "bye") { conn.Close(); return; }
-                if (s.Player == null) { conn.Send(Error("hello expected")); return; }
-
-                var p = s.Player;
-                switch (type)
+                case "heartbeat":
+                    break;
+                case "pos":
+                    p.X = F(msg, "x"); p.Y = F(msg, "y"); p.Z = F(msg, "z");
+                    p.RotX = F(msg, "rx"); p.RotY = F(msg, "ry"); p.RotZ = F(msg, "rz");
+                    p.LastTick = (long?)msg["tick"] ?? p.LastTick;
+                    break;
+                case "sector":
                 {
-                    case "heartbeat":
-                        break;
-                    case "pos":
-                        p.X = F(msg, "x"); p.Y = F(msg, "y"); p.Z = F(msg, "z");
-                        p.RotX = F(msg, "rx"); p.RotY = F(msg, "ry"); p.RotZ = F(msg, "rz");
-                        p.LastTick = (long?)msg["tick"] ?? p.LastTick;
-                        break;
-                    case "sector":
-                    {
-                        string sector = (string)msg["sector"];
-                        if (string.IsNullOrEmpty(sector)) { conn.Send(Error("sector missing")); break; }
-                        p.Sector = sector;
-                        conn.Send(Json(new JObject { ["type"] = "sectorChanged", ["sector"] = sector }));
-                        conn.Send(WorldState(sector));
-                        break;
-                    }
-                    case "docked":
-                        p.Docked = true;
-                        break;
-                    case "undocked":
-                        p.Docked = false;
-                        break;
-                    case "pickup":
-                        Pickup(s, (uint?)msg["entityId"] ?? 0);
-                        break;
-                    case "fire":
-                        Fire(s, (uint?)msg["targetId"] ?? 0, (uint?)msg["slotMask"] ?? 0, (int?)msg["targetKind"] ?? 0);
-                        break;
-                    default:
-                        conn.Send(Error("unknown type '" + type + "'"));
-                        break;
+                    string sector = (string)msg["sector"];
+                    if (string.IsNullOrEmpty(sector)) { conn.Send(Error("sector missing")); break; }
+                    p.Sector = sector;
+                    conn.Send(Json(new JObject { ["type"] = "sectorChanged", ["sector"] = sector }));
+                    conn.Send(WorldState(sector));
+                    break;
                 }
+                case "docked":
+                    p.Docked = true;
+                    break;
+                case "undocked":
+                    p.Docked = false;
+                    break;
+                case "pickup":
+                    Pickup(s, (uint?)msg["entityId"] ?? 0);
+                    break;
+                case "fire":
+                    Fire(s, (uint?)msg["targetId"] ?? 0, (uint?)msg["slotMask"] ?? 0, (int?)msg["targetKind"] ?? 0);
+                    break;
+                default:
+                    conn.Send(Error("unknown type '" + type + "'"));
+                    break;
             }
         }
 
