@@ -157,33 +157,44 @@ namespace BrasaVia.Tests
 
         // ── 11.3 Scan the targeted asteroid ──────────────────────────────────
         [Fact]
-        public void Scanner_KeyF_ScansTheTargetedAsteroidWithin80m_TintsIt_ShowsTheResult_ThenCoolsDown()
+        public void Scanner_TabMarksTheNearestAsteroid_KeyFScansItWithin80m_TintsIt_ShowsTheResult_ThenCoolsDown()
         {
             var toasts = Hud();                                      // the PersistentUI brings the TargetingSystem
-            var asteroid = Spawn(AsteroidPrefab(), new Vector3(0f, 0f, 100f));
-            asteroid.GetComponent<AsteroidContent>().Initialize(Type.Titanium, 60f);
-            var rock = asteroid.GetComponent<MeshRenderer>().material;
+            GameObject Rock(Type type, float z)
+            {
+                var rock = Spawn(AsteroidPrefab(), new Vector3(0f, 0f, z));
+                rock.GetComponent<AsteroidContent>().Initialize(type, 60f);
+                return rock;
+            }
+            var titan = Rock(Type.Titanium, 50f).GetComponent<MeshRenderer>().material;
+            var empty = Rock(Type.Empty, 40f);
+            Rock(Type.Tylium, 200f);
             TextMeshProUGUI result = null;
-            var scanner = SceneObject<AsteroidScanner>("PlayerShip", s => s.scanResultText = result = new GameObject("ScanResult").AddComponent<TextMeshProUGUI>());
+            SceneObject<AsteroidScanner>("PlayerShip", s => { s.tag = "Player"; s.scanResultText = result = new GameObject("ScanResult").AddComponent<TextMeshProUGUI>(); });
             EngineLoop.Step();
-            TargetingSystem.Instance.SetTarget(asteroid.transform);
+            Assert.Null(TargetingSystem.Instance.CurrentTarget);     // auto-targeting keeps to ships
 
+            Press(Keyboard.current.tabKey);                          // the nearest: 40 m, empty
             Press(Keyboard.current.fKey);
-            Assert.Equal(("Zu weit entfernt (100m / 80m)", Color.white), (result.text, rock.color));
+            Assert.Equal(("<color=#FF4444>Leer</color>", "Scan: " + empty.name + " — Leer"), (result.text, toasts().Last()));
 
-            scanner.transform.position = new Vector3(0f, 0f, 30f);
-            Press(Keyboard.current.fKey);
-            var purple = new Color(0.6f, 0f, 1f);
-            Assert.Equal(("Scan: <b>Titanium</b>: 60 Einheiten", purple, true), (result.text, result.color, result.gameObject.activeSelf));
-            Assert.Equal(purple, rock.color);
-            Assert.Equal("Scan: Titanium  ·  60 Einh.", toasts().Last());
-
+            Press(Keyboard.current.tabKey);                          // 50 m, titanium
             Press(Keyboard.current.fKey);
             Assert.StartsWith("Scanner lädt...", result.text);
             EngineLoop.Run(3.2f);
             Assert.False(result.gameObject.activeSelf);
+            Press(Keyboard.current.fKey);
+            var purple = new Color(0.6f, 0f, 1f);
+            Assert.Equal(("Scan: <b>Titanium</b>: 60 Einheiten", purple, true), (result.text, result.color, result.gameObject.activeSelf));
+            Assert.Equal(purple, titan.color);
+            Assert.Equal("Scan: Titanium  ·  60 Einh.", toasts().Last());
+
+            Press(Keyboard.current.tabKey);                          // 200 m
+            EngineLoop.Run(3.2f);
+            Press(Keyboard.current.fKey);
+            Assert.Equal("Zu weit entfernt (200m / 80m)", result.text);
             EngineLoop.Run(3f);                                       // flashDuration 6 s
-            Assert.Equal(Color.white, rock.color);
+            Assert.Equal(Color.white, titan.color);
         }
 
         // ── 11.4 Single-type asteroid field ──────────────────────────────────

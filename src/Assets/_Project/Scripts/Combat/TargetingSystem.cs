@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BrasaVia.Core;
 using BrasaVia.Enemys;
+using BrasaVia.Mining;
 using BrasaVia.Network;
 using BrasaVia.UI;
 using UnityEngine;
@@ -10,7 +11,7 @@ using UnityEngine.InputSystem;
 namespace BrasaVia.Weapons
 {
     /// <summary>
-    /// Zielerfassung des Spielers: Tab schaltet zum nächsten fremden Schiff (Gegner, andere Spieler),
+    /// Zielerfassung des Spielers: Tab schaltet zum nächsten fremden Schiff (Gegner, andere Spieler) oder Asteroiden,
     /// mit Auto-Zielen (settings_autoTarget) wird ohne Ziel das nächste in Reichweite erfasst.
     /// Das Ziel-Panel (TargetLockUI) folgt dem erfassten Ziel.
     /// </summary>
@@ -50,7 +51,7 @@ namespace BrasaVia.Weapons
                 bool auto = CurrentTarget == null && PlayerPrefs.GetInt("settings_autoTarget", 1) == 1;
                 if (cycle || auto)
                 {
-                    var candidates = Candidates(ship);
+                    var candidates = Candidates(ship, cycle);
                     if (candidates.Count > 0)
                     {
                         int next = cycle ? (candidates.IndexOf(CurrentTarget) + 1) % candidates.Count : 0;
@@ -66,11 +67,12 @@ namespace BrasaVia.Weapons
             }
         }
 
-        /// <summary>Fremde Schiffe in Reichweite, das nächste zuerst.</summary>
-        private List<Transform> Candidates(Transform ship)
+        /// <summary>Fremde Schiffe in Reichweite (mit Tab auch Asteroiden), das nächste zuerst.</summary>
+        private List<Transform> Candidates(Transform ship, bool withAsteroids)
         {
             IEnumerable<Transform> ships = FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).Select(e => e.transform)
                 .Concat(FindObjectsByType<RemotePlayerShip>(FindObjectsSortMode.None).Select(r => r.transform));
+            if (withAsteroids) ships = ships.Concat(FindObjectsByType<AsteroidContent>(FindObjectsSortMode.None).Select(a => a.transform));
             return ships.Where(t => Vector3.Distance(ship.position, t.position) <= targetRange)
                         .OrderBy(t => Vector3.Distance(ship.position, t.position))
                         .ToList();
