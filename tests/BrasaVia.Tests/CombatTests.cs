@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using BrasaVia.Core;
 using BrasaVia.Data;
@@ -490,6 +491,9 @@ namespace BrasaVia.Tests
             zone.SendFireIntent(id, 1, 0, (byte)TargetKind.Player);       // 10 damage on hull 10
             Assert.True(EngineLoop.RunUntil(() => !ghost.gameObject.activeSelf, 10f));
             Assert.NotNull(manager.GetGhostPosition(id));
+            OnLoop(() => zone.DisconnectAsync());                        // the link drops; the reconnect comes after his respawn
+            Assert.True(SpinWait.SpinUntil(() => !_server.GetPlayers().Single(p => p.Username == "Rex").Dead, TimeSpan.FromSeconds(10)));
+            OnLoop(() => zone.ConnectAsync("alpha-prime"));
             Assert.True(EngineLoop.RunUntil(() => ghost.gameObject.activeSelf, 120f));    // server respawn after 3 s
             Assert.Equal(10f, ghost.GetComponent<Health>().CurrentHealth);
 

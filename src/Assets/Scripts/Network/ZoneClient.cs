@@ -389,7 +389,8 @@ namespace BrasaVia.Network
                 present.Add(id);
 
                 if (id == 0 || id == _myPlayerId) continue;
-                if (!_knownPlayers.ContainsKey(id))
+                bool firstSeen = !_knownPlayers.ContainsKey(id);
+                if (firstSeen)
                 {
                     string username = (string)p["username"] ?? "";
                     _knownPlayers[id] = username;
@@ -397,7 +398,7 @@ namespace BrasaVia.Network
                     RemotePlayerManager.Instance?.SpawnRemotePlayer(id, (string)p["shipClass"] ?? "", username, _myPlayerId);
                 }
                 bool dead = (bool?)p["dead"] ?? false;
-                if (dead != _deadPlayers.Contains(id))
+                if (firstSeen || dead != _deadPlayers.Contains(id)) // neu auf dieser Verbindung: Zustand an den (evtl. alten) Ghost
                 {
                     if (dead) _deadPlayers.Add(id); else _deadPlayers.Remove(id);
                     RemotePlayerManager.Instance?.SetGhostDead(id, dead);
