@@ -176,6 +176,11 @@ namespace BrasaVia.Tests
                          (Rect(vd).anchoredPosition, Rect(corsair).anchoredPosition, vd.transform.localScale));
             Assert.Equal((false, true, false, false), (tutorial.stationIcon.gameObject.activeSelf, vd.stationIcon.gameObject.activeSelf,
                                                        vd.eventIcon.gameObject.activeSelf, vd.playerCountLabel.gameObject.activeSelf)); // no pilots there
+
+            vd.Initialize(new BrasaVia.Data.SectorData { displayName = "Vorposten", sectorType = "contested", controllingFaction = 1 });   // held, no home
+            corsair.Initialize(new BrasaVia.Data.SectorData { displayName = "Riff", sectorType = "contested", controllingFaction = 3 });
+            Color Dimmed(Color c) => new Color(c.r, c.g, c.b, 0.7f);
+            Assert.Equal((Dimmed(vd.terranColor), Dimmed(corsair.corsairColor)), (vd.controlRing.color, corsair.controlRing.color));
         }
 
         // ── 8.3 Select a sector

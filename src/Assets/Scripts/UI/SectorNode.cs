@@ -149,9 +149,9 @@ namespace BrasaVia.UI
                     // Kontrollierter Sektor = gedimmte Fraktionsfarbe
                     Color ringColor = data.controllingFaction.Value switch
                     {
-                        2 => terranColor,
-                        3 => cylonColor,
-                        4 => corsairColor,
+                        1 => terranColor,
+                        2 => cylonColor,
+                        3 => corsairColor,
                         _ => neutralColor
                     };
                     ringColor.a = 0.7f;  // Leicht transparent
