@@ -44,9 +44,14 @@ namespace BrasaVia.Tests
             Assert.True(EngineLoop.RunUntil(() => Math.Abs(scroll.verticalNormalizedPosition - 0.5f) < 0.001f, 3f));
             Assert.Equal(0f, TopGap("ContentArea/Allgemein/Viewport/Content/SectionHeader_Kamera", scroll.viewport), 2);
 
-            menu.Toggle(0);
+            Click("SubBar/Sub_1");
+            Click("TopBar/Tab_Video");                  // back on the first sub-panel, the other one hidden
+            Assert.Equal((true, false), (At("ContentArea/Video/Panel_Anzeige").activeSelf, At("ContentArea/Video/Panel_Qualitaet").activeSelf));
+            menu.Toggle(1);
             Assert.False(_root.activeSelf);
             Assert.Equal(1, closed);
+            menu.Open(0);                               // a reopen hides the tab shown before the close
+            Assert.Equal((true, false), (At("ContentArea/Allgemein").activeSelf, At("ContentArea/Video").activeSelf));
         }
 
         // ── 3.2 ─────────────────────────────────────────────────────────────

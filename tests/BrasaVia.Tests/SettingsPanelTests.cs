@@ -42,15 +42,18 @@ namespace BrasaVia.Tests
             p.muteToggle.SetValue(true);
             p.generalVolumeSlider.SetValue(50f);   // muted stays muted
             Assert.Equal((-80f, -20f), (Db(mixer, "MasterVolume"), Db(mixer, "MusicVolume")));
+            p.windowedModeToggle.SetValue(true);
 
             p.Apply();
             Assert.Equal((1, 50f, 10f, 1), (PlayerPrefs.GetInt("settings_language"), PlayerPrefs.GetFloat("settings_generalVol"),
                                             PlayerPrefs.GetFloat("settings_bgMusicVol"), PlayerPrefs.GetInt("settings_mute")));
             Assert.Equal(new[] { true, false }, _dirty);
+            SettingsApplicator.ApplyGraphics();    // as the next boot does
+            Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
 
             mixer.SetFloat("MasterVolume", 0f);
             Reopen();
-            Assert.Equal((1, 10f, true, -80f), (p.languageDropdown.value, p.backgroundMusicSlider.GetValue(), p.muteToggle.value, Db(mixer, "MasterVolume")));
+            Assert.Equal((1, 10f, true, -80f, true), (p.languageDropdown.value, p.backgroundMusicSlider.GetValue(), p.muteToggle.value, Db(mixer, "MasterVolume"), p.windowedModeToggle.value));
         }
 
         [Fact]
@@ -410,6 +413,7 @@ namespace BrasaVia.Tests
             p.generalVolumeSlider = Slider("General");
             p.backgroundMusicSlider = Slider("Music");
             p.muteToggle = Add<ToggleButtonPair>("Mute");
+            p.windowedModeToggle = Add<ToggleButtonPair>("Windowed");
             p.audioMixer = mixer;
         });
 

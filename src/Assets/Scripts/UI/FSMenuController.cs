@@ -287,10 +287,10 @@ namespace BrasaVia.UI
             }
 
             // Alten Content ausblenden
-            if (_activeMainTab >= 0 && _activeMainTab < mainTabs.Count)
+            for (int i = 0; i < mainTabs.Count; i++)
             {
-                var oldTab = mainTabs[_activeMainTab];
-                if (oldTab.contentRoot != null)
+                var oldTab = mainTabs[i];
+                if (i != index && oldTab.contentRoot != null)
                 {
                     oldTab.contentRoot.SetActive(false);
                 }
@@ -379,10 +379,10 @@ namespace BrasaVia.UI
 
             // Altes Panel ausblenden (nur für manuelle SubTabs im Panel-Modus)
             // Im ScrollView-Modus machen wir kein Ausblenden — alle Sections bleiben sichtbar
-            if (scrollViewForSections == null && _activeSubTab >= 0 && _activeSubTab < mainTab.subTabs.Count)
+            for (int i = 0; scrollViewForSections == null && i < mainTab.subTabs.Count; i++)
             {
-                var oldSubTab = mainTab.subTabs[_activeSubTab];
-                if (oldSubTab.contentRoot != null)
+                var oldSubTab = mainTab.subTabs[i];
+                if (i != index && oldSubTab.contentRoot != null)
                 {
                     oldSubTab.contentRoot.SetActive(false);
                 }

@@ -151,7 +151,7 @@ namespace BrasaVia.UI
             }
 
             tutorialToggle?.SetValue(PlayerPrefs.GetInt("settings_tutorial", 0) == 1);
-            windowedModeToggle?.SetValue(PlayerPrefs.GetInt("settings_windowedMode", 0) == 1);
+            windowedModeToggle?.SetValue(PlayerPrefs.GetInt("settings_windowedMode", 0) == 2);
             resolutionScaleSlider?.SetValue(PlayerPrefs.GetFloat("settings_resolutionScale", 100f));
             verticalSyncToggle?.SetValue(PlayerPrefs.GetInt("settings_verticalSync", 0) == 1);
 
@@ -196,7 +196,7 @@ namespace BrasaVia.UI
             _originalLanguageIndex = langValue; // Neuer Speicherstand als neue Basis
 
             PlayerPrefs.SetInt("settings_tutorial", (tutorialToggle?.value ?? false) ? 1 : 0);
-            PlayerPrefs.SetInt("settings_windowedMode", (windowedModeToggle?.value ?? false) ? 1 : 0);
+            PlayerPrefs.SetInt("settings_windowedMode", (windowedModeToggle?.value ?? false) ? 2 : 0);
             PlayerPrefs.SetFloat("settings_resolutionScale", resolutionScaleSlider?.GetValue() ?? 100f);
             PlayerPrefs.SetInt("settings_verticalSync", (verticalSyncToggle?.value ?? false) ? 1 : 0);
 
