@@ -485,17 +485,21 @@ namespace BrasaVia.Tests
 
         // ── 6.21 Auto-save ───────────────────────────────────────────────────
         [Fact]
-        public void AutoSave_Every30Seconds_SendsTheShipsPositionToTheBackend()
+        public void AutoSave_Every30Seconds_AndOnQuit_SendsTheShipsPositionToTheBackend()
         {
             var session = Login();
             Gsm.TransitionTo(State.Playing, "test");
-            Ship(new Vector3(120f, 5f, -40f), 90f);
+            var ship = Ship(new Vector3(120f, 5f, -40f), 90f);
             Make<StatTracker>();
             EngineLoop.Run(29f);
             Assert.DoesNotContain("[StatTracker] Auto-Save OK.", Log);
             Assert.True(UntilInRealTime(() => Log.Contains("[StatTracker] Auto-Save OK.")));
             var saved = Saved(session.Token);
             Assert.Equal((120f, 5f, -40f, 90f), ((float)saved["posX"], (float)saved["posY"], (float)saved["posZ"], (float)saved["rotY"]));
+
+            ship.transform.position = new Vector3(300f, 0f, 0f);
+            Application.Quit();                                   // the menu's Quit, the exit popup's confirm
+            Assert.True(Until(() => (float)Saved(session.Token)["posX"] == 300f));    // before the next auto-save
         }
 
         [Fact]

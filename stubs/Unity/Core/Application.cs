@@ -38,6 +38,7 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             quitRequested = true;
+            EngineLoop.Broadcast("OnApplicationQuit");
             quitting?.Invoke();
         }
 

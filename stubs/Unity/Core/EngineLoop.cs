@@ -144,7 +144,7 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb) yield return mb;
         }
 
-        private static void Broadcast(string message)
+        internal static void Broadcast(string message)
         {
             foreach (var b in Behaviours().ToList())
                 if (b._started && b._onEnabled && Object.Alive(b)) CallMessage(b, message);
