@@ -343,29 +343,43 @@ namespace BrasaVia.Tests
         }
 
         // ── 10.8
-        private static (TutorialGate gate, ParticleSystem warp) Gate()
+        private static (TutorialGate gate, ParticleSystem warp) Gate(string gateName = "tutorial_exit", float x = 0f)
         {
             ParticleSystem warp = null;
             var gate = SceneObject<TutorialGate>("TutorialGate", g =>
             {
+                g.transform.position = new Vector3(x, 0f, 0f);
                 var box = g.gameObject.AddComponent<BoxCollider>();
                 (box.isTrigger, box.size) = (true, new Vector3(30f, 30f, 4f));
                 warp = Child(g.gameObject, "WarpFX").AddComponent<ParticleSystem>();
-                Set(g, "gateName", "tutorial_exit");
+                Set(g, "gateName", gateName);
                 Set(g, "warpEffect", warp);
             });
             return (gate, warp);
         }
 
         [Fact]
-        public void Gate_PlaysTheWarpWhenThePlayerFliesThrough()
+        public void Gate_ThePlayerFlyingThroughPlaysTheWarp_AndTheLoadedSectorsGateSetsItsTargetSector()
         {
-            var (_, warp) = Gate();
-            Ship(new Vector3(0f, 0f, -30f), thrust: 1f);
+            var session = Login(tutorialDone: false, sector: "tutorial");
+            var template = ScriptableObject.CreateInstance<SectorTemplate>();   // the tutorial scene holds its gate (hybrid)
+            (template.sectorKey, template.hasCustomScene, template.hybridBackendSpawn, template.customSceneName) = ("tutorial", true, true, SceneLoader.Tutorial);
+            bool loaded = false;
+            SceneObject<SectorLoader>("SectorLoader", l => { l.sectorTemplates.Add(template); l.OnLoadComplete += _ => loaded = true; });
+            SectorLoader.Instance.LoadCurrentSector();
+            Assert.True(UntilInRealTime(() => loaded));
+
+            var (_, exit) = Gate();
+            var (_, stray) = Gate("nirgendwo", 200f);
+            var ship = Ship(new Vector3(0f, 0f, -30f), thrust: 1f);
             EngineLoop.Run(0.3f);
-            Assert.False(warp.isPlaying);
+            Assert.False(exit.isPlaying);
             EngineLoop.Run(0.5f);
-            Assert.True(warp.isPlaying);
+            Assert.Equal((true, 2), (exit.isPlaying, session.TargetSectorId));   // alpha-prime's id in GET /sectors
+
+            ship.transform.position = new Vector3(200f, 0f, -30f);
+            EngineLoop.Run(0.8f);
+            Assert.Equal((true, 2), (stray.isPlaying, session.TargetSectorId));
         }
 
         // ── 10.9

@@ -363,6 +363,7 @@ namespace BrasaVia.Core
                             spawned++;
                         }
                         Debug.Log($"[SectorLoader] Hybrid: {spawned} dynamische Objekte aus Backend gespawnt.");
+                        yield return ReadGates(wrapper.items);
                     }
                 }
 
@@ -415,6 +416,7 @@ namespace BrasaVia.Core
 
                 foreach (var obj in wrapper.items)
                     SpawnObjectFromDTO(obj);
+                yield return ReadGates(wrapper.items);
 
                 yield return LoadWorldSpawnsFromBackend(sectorKey, baseUrl);
 
@@ -474,6 +476,25 @@ namespace BrasaVia.Core
                     spawned++;
                 }
                 Debug.Log($"[SectorLoader] {spawned} World-Spawns geladen für '{sectorKey}'");
+            }
+        }
+
+        /// <summary>
+        /// Sprungtore des Sektors (auch die, die die Szene traegt) fuer GameSession.GetTargetSector:
+        /// Gate-Name → ID des Ziel-Sektors (metadata target_sector) aus der Sektor-Liste.
+        /// </summary>
+        private IEnumerator ReadGates(SectorObjectDto[] items)
+        {
+            var gates = GameSession.Instance?.SectorGates;
+            if (gates == null) yield break;
+            gates.Clear();
+            var sectors = BackendAPI.GetSectorsAsync();
+            yield return new WaitUntil(() => sectors.IsCompleted);
+            foreach (var obj in items.Where(o => o.objectType == "jump_gate"))
+            {
+                string target = SpaceCluster.Core.MetadataFactory.Parse<SpaceCluster.Core.JumpGateMetadata>(obj.metadata).target_sector;
+                var sector = sectors.Result.Find(s => s.sectorKey == target);
+                if (sector != null) gates[obj.objectKey] = sector.id;
             }
         }
 

@@ -214,8 +214,11 @@ namespace BrasaVia.Core
         //  Sektor / Quests
         // =====================================================================
 
-        // Gate-Verbindungen (sector_connections) lädt noch nichts im Client → 0 = nicht gefunden.
-        public int GetTargetSector(string gateName) => 0;
+        /// <summary>Sprungtore des geladenen Sektors: Gate-Name (objectKey) → ID des Ziel-Sektors; füllt der SectorLoader.</summary>
+        public Dictionary<string, int> SectorGates { get; } = new Dictionary<string, int>();
+
+        /// <summary>ID des Sektors, zu dem das Gate führt; 0 = nicht gefunden.</summary>
+        public int GetTargetSector(string gateName) => SectorGates.TryGetValue(gateName, out int id) ? id : 0;
 
         public void AddQuestItem(string itemId, int count)
         {
