@@ -488,9 +488,11 @@ namespace BrasaVia.Core
             var gates = GameSession.Instance?.SectorGates;
             if (gates == null) yield break;
             gates.Clear();
+            var jumpGates = items.Where(o => o.objectType == "jump_gate").ToList();
+            if (jumpGates.Count == 0) yield break;
             var sectors = BackendAPI.GetSectorsAsync();
             yield return new WaitUntil(() => sectors.IsCompleted);
-            foreach (var obj in items.Where(o => o.objectType == "jump_gate"))
+            foreach (var obj in jumpGates)
             {
                 string target = SpaceCluster.Core.MetadataFactory.Parse<SpaceCluster.Core.JumpGateMetadata>(obj.metadata).target_sector;
                 var sector = sectors.Result.Find(s => s.sectorKey == target);
