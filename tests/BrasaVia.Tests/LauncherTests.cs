@@ -529,7 +529,7 @@ namespace BrasaVia.Tests
             Assert.Equal("Training: Geschützkunde — Abgeschlossen!", panel.trainingLabel.text);
             Assert.Equal(("Lv 0/5", "►"), Shows(gunnery));
 
-            Assert.True(EngineLoop.RunUntil(() => Skill(1).CurrentLevel == 1, 3f));
+            Assert.True(Until(() => Skill(1).CurrentLevel == 1));
 
             Assert.False(Skill(1).IsTraining);
             Assert.Equal("Kein Training aktiv", panel.trainingLabel.text);

@@ -253,8 +253,7 @@ namespace BrasaVia.Tests
             var (_, chat) = Monitored();
             _server.DropChatConnections();
             Assert.True(Until(() => !chat.IsConnected));
-            EngineLoop.Run(4.5f);
-            Assert.DoesNotContain("[ConnectionMonitor] Chat-Reconnect-Versuch...", Log);
+            Assert.False(EngineLoop.RunUntil(() => Log.Contains("[ConnectionMonitor] Chat-Reconnect-Versuch..."), 4.5f)); // paced: world state keeps flowing
             Assert.True(Until(() => Log.Contains("[ConnectionMonitor] Chat wieder verbunden.")));
             Assert.Equal((true, 1, null), (chat.IsConnected, _server.ChatClientCount, Popup()));
         }

@@ -410,7 +410,7 @@ namespace BrasaVia.Tests
         {
             var zone = SceneObject<SectorNetworkController>("Network", _ => { }).GetComponent<ZoneClient>();
             Make<WorldEntityManager>();
-            SceneObject<SectorLoader>("SectorLoader", _ => { });
+            SceneObject<SectorLoader>("SectorLoader", l => l.serverSyncTimeout = 60f);   // frames outrun the server's real time
             Gsm.TransitionTo(State.LoadingSector, "test");
             Assert.True(UntilPlaying());
             return zone;

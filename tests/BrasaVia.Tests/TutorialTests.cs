@@ -284,7 +284,7 @@ namespace BrasaVia.Tests
 
             var laserPrefab = EngineLoop.CreatePrefab("Laser");
             laserPrefab.AddComponent<Projectile>();
-            var laser = UnityEngine.Object.Instantiate(laserPrefab, Vector3.zero, Quaternion.identity).GetComponent<Projectile>();
+            var laser = UnityEngine.Object.Instantiate(laserPrefab, at * 0.9f, Quaternion.identity).GetComponent<Projectile>();
             laser.Initialize(150f, 300f, LayerMask.GetMask("Enemy"), at);
             Assert.True(EngineLoop.RunUntil(() => drone == null, 2f));
 
