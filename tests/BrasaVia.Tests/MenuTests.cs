@@ -116,6 +116,10 @@ namespace BrasaVia.Tests
             menu.CloseMenu();
             menu.OpenWithSubmenu(MenuButtonType.Settings);
             Assert.True(menu.gameObject.activeSelf && settings.activeSelf);
+            Click(bar, "Navigation");                                       // the sub-bar takes the panel's place, and back
+            Assert.Equal((true, false), (subBar.gameObject.activeSelf, settings.activeSelf));
+            Click(bar, "Settings");
+            Assert.Equal((false, true), (subBar.gameObject.activeSelf, settings.activeSelf));
         }
 
         // ── 9.19 Steering blocked while a menu is open ──

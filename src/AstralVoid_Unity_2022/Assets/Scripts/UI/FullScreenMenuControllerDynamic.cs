@@ -197,6 +197,7 @@ namespace BrasaVia.UI
                 // Nutze dynamisches Submenu (überschrieben im Button)
                 if (subMenuManager != null)
                 {
+                    HideAllSubmenus();
                     subMenuManager.SetSubBarVisible(true); // erst einblenden: Sub-Buttons finden ihre Teile in Awake
                     subMenuManager.PopulateSubBar(menuButton.subMenuItems, menuButton);
                     _currentActiveMenuButton = menuButton;
