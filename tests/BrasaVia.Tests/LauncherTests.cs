@@ -342,6 +342,15 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void QuitPopupInactiveInTheSceneOpensOnItsFirstShow()
+        {
+            var popup = SceneObject<QuitPopup>(WireUi, activate: false);
+            Do(popup.Show);
+            EngineLoop.Step();
+            Assert.True(popup.popupPanel.activeSelf);
+        }
+
+        [Fact]
         public void PasswordResetSendsTheLinkAndReturnsToTheLogin()
         {
             Server().CreatePlayer("Kira", password: "sternenstaub", email: "kira@example.org");

@@ -31,6 +31,7 @@ namespace BrasaVia.UI
         [Tooltip("Name der Login-Szene")]
         public string loginSceneName = "Login";
         private bool _initialized;
+        private bool _wasShownBeforeStart;
 
         // =====================================================================
         // INIT
@@ -41,7 +42,8 @@ namespace BrasaVia.UI
             // Einmaliges Registrieren der Buttons
             EnsureInitialized();
 
-            Hide(); // startet versteckt
+            if (!_wasShownBeforeStart)
+                Hide(); // startet versteckt (außer Show() kam vor Start)
         }
 
         private void EnsureInitialized()
@@ -69,6 +71,7 @@ namespace BrasaVia.UI
         public void Show()
         {
             // Eigenes GameObject aktivieren, damit das Popup sichtbar werden kann
+            _wasShownBeforeStart = true;
             gameObject.SetActive(true);
             EnsureInitialized();
 
