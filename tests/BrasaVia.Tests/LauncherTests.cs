@@ -304,6 +304,22 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void LoginHiddenWhilePendingTakesTheNextLoginWhenShownAgain()
+        {
+            Server().CreatePlayer("Kira", password: "sternenstaub");
+            Make<GameSession>();
+            var panel = AccountPanel();
+            Type(panel, "loginUsername", "Kira");
+            Type(panel, "loginPassword", "sternenstaub");
+            Do(() => { Get<Button>(panel, "loginButton").onClick.Invoke(); panel.gameObject.SetActive(false); });
+            Do(() => panel.gameObject.SetActive(true));
+
+            Assert.True(Get<Button>(panel, "loginButton").interactable);
+            Click(panel, "loginButton");
+            Assert.True(EngineLoop.RunUntil(() => Text(panel, "loginFeedback") == "Erfolgreich angemeldet!"));
+        }
+
+        [Fact]
         public void LogoutEndsTheSessionOnTheServerAndShowsTheLogin()
         {
             string token = Server().CreatePlayer("Kira", tutorialDone: true);

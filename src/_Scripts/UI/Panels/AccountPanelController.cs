@@ -80,6 +80,7 @@ namespace BrasaVia.UI
 
         void OnEnable()
         {
+            SetBusy(false); // eine beim Ausblenden gestoppte Anfrage gibt die Buttons wieder frei
             RefreshView();
         }
 
