@@ -104,6 +104,13 @@ namespace BrasaVia.Tests
             finally { GameSession.OnXPChanged -= onXp; }
         }
 
+        [Fact]
+        public void Hud_MadeAfterTheStateManager_TakesItsCurrentState()
+        {
+            Make<GameStateManager>().TransitionTo(State.WaitingForLogin, "test");
+            Assert.Equal("", Shown(Hud()));
+        }
+
         // ── 9.4 Calls from the tutorial and others ──
         [Fact]
         public void Hud_TutorialSet_HideAll_ShowAll_PlayerInfoRefresh_DebugToggle()

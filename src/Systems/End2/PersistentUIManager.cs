@@ -290,6 +290,9 @@ namespace BrasaVia.UI
                 GameStateManager.Instance.OnStateChanged += OnGameStateChanged;
                 _gameStateSubscribed = true;
                 UnityEngine.Debug.Log("[PersistentUIManager] GameState-Subscription in OnEnable().");
+                var state0 = GameStateManager.Instance.CurrentState;
+                if (state0 != GameStateManager.GameState.Initializing)
+                    OnGameStateChanged(state0, state0);
             }
             TrySubscribeToMissionManager();
         }
