@@ -529,6 +529,15 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void ExitPopup_InactiveInTheScene_OpensOnItsFirstShow()
+        {
+            var popup = Inactive("ExitGamePopup").AddComponent<ExitGamePopup>();
+            popup.Show();
+            EngineLoop.Step();
+            Assert.True(popup.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void Quit_TheMenuButtonAndTheExitPopupEndTheGame_ACallbackTakesOverTheQuit_CancelOnlyHides()
         {
             int quits = 0;

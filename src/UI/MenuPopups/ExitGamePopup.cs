@@ -33,6 +33,7 @@ namespace BrasaVia.UI
         public static ExitGamePopup Instance { get; private set; }
 
         private bool _initialized;
+        private bool _wasShownBeforeStart;
 
         private void Awake()
         {
@@ -48,7 +49,8 @@ namespace BrasaVia.UI
         private void Start()
         {
             EnsureInitialized();
-            Hide();  // Start in inaktiv
+            if (!_wasShownBeforeStart)
+                Hide();  // Start in inaktiv (außer Show() kam vor Start)
         }
 
         private void EnsureInitialized()
@@ -71,6 +73,7 @@ namespace BrasaVia.UI
         {
             EnsureInitialized();
             OnConfirmQuit = onConfirm;
+            _wasShownBeforeStart = true;
             gameObject.SetActive(true);
         }
 
