@@ -80,7 +80,7 @@ namespace BrasaVia.UI
                 foreach (var b in GetComponentsInChildren<Button>(true))
                 {
                     var n = b.name.ToLowerInvariant();
-                    if (n.Contains("close") || n.Contains("x") || n.Contains("schlie"))
+                    if (n.Contains("close") || n == "x" || n.Contains("schlie"))
                     {
                         closeButton = b;
                         Debug.Log($"[FullscreenMenuPanel] Auto-Discovery closeButton: \"{b.name}\"", this);
