@@ -43,6 +43,7 @@ namespace BrasaVia.UI
 
         private Coroutine _fadeCoroutine;
         private Coroutine _colorCoroutine;
+        private Coroutine _hideCoroutine;
         private bool _visible;
 
 
@@ -114,6 +115,8 @@ namespace BrasaVia.UI
 
             if (show)
             {
+                if (_hideCoroutine != null)
+                    StopCoroutine(_hideCoroutine);
                 SetProgress(progress, status, color);
                 UpdateSubText(newState);
 
@@ -123,7 +126,7 @@ namespace BrasaVia.UI
                 // Gegen Ende: noch kurz stehen bleiben, damit der volle
                 // Balken sichtbar ist, bevor alles ausgeblendet wird.
                 if (newState == GameStateManager.GameState.Ready)
-                    StartCoroutine(HideAfterDelay(readyHoldTime));
+                    _hideCoroutine = StartCoroutine(HideAfterDelay(readyHoldTime));
             }
             else
             {
