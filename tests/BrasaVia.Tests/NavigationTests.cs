@@ -680,6 +680,18 @@ namespace BrasaVia.Tests
             Assert.Equal((false, false), (Gsm.CurrentState == State.Docking, SceneLoader.IsLoading));
         }
 
+        [Fact]
+        public void DockPrompt_ShowsOnceAShipThatCameInFromTheSideLinesUpInsideTheZone()
+        {
+            Session();
+            var d = DockScene();
+            var ship = ShipNearStation();
+            Fly(ship, 140f, -20f); // in from the side, out of the funnel
+            Assert.Equal(0f, d.Prompt.alpha);
+            Fly(ship, 0f, -150f);  // steered into the approach without leaving
+            Assert.Equal(1f, d.Prompt.alpha);
+        }
+
         // ── 8.16 Approach corridor lights
         [Fact]
         public void DockingZone_LaysLightPairsAlongTheApproach_AndChasesThemTowardsTheStation()

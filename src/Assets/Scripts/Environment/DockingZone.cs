@@ -195,6 +195,12 @@ namespace BrasaVia.Environment
                 _playerInRange = false;
                 OnPlayerExitRange?.Invoke();
             }
+            // Spieler im Trigger, aber (noch) nicht ausgerichtet: prüfen ob er in die Schneise einfliegt
+            else if (!_playerInRange && _playerShip != null && requireAlignmentForButton && IsPlayerInApproachCorridor())
+            {
+                _playerInRange = true;
+                OnPlayerEnterRange?.Invoke(this);
+            }
         }
 
         private void OnTriggerEnter(Collider other)
