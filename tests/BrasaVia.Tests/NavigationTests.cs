@@ -212,6 +212,16 @@ namespace BrasaVia.Tests
             Assert.Equal((other.pveColor, Vector3.one * 1.5f), (other.background.color, other.transform.localScale));
         }
 
+        [Fact]
+        public void Tutorial_PulseSwitchedOff_GivesTheNodeBackItsTypeColourAndSize()
+        {
+            Login(tutorialDone: false);
+            var home = Open(GalaxyMap()).Node("Alpha Prime");
+            EngineLoop.Run(0.1f);
+            home.SetTutorialTarget(false);
+            Assert.Equal((home.pveColor, Vector3.one * 1.5f), (home.background.color, home.transform.localScale));
+        }
+
         // ── 8.5 FTL jump
         [Fact]
         public void JumpButton_ChargesTheCountdown_JumpsOnTheServer_AndLoadsTheSector()

@@ -75,6 +75,7 @@ namespace BrasaVia.UI
         private Button _button;
         private Coroutine _blinkCoroutine; // Tutorial atmender Glanz
         private Vector3 _baseScale = Vector3.one;
+        private Color _baseColor;
         
         void Awake()
         {
@@ -125,6 +126,7 @@ namespace BrasaVia.UI
                     _ => defaultColor
                 };
                 bgImage.color = bgColor;
+                _baseColor = bgColor;
             }
             
             // Control Ring Farbe (Fraktionskontrolle)
@@ -243,11 +245,11 @@ namespace BrasaVia.UI
             {
                 StopCoroutine(_blinkCoroutine);
                 _blinkCoroutine = null;
-                // Scale/Alpha sauber zurueck — basis-Skala wie aus Initialize()
+                // Scale/Farbe sauber zurueck — basis-Skala und Typ-Farbe wie aus Initialize()
                 transform.localScale = _baseScale;
                 if (background != null)
                 {
-                    var c = background.color;
+                    var c = _baseColor;
                     c.a = GetBaseAlpha();
                     background.color = c;
                 }
