@@ -81,7 +81,8 @@ namespace BrasaVia.UI
         {
             // WICHTIG: SectorNode muss Button-Component haben!
             // Im Editor: SectorNodeContainer → Add Component → Button
-            _button = GetComponent<Button>() ?? GetComponentInChildren<Button>();
+            _button = GetComponent<Button>();
+            if (_button == null) _button = GetComponentInChildren<Button>();
 
             if (_button != null)
             {
