@@ -195,8 +195,6 @@ namespace BrasaVia.UI
         
         private void HandleEnterRange(DockingZone zone)
         {
-            _nearbyZone = zone;
-            
             // Update UI mit Stationsname
             if (stationLabel != null)
                 stationLabel.text = zone.stationName;
@@ -219,6 +217,7 @@ namespace BrasaVia.UI
             }
             
             Debug.Log($"[DockButtonUI] Docking-Zone betreten: {zone.stationName} - zeige Button.");
+            _nearbyZone = zone;
             ShowPanel();
         }
 
