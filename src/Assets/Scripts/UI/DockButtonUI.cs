@@ -80,6 +80,8 @@ namespace BrasaVia.UI
             if (GameStateManager.Instance != null)
             {
                 GameStateManager.Instance.OnStateChanged += OnStateChanged;
+                if (GameStateManager.Instance.CurrentState == GameStateManager.GameState.Playing)
+                    OnStateChanged(GameStateManager.GameState.Playing, GameStateManager.GameState.Playing);
             }
             
             // Fallback: Wenn Scene neu geladen wird (z.B. nach Cruiser-Destroy), 
