@@ -393,6 +393,7 @@ namespace BrasaVia.Environment
         {
             int total  = _lightRows.Count;
             int active = 0;
+            if (total == 0) yield break;
 
             while (true)
             {
