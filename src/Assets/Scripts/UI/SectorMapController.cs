@@ -234,6 +234,7 @@ namespace BrasaVia.UI
             }
             _icons.Clear();
             _selectedIcon = null;
+            _isDragging = false;
             if (objectInfoPanel != null) objectInfoPanel.SetActive(false);
             
             if (mapPanel != null) mapPanel.SetActive(false);
