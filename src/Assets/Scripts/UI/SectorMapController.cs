@@ -444,6 +444,7 @@ namespace BrasaVia.UI
         
         private void SelectIcon(MapIcon icon)
         {
+            if (icon.target == null) return;
             _selectedIcon = icon;
             
             if (objectInfoPanel != null)
