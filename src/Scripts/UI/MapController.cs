@@ -297,6 +297,8 @@ namespace BrasaVia.UI
             UpdateCurrentSectorUI();
             UpdateRangeOverlay();
             UpdatePlayerIcon();
+            if (_selectedSector != null)
+                SelectSector(_selectedSector);
 
             // Tutorial: Heimatsektor des Spielers (faction_id) auf der Galaxiekarte markieren
             if (IsTutorial())
