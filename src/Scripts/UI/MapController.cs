@@ -300,9 +300,12 @@ namespace BrasaVia.UI
             if (_selectedSector != null)
                 SelectSector(_selectedSector);
 
-            // Tutorial: Heimatsektor des Spielers (faction_id) auf der Galaxiekarte markieren
+            // Tutorial: Heimatsektor des Spielers (faction_id) auf der Galaxiekarte markieren, sonst Markierung entfernen
             if (IsTutorial())
                 HighlightTutorialTarget();
+            else
+                foreach (var node in _sectorNodes)
+                    node.SetTutorialTarget(false);
         }
 
         public void Close()
