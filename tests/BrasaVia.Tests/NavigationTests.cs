@@ -212,6 +212,16 @@ namespace BrasaVia.Tests
             Assert.Equal((other.pveColor, Vector3.one * 1.5f), (other.background.color, other.transform.localScale));
         }
 
+        [Fact]
+        public void Tutorial_PulseSwitchedOff_GivesTheNodeBackItsTypeColourAndSize()
+        {
+            Login(tutorialDone: false);
+            var home = Open(GalaxyMap()).Node("Alpha Prime");
+            EngineLoop.Run(0.1f);
+            home.SetTutorialTarget(false);
+            Assert.Equal((home.pveColor, Vector3.one * 1.5f), (home.background.color, home.transform.localScale));
+        }
+
         // ── 8.5 FTL jump
         [Fact]
         public void JumpButton_ChargesTheCountdown_JumpsOnTheServer_AndLoadsTheSector()
@@ -678,6 +688,18 @@ namespace BrasaVia.Tests
             Assert.Equal(0f, d.Prompt.alpha);
             d.Button.onClick.Invoke();
             Assert.Equal((false, false), (Gsm.CurrentState == State.Docking, SceneLoader.IsLoading));
+        }
+
+        [Fact]
+        public void DockPrompt_ShowsOnceAShipThatCameInFromTheSideLinesUpInsideTheZone()
+        {
+            Session();
+            var d = DockScene();
+            var ship = ShipNearStation();
+            Fly(ship, 140f, -20f); // in from the side, out of the funnel
+            Assert.Equal(0f, d.Prompt.alpha);
+            Fly(ship, 0f, -150f);  // steered into the approach without leaving
+            Assert.Equal(1f, d.Prompt.alpha);
         }
 
         // ── 8.16 Approach corridor lights

@@ -297,10 +297,15 @@ namespace BrasaVia.UI
             UpdateCurrentSectorUI();
             UpdateRangeOverlay();
             UpdatePlayerIcon();
+            if (_selectedSector != null)
+                SelectSector(_selectedSector);
 
-            // Tutorial: Heimatsektor des Spielers (faction_id) auf der Galaxiekarte markieren
+            // Tutorial: Heimatsektor des Spielers (faction_id) auf der Galaxiekarte markieren, sonst Markierung entfernen
             if (IsTutorial())
                 HighlightTutorialTarget();
+            else
+                foreach (var node in _sectorNodes)
+                    node.SetTutorialTarget(false);
         }
 
         public void Close()

@@ -195,6 +195,12 @@ namespace BrasaVia.Environment
                 _playerInRange = false;
                 OnPlayerExitRange?.Invoke();
             }
+            // Spieler im Trigger, aber (noch) nicht ausgerichtet: prüfen ob er in die Schneise einfliegt
+            else if (!_playerInRange && _playerShip != null && requireAlignmentForButton && IsPlayerInApproachCorridor())
+            {
+                _playerInRange = true;
+                OnPlayerEnterRange?.Invoke(this);
+            }
         }
 
         private void OnTriggerEnter(Collider other)
@@ -387,6 +393,7 @@ namespace BrasaVia.Environment
         {
             int total  = _lightRows.Count;
             int active = 0;
+            if (total == 0) yield break;
 
             while (true)
             {

@@ -80,6 +80,8 @@ namespace BrasaVia.UI
             if (GameStateManager.Instance != null)
             {
                 GameStateManager.Instance.OnStateChanged += OnStateChanged;
+                if (GameStateManager.Instance.CurrentState == GameStateManager.GameState.Playing)
+                    OnStateChanged(GameStateManager.GameState.Playing, GameStateManager.GameState.Playing);
             }
             
             // Fallback: Wenn Scene neu geladen wird (z.B. nach Cruiser-Destroy), 
@@ -195,8 +197,6 @@ namespace BrasaVia.UI
         
         private void HandleEnterRange(DockingZone zone)
         {
-            _nearbyZone = zone;
-            
             // Update UI mit Stationsname
             if (stationLabel != null)
                 stationLabel.text = zone.stationName;
@@ -219,6 +219,7 @@ namespace BrasaVia.UI
             }
             
             Debug.Log($"[DockButtonUI] Docking-Zone betreten: {zone.stationName} - zeige Button.");
+            _nearbyZone = zone;
             ShowPanel();
         }
 

@@ -234,6 +234,8 @@ namespace BrasaVia.UI
             }
             _icons.Clear();
             _selectedIcon = null;
+            _isDragging = false;
+            if (objectInfoPanel != null) objectInfoPanel.SetActive(false);
             
             if (mapPanel != null) mapPanel.SetActive(false);
             
@@ -442,6 +444,7 @@ namespace BrasaVia.UI
         
         private void SelectIcon(MapIcon icon)
         {
+            if (icon.target == null) return;
             _selectedIcon = icon;
             
             if (objectInfoPanel != null)
