@@ -23,6 +23,19 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void BackgroundCamera_KeepsTurningOn_WhenTheMainCameraYawPasses180()
+        {
+            var cam = Make<Camera>("Main Camera");
+            cam.tag = "MainCamera";
+            cam.transform.rotation = Quaternion.Euler(0f, 170f, 0f);
+            var bg = Make<BackgroundCameraRotation>("BackgroundCamera");
+            EngineLoop.Run(10f);
+            cam.transform.rotation = Quaternion.Euler(0f, 190f, 0f);
+            EngineLoop.Run(10f);
+            Assert.Equal(57f, bg.transform.eulerAngles.y, 1);     // 0.3 × 190°, not 0.3 × −170°
+        }
+
+        [Fact]
         public void SlowRotate_And_PlanetRotate_SpinAtTheirSpeed()
         {
             var planet = Make<PlanetRotate>("Planet");

@@ -21,6 +21,9 @@ namespace BrasaVia.Cameras
         [Tooltip("Übergangs-Geschwindigkeit")]
         [SerializeField] private float smoothing = 2f;
 
+        // Gieren des Ziels, über 360° hinaus fortgeführt
+        private float _targetYaw;
+
         void Start()
         {
             if (target == null)
@@ -32,11 +35,11 @@ namespace BrasaVia.Cameras
             if (target == null) return;
 
             // Nur Y-Achse (Gieren) synchronisieren
-            float targetYaw = target.eulerAngles.y;
+            _targetYaw += Mathf.DeltaAngle(_targetYaw, target.eulerAngles.y);
             float currentYaw = transform.eulerAngles.y;
 
             // Parallaxstärke anwenden, dann geglättet von current zu target
-            float newYaw = Mathf.LerpAngle(0f, targetYaw, parallaxStrength);
+            float newYaw = _targetYaw * parallaxStrength;
             float smoothedYaw = Mathf.LerpAngle(currentYaw, newYaw, smoothing * Time.deltaTime);
 
             transform.rotation = Quaternion.Euler(0f, smoothedYaw, 0f);
