@@ -616,6 +616,16 @@ namespace BrasaVia.Tests
             Assert.Equal((0f, false), (toast.toastPanel.alpha, toast.toastPanel.gameObject.activeSelf));
         }
 
+        [Fact]
+        public void EventToasts_TheNextShowsWhenTheFirstHidesOnItsTimer()
+        {
+            Login(tutorialDone: true, sector: "alpha-prime");
+            var toast = Toast();
+            Assert.True(EngineLoop.RunUntil(() => toast.titleText.text != "", 60f));
+            EngineLoop.Run(14f);  // 12 s shown, then faded out
+            Assert.Equal(("Tylonit-Rausch", 1f), (toast.titleText.text, toast.toastPanel.alpha));
+        }
+
         // ── Rules
 
         [Fact]

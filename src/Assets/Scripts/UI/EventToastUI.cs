@@ -99,7 +99,7 @@ namespace BrasaVia.UI
                 if (_hideTimer <= 0f)
                 {
                     _current = null;   // nur einmal ausblenden, nicht jeden Frame eine weitere Fade-Coroutine
-                    StartCoroutine(HideToast());
+                    StartCoroutine(HideAndShowNext());
                 }
             }
         }
