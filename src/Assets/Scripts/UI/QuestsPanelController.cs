@@ -182,7 +182,7 @@ namespace BrasaVia.UI
             // Button für Klick
             var btn        = rowGo.AddComponent<Button>();
             var colors     = btn.colors;
-            colors.normalColor      = Color.clear;
+            colors.normalColor      = Color.white;
             colors.highlightedColor = new Color(1f, 1f, 1f, 0.07f);
             colors.pressedColor     = new Color(1f, 1f, 1f, 0.15f);
             btn.colors              = colors;
