@@ -393,6 +393,29 @@ namespace BrasaVia.Tests
             Assert.Equal(new[] { -45, 0 }, Items(screen.transform).Select(b => b.Item2).OrderBy(x => x));
         }
 
+        [Fact]
+        public void Radar_ABlipHidesBeyondRange_AndShowsAgainWhenItsTargetComesBack()
+        {
+            Session();
+            Image screen = null;
+            SceneObject<RadarUI>("Radar", r =>
+            {
+                r.radarContainer = Child<RectTransform>(r, "RadarContainer");
+                r.radarBackground = screen = Child<Image>(r.radarContainer, "RadarBackground");
+                r.enemyBlipPrefab = Prefab<Image>("EnemyBlip");
+            });
+            SpawnShip(new Vector3(100f, 0f, 100f), 90f);
+            var drone = Body("Drohne", new Vector3(1105f, 0f, 100f), "Enemy"); // 1005 ahead: only its collider reaches the radar
+            EngineLoop.Run(0.3f);
+            var blip = screen.transform.GetChild(0).GetComponent<Image>();
+            Assert.False(blip.enabled && blip.gameObject.activeSelf);
+
+            drone.transform.position = new Vector3(600f, 0f, 100f);
+            EngineLoop.Run(0.3f);
+            Assert.True(blip.enabled && blip.gameObject.activeSelf);
+            Assert.Equal(("EnemyBlip(Clone)", 0, 75, 0), Items(screen.transform).Single());
+        }
+
         // ── Sector map
         private sealed class Local
         {

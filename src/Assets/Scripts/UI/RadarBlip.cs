@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace BrasaVia.UI
 {
@@ -9,6 +10,7 @@ namespace BrasaVia.UI
         private float _radarUIRadius;
         private float _radarRange;
         private RectTransform _rectTransform;
+        private Graphic[] _graphics;
 
         /// <summary>
         /// Initialisiert den Blip mit Zielreferenzen und Radar-Parametern.
@@ -20,6 +22,7 @@ namespace BrasaVia.UI
             _radarUIRadius = radarUIRadius;
             _radarRange = radarRange;
             _rectTransform = GetComponent<RectTransform>();
+            _graphics = GetComponentsInChildren<Graphic>();
         }
 
         private void Update()
@@ -37,12 +40,12 @@ namespace BrasaVia.UI
             
             if (relativePos.magnitude > _radarRange)
             {
-                if (gameObject.activeSelf) gameObject.SetActive(false);
+                foreach (var graphic in _graphics) graphic.enabled = false;
                 return;
             }
             else
             {
-                if (!gameObject.activeSelf) gameObject.SetActive(true);
+                foreach (var graphic in _graphics) graphic.enabled = true;
             }
 
             relativePos *= (_radarUIRadius / _radarRange);
