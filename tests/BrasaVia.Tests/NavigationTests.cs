@@ -371,6 +371,7 @@ namespace BrasaVia.Tests
                 r.enemyBlipPrefab = Prefab<Image>("EnemyBlip");
                 r.asteroidBlipPrefab = Prefab<Image>("AsteroidBlip");
                 r.itemBlipPrefab = Prefab<Image>("ItemBlip");
+                r.stationBlipPrefab = Prefab<Image>("StationBlip");
             });
             SpawnShip(new Vector3(100f, 0f, 100f), 90f); // facing +X: the radar's up
             var pirate = Body("Pirat", new Vector3(300f, 0f, 100f), "Enemy"); // 200 ahead
@@ -385,7 +386,7 @@ namespace BrasaVia.Tests
             Assert.Contains(("EnemyBlip(Clone)", 0, 30), blips);
             Assert.Contains(("AsteroidBlip(Clone)", 75, 0), blips);
             Assert.Contains(("ItemBlip(Clone)", -45, 0), blips);
-            Assert.Contains(blips, b => (b.Item2, b.Item3) == (0, -90)); // the station
+            Assert.Contains(("StationBlip(Clone)", 0, -90), blips);
 
             UnityEngine.Object.Destroy(pirate);
             rock.transform.position = new Vector3(100f, 0f, -1500f);

@@ -245,6 +245,8 @@ namespace BrasaVia.UI
                             blipType = RadarBlipType.Enemy;
                         else if (layer == LayerMask.NameToLayer("Asteroid"))
                             blipType = RadarBlipType.Asteroid;
+                        else if (obj.CompareTag("Station"))
+                            blipType = RadarBlipType.Station;
                         else
                             blipType = RadarBlipType.Enemy; // Default für Onboarding
                     }
