@@ -104,6 +104,7 @@ namespace BrasaVia.Tutorial
             if (_canvasGO == null) return;
             _canvasGO.SetActive(true);  // Immer sichtbar (auch bei 100%)
             _fillImage.fillAmount = pct;
+            _fillRect.anchorMax = new Vector2(pct, 1f);  // ohne Sprite zeichnet das Image nicht gefüllt
             _fillImage.color = Color.Lerp(colorLow, colorFull, pct);
         }
     }
