@@ -353,7 +353,7 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
             var rect = (RectTransform)crosshair.transform;
             Assert.True(crosshair.activeSelf);
-            Assert.Equal(new Vector2(2f, 1f), rect.anchoredPosition);   // delta × 2 × 1/60 s
+            Assert.Equal(new Vector2(120f, 60f), rect.anchoredPosition);   // delta × 2
             Assert.Equal(6f, ship.transform.eulerAngles.y, 1);        // the ship turns with the mouse
             Mouse.current.delta.Set(new Vector2(1e6f, -1e6f));
             EngineLoop.Step();

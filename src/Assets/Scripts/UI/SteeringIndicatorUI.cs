@@ -53,7 +53,10 @@ namespace BrasaVia.UI
         private void Update()
         {
             if (_playerShip == null || steeringCrosshair == null)
+            {
+                if (steeringCrosshair != null) steeringCrosshair.SetActive(false);
                 return;
+            }
 
             bool isSteering = _playerShip.IsSteeringHeld;
             steeringCrosshair.SetActive(isSteering);
@@ -69,7 +72,7 @@ namespace BrasaVia.UI
             if (mouse != null && crosshairRect != null)
             {
                 Vector2 delta = mouse.delta.ReadValue();
-                _crosshairOffset += delta * crosshairSensitivity * Time.deltaTime;
+                _crosshairOffset += delta * crosshairSensitivity;
 
                 float range = Screen.width * 0.4f;
                 float rangeY = Screen.height * 0.4f;
