@@ -35,6 +35,7 @@ namespace BrasaVia.UI
         private readonly List<SkillEntryUI> _allEntries = new();
         private bool _loaded = false;
         private float _labelTimer = 0f;
+        private bool _completing = false;
 
         private void Start()
         {
@@ -400,9 +401,11 @@ namespace BrasaVia.UI
             if (gs == null) return;
 
             var training = gs.Skills.FirstOrDefault(s => s.IsTraining && s.TrainingRemaining.TotalSeconds <= 0);
-            if (training == null) return;
+            if (training == null || _completing) return;
 
+            _completing = true;
             var result = await BackendAPI.CompleteSkillAsync(training.Id);
+            _completing = false;
             if (!string.IsNullOrEmpty(result.error)) return;
 
             // Skill-Level erhöhen
