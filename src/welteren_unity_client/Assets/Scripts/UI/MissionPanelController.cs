@@ -40,7 +40,6 @@ namespace BrasaVia.UI {
 
         private async void LoadMissionsAsync() {
             SetLoading(true);
-            ClearEntries();
 
             string sectorKey = GameSession.Instance?.CurrentSectorKey;
 
@@ -52,6 +51,7 @@ namespace BrasaVia.UI {
             var active    = await activeTask;
             var available = await availableTask;
 
+            ClearEntries();
             SetLoading(false);
 
             BuildDailySection(daily);
