@@ -381,6 +381,7 @@ namespace BrasaVia.Tests
                 r.enemyBlipPrefab = Prefab<Image>("EnemyBlip");
                 r.asteroidBlipPrefab = Prefab<Image>("AsteroidBlip");
                 r.itemBlipPrefab = Prefab<Image>("ItemBlip");
+                r.stationBlipPrefab = Prefab<Image>("StationBlip");
             });
             SpawnShip(new Vector3(100f, 0f, 100f), 90f); // facing +X: the radar's up
             var pirate = Body("Pirat", new Vector3(300f, 0f, 100f), "Enemy"); // 200 ahead
@@ -395,12 +396,35 @@ namespace BrasaVia.Tests
             Assert.Contains(("EnemyBlip(Clone)", 0, 30), blips);
             Assert.Contains(("AsteroidBlip(Clone)", 75, 0), blips);
             Assert.Contains(("ItemBlip(Clone)", -45, 0), blips);
-            Assert.Contains(blips, b => (b.Item2, b.Item3) == (0, -90)); // the station
+            Assert.Contains(("StationBlip(Clone)", 0, -90), blips);
 
             UnityEngine.Object.Destroy(pirate);
             rock.transform.position = new Vector3(100f, 0f, -1500f);
             EngineLoop.Run(0.3f);
             Assert.Equal(new[] { -45, 0 }, Items(screen.transform).Select(b => b.Item2).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Radar_ABlipHidesBeyondRange_AndShowsAgainWhenItsTargetComesBack()
+        {
+            Session();
+            Image screen = null;
+            SceneObject<RadarUI>("Radar", r =>
+            {
+                r.radarContainer = Child<RectTransform>(r, "RadarContainer");
+                r.radarBackground = screen = Child<Image>(r.radarContainer, "RadarBackground");
+                r.enemyBlipPrefab = Prefab<Image>("EnemyBlip");
+            });
+            SpawnShip(new Vector3(100f, 0f, 100f), 90f);
+            var drone = Body("Drohne", new Vector3(1105f, 0f, 100f), "Enemy"); // 1005 ahead: only its collider reaches the radar
+            EngineLoop.Run(0.3f);
+            var blip = screen.transform.GetChild(0).GetComponent<Image>();
+            Assert.False(blip.enabled && blip.gameObject.activeSelf);
+
+            drone.transform.position = new Vector3(600f, 0f, 100f);
+            EngineLoop.Run(0.3f);
+            Assert.True(blip.enabled && blip.gameObject.activeSelf);
+            Assert.Equal(("EnemyBlip(Clone)", 0, 75, 0), Items(screen.transform).Single());
         }
 
         // ── Sector map
