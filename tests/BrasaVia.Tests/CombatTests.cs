@@ -329,6 +329,24 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void EnemyAI_HurtBeforeItSawThePlayer_PatrolsOn_AndFleesOnceItSeesHim()
+        {
+            var player = Target("PlayerShip", new Vector3(0f, 0f, 1000f), "Player");
+            player.gameObject.tag = "Player";
+            var config = Config();
+            config.fleeAtHpPercent = 0.2f;
+            var pirate = Enemy("Pirate", Vector3.zero, config);
+            pirate.TakeDamage(450f);                                    // 50 of 500 left, nothing to flee from
+            EngineLoop.Run(1f);
+            Assert.Equal(EnemyState.Patrol, pirate.CurrentState);
+            Assert.NotEqual(Vector3.zero, pirate.transform.position);
+
+            player.transform.position = new Vector3(0f, 0f, 200f);
+            EngineLoop.Run(0.5f);
+            Assert.Equal(EnemyState.Flee, pirate.CurrentState);
+        }
+
+        [Fact]
         public void EnemyAI_DefensiveChasesOnlyInsideHalfItsDetectionRangeOrWhenHit_AndAllGiveUpBeyondAbandonRange()
         {
             var player = Target("PlayerShip", new Vector3(0f, 0f, 200f), "Player");

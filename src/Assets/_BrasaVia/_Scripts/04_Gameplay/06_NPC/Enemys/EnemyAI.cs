@@ -276,6 +276,7 @@ namespace BrasaVia.Enemys
             // --- 5 KI: Feiger — flieht sobald HP unter 50% fällt ---
             if (config.personality == AIPersonality.Coward
                 && _hp / maxHp < 0.5f
+                && _target != null
                 && CurrentState != EnemyState.Flee)
             {
                 TransitionTo(EnemyState.Flee);
@@ -285,6 +286,7 @@ namespace BrasaVia.Enemys
             // --- Normales FleeAtHp ---
             if (config.fleeAtHpPercent > 0f
                 && (_hp / maxHp) <= config.fleeAtHpPercent
+                && _target != null
                 && CurrentState != EnemyState.Flee)
             {
                 TransitionTo(EnemyState.Flee);
