@@ -417,6 +417,21 @@ namespace BrasaVia.Tests
             Assert.True(aside == null);
         }
 
+        [Fact]
+        public void QuestItemPickup_AShipOfSeveralColliders_CollectsItOnce()
+        {
+            var session = Make<GameSession>();
+            var item = new GameObject("Artifact");
+            item.AddComponent<BoxCollider>();
+            item.AddComponent<QuestItemPickup>().itemCount = 2;
+            var ship = Ship(Vector3.zero, Vector3.zero);
+            Child<SphereCollider>(ship, "Wing").radius = 2f;           // a second collider on the ship
+
+            EngineLoop.Run(0.5f);
+            Assert.True(item == null);
+            Assert.Equal(2, session.QuestItems["quest_item"]);
+        }
+
         // ── 11.12 Resource data asset ────────────────────────────────────────
         [Fact]
         public void ResourceData_GivesItsScanColourAndName_AndTheDropOfItsTypeByChance()

@@ -27,6 +27,9 @@ namespace BrasaVia.Mining
         [Tooltip("Spezielle Farbe für Quest-Items (z.B. Cyan-Grün)")]
         public Color glowColor = new Color(0f, 1f, 0.5f);
 
+        // Verhindert Doppeltriggern durch mehrere Collider des Schiffs (Destroy greift erst am Frame-Ende)
+        private bool _collected = false;
+
         private void Start()
         {
             // Ensure collider is trigger
@@ -60,8 +63,9 @@ namespace BrasaVia.Mining
         {
             // Check für Spieler-Schiff: Collider oder Parent-Objekt (root) mit Tag "Player"
             bool isPlayer = other.CompareTag("Player") || other.transform.root.CompareTag("Player");
-            if (!isPlayer)
+            if (!isPlayer || _collected)
                 return;
+            _collected = true;
 
             // TutorialMission ist vorrangig fuer Quest-Items (Tutorial-Story-Missionen)
             if (Tutorial.TutorialMission.Instance != null)
