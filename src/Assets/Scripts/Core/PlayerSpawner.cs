@@ -349,6 +349,7 @@ namespace BrasaVia.Core
             {
                 Destroy(CurrentPlayerShip);
                 CurrentPlayerShip = null;
+                OnPlayerShipDespawned?.Invoke();
                 Debug.Log("[PlayerSpawner] Player Ship despawned.");
             }
         }
