@@ -113,6 +113,9 @@ namespace BrasaVia.Mining
                 Destroy(gameObject);
                 return;
             }
+
+            // Kein Tank gefunden: nicht verbraucht, kann erneut aufgesammelt werden
+            _collected = false;
         }
 
         /// <summary>
