@@ -37,6 +37,7 @@ namespace BrasaVia.Mining
 
         private void OnTriggerEnter(Collider other)
         {
+            if (!other.CompareTag("Player") && !other.transform.root.CompareTag("Player")) return;   // nur der Spieler sammelt auf
             // Kein Cargo-System vorhanden — Debug-Meldung
             Debug.Log($"[TitaniumPickup] +{titaniumAmount:F0} Titanium aufgesammelt (für Reparaturen/Verkauf - noch kein Cargo-System)");
         }
