@@ -254,6 +254,7 @@ namespace BrasaVia.Weapons
             slot.fireCooldown = slot.EffectiveFireRate;
 
             Transform muzzle     = slot.muzzles[slot.currentMuzzleIndex];
+            if (muzzle == null) muzzle = transform;   // leerer oder zerstörter Mündungspunkt: vom Schiff aus
             slot.currentMuzzleIndex = (slot.currentMuzzleIndex + 1) % slot.muzzles.Length;
 
             Vector3 spawnPos = muzzle.position;
