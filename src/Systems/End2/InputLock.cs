@@ -22,7 +22,7 @@ namespace BrasaVia.Utility
 
         public void Lock() => SetLocked(true);
 
-        public void Unlock() => SetLocked(false);
+        public void Unlock() { if (_locked) SetLocked(false); }
 
         private void SetLocked(bool locked)
         {
