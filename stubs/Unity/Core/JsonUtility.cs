@@ -1,5 +1,5 @@
 // Unity engine stand-in for BrasaVia: JsonUtility hands on to Newtonsoft.Json with Unity's rules:
-// public fields and [SerializeField] fields, no properties, missing fields keep their defaults.
+// public fields and [SerializeField] fields, no properties, no nullable fields, missing fields keep their defaults.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace UnityEngine
                 var members = new List<MemberInfo>();
                 for (var t = objectType; t != null && t != typeof(object); t = t.BaseType)
                     members.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(f => !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), true))));
+                        .Where(f => !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Nullable.GetUnderlyingType(f.FieldType) == null));
                 return members;
             }
 

@@ -74,7 +74,7 @@ namespace BrasaVia.Network
             try
             {
                 // Das Backend gibt direkt ein Array zurück – wir wickeln es ein
-                var wrapper = JsonUtility.FromJson<SectorsArrayWrapper>("{\"value\":" + json + "}");
+                var wrapper = JsonConvert.DeserializeObject<SectorsArrayWrapper>("{\"value\":" + json + "}");
                 if (wrapper?.value == null || wrapper.value.Length == 0)
                 {
                     Debug.LogWarning("[BackendAPI] Keine Sektoren vom Backend erhalten.");
