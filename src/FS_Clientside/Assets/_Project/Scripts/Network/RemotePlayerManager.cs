@@ -86,7 +86,8 @@ namespace BrasaVia.Network
             if (ghost.GetComponent<Health>() == null && ghost.GetComponentInChildren<Health>() == null)
                 ghost.AddComponent<Health>();
 
-            RemotePlayerShip ship = ghost.GetComponent<RemotePlayerShip>() ?? ghost.AddComponent<RemotePlayerShip>();
+            RemotePlayerShip ship = ghost.GetComponent<RemotePlayerShip>();
+            if (ship == null) ship = ghost.AddComponent<RemotePlayerShip>();
             ship.Setup(playerId);
 
             // UI wie NPC-Ships
@@ -168,7 +169,8 @@ namespace BrasaVia.Network
         {
             if (!_ships.TryGetValue(playerId, out RemotePlayerShip ship) || ship == null) return null;
 
-            WeaponSystem ws = ship.GetComponent<WeaponSystem>() ?? ship.GetComponentInChildren<WeaponSystem>();
+            WeaponSystem ws = ship.GetComponent<WeaponSystem>();
+            if (ws == null) ws = ship.GetComponentInChildren<WeaponSystem>();
             return ws != null ? ws.GetFrontMuzzlePosition(ship.transform.position) : ship.transform.position;
         }
 
