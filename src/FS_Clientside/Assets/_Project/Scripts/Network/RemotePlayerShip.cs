@@ -29,7 +29,8 @@ namespace BrasaVia.Network
         public void Setup(uint playerId)
         {
             PlayerId = playerId;
-            _health = GetComponent<Health>() ?? GetComponentInChildren<Health>();
+            _health = GetComponent<Health>();
+            if (_health == null) _health = GetComponentInChildren<Health>();
         }
 
         /// <summary>Neuer WorldState für diesen Ghost. Erster Snapshot snappt direkt (kein Rutschen beim Spawn).</summary>
