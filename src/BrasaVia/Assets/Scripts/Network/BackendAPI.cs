@@ -537,7 +537,7 @@ namespace BrasaVia.Network
             try
             {
                 var result = JsonUtility.FromJson<ClaimDailyResult>(req.downloadHandler.text);
-                if (result == null) { result = new ClaimDailyResult(); result.error = "Leere Antwort"; }
+                if (result == null) { result = new ClaimDailyResult(); result.error = req.error ?? "Leere Antwort"; }
                 return result;
             }
             catch { return new ClaimDailyResult { error = req.error ?? "Unbekannter Fehler" }; }
@@ -627,7 +627,7 @@ namespace BrasaVia.Network
             try
             {
                 var result = JsonUtility.FromJson<AcceptMissionResult>(req.downloadHandler.text);
-                if (result == null) { result = new AcceptMissionResult(); result.error = "Leere Antwort"; }
+                if (result == null) { result = new AcceptMissionResult(); result.error = req.error ?? "Leere Antwort"; }
                 return result;
             }
             catch { return new AcceptMissionResult { error = req.error ?? "Unbekannter Fehler" }; }
