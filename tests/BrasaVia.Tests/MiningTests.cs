@@ -375,10 +375,12 @@ namespace BrasaVia.Tests
             EngineLoop.Step();
             var crystal = row[5].GetComponent<MeshRenderer>().material;
             Assert.Equal((new Color(0f, 1f, 0.8f), true), (crystal.GetColor("_EmissionColor"), crystal.IsKeywordEnabled("_EMISSION")));
-            var fuel = Ship(new Vector3(0f, 0f, -5f), new Vector3(0f, 0f, 20f)).GetComponent<FuelSystem>();
+            var ship = Ship(new Vector3(0f, 0f, -5f), new Vector3(0f, 0f, 20f));
+            Child<SphereCollider>(ship, "Wing").radius = 2f;           // a second collider on the ship
+            var fuel = ship.GetComponent<FuelSystem>();
 
             EngineLoop.Run(4f);
-            Assert.Equal(450f, fuel.CurrentFuel);                     // fuelAmount 100 + tyliumAmount 100
+            Assert.Equal(450f, fuel.CurrentFuel);                     // fuelAmount 100 + tyliumAmount 100, each once
             Assert.Equal(new[] { true, true, false, false, false, true }, row.Select(p => p == null));
             Assert.Contains("[FerroPickup] +50 Ferro-Erz aufgesammelt (noch kein Cargo-System)", Log);
             Assert.Contains("[TitaniumPickup] +50 Titanium aufgesammelt (für Reparaturen/Verkauf - noch kein Cargo-System)", Log);

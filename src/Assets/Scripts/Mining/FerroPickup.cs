@@ -36,6 +36,7 @@ namespace BrasaVia.Mining
 
         private void OnTriggerEnter(Collider other)
         {
+            if (!other.CompareTag("Player") && !other.transform.root.CompareTag("Player")) return;   // nur der Spieler sammelt auf
             // Kein Cargo-System vorhanden — Debug-Meldung
             Debug.Log($"[FerroPickup] +{ferroAmount:F0} Ferro-Erz aufgesammelt (noch kein Cargo-System)");
         }

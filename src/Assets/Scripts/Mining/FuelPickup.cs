@@ -24,6 +24,8 @@ namespace BrasaVia.Mining
         [Tooltip("Sanfte Rotation für visuellen Effekt")]
         public float rotationSpeed = 45f;
 
+        private bool _collected;   // mehrere Collider des Schiffs: nur einmal auftanken (Destroy greift erst am Frame-Ende)
+
         private void Start()
         {
             GetComponent<Collider>().isTrigger = true;
@@ -39,7 +41,8 @@ namespace BrasaVia.Mining
         {
             FuelSystem fs = other.GetComponentInParent<FuelSystem>();
             if (fs == null) fs = other.GetComponent<FuelSystem>();
-            if (fs == null) return;
+            if (fs == null || _collected) return;
+            _collected = true;
 
             fs.Refuel(fuelAmount);
             Debug.Log($"[FuelPickup] +{fuelAmount:F0} Treibstoff aufgenommen.");

@@ -24,6 +24,8 @@ namespace BrasaVia.Mining
         [Tooltip("Sanfte Rotation für visuellen Effekt")]
         public float rotationSpeed = 45f;
 
+        private bool _collected;   // mehrere Collider des Schiffs: nur einmal auftanken (Destroy greift erst am Frame-Ende)
+
         private void Start()
         {
             GetComponent<Collider>().isTrigger = true;
@@ -41,8 +43,9 @@ namespace BrasaVia.Mining
             FuelSystem fs = other.GetComponentInParent<FuelSystem>();
             if (fs == null) fs = other.GetComponent<FuelSystem>();
 
-            if (fs != null)
+            if (fs != null && !_collected)
             {
+                _collected = true;
                 fs.Refuel(tyliumAmount);
                 Debug.Log($"[TyliumPickup] +{tyliumAmount:F0} Tylium als Treibstoff aufgenommen.");
                 Destroy(gameObject);

@@ -89,7 +89,7 @@ namespace BrasaVia.Weapons
             {
                 Transform t = slot.muzzles[slot.MuzzleIndex % slot.muzzles.Length];
                 slot.MuzzleIndex++;
-                return t;
+                return t != null ? t : transform;   // leerer oder zerstörter Mündungspunkt: vom Schiff aus
             }
 
             var mounts = _ai?.weaponMounts;
