@@ -54,6 +54,17 @@ namespace BrasaVia.Tests
             Assert.Equal((true, false), (At("ContentArea/Allgemein").activeSelf, At("ContentArea/Video").activeSelf));
         }
 
+        [Fact]
+        public void Menu_HidesTheSubBar_OnATabWithoutSections()
+        {
+            var menu = BuildMenu();
+            menu.mainTabs.Add(new MenuTab { contentRoot = Node("Konto", At("ContentArea")) });
+            menu.Open(1);
+            Assert.True(At("SubBar").activeSelf);
+            menu.Open(2);
+            Assert.False(At("SubBar").activeSelf);
+        }
+
         // ── 3.2 ─────────────────────────────────────────────────────────────
         [Fact]
         public void Back_GoesToSubTabZero_ThenMainTabZero_ThenCloses_AndExitClosesAtOnce()
@@ -83,6 +94,20 @@ namespace BrasaVia.Tests
             Click("FooterContainer/ExitContainer/Exit");
             Assert.False(_root.activeSelf);
             Assert.Equal(2, closed);
+        }
+
+        [Fact]
+        public void Back_WhileClosed_DoesNothing_WhenTheMenuRootIsAnotherObject()
+        {
+            var menu = BuildMenu(host: Inactive("MenuHost"));
+            int closed = 0;
+            menu.OnMenuClosed += () => closed++;
+            menu.Open(0);
+            menu.Close();
+
+            Keyboard.current.escapeKey.Press();
+            EngineLoop.Step();
+            Assert.Equal(1, closed);
         }
 
         // ── 3.3 ─────────────────────────────────────────────────────────────
@@ -258,7 +283,8 @@ namespace BrasaVia.Tests
         // FS_Menu: TopBar (2 tabs), SubBar (2 sub-tabs), ContentArea with "Allgemein" (scroll mode: sections discovered
         // from SectionHeader_* children, the GameplayPanelController on it) and "Video" (panel mode: two panels),
         // FooterContainer with Back/Exit containers, the context footer (Apply, Restore) and the prompt text.
-        private FSMenuController BuildMenu(bool show = true)
+        // The controller sits on FS_Menu, or on a separate host with FS_Menu as its root.
+        private FSMenuController BuildMenu(bool show = true, GameObject host = null)
         {
             _root = Inactive("FS_Menu");
             var t = _root.transform;
@@ -291,7 +317,8 @@ namespace BrasaVia.Tests
             Node("Exit", Node("ExitContainer", footer).transform).AddComponent<Button>();
             var context = Node("ContextFooterContainer", footer);
 
-            var menu = _root.AddComponent<FSMenuController>();
+            var menu = (host != null ? host : _root).AddComponent<FSMenuController>();
+            menu.fsMenuRoot = _root;
             menu.mainTabs.Add(new MenuTab { contentRoot = general, scrollView = scroll, sectionContainer = scroll.content });
             menu.mainTabs.Add(new MenuTab
             {
@@ -303,6 +330,7 @@ namespace BrasaVia.Tests
             menu.contextFooterContainer = context;
             menu.controllerPromptText = Node("Prompt", footer).AddComponent<TextMeshProUGUI>();
             _root.SetActive(show);
+            host?.SetActive(true);
             return menu;
         }
 

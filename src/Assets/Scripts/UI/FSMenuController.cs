@@ -212,7 +212,7 @@ namespace BrasaVia.UI
             bool escPressed = Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame;
             bool gamepadBPressed = Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame;
 
-            if (escPressed || gamepadBPressed)
+            if ((escPressed || gamepadBPressed) && fsMenuRoot != null && fsMenuRoot.activeSelf)
             {
                 OnBackPressed();
             }
@@ -328,9 +328,9 @@ namespace BrasaVia.UI
             }
 
             // SubBar anzeigen/ausblenden
-            if (hasSections && subBarContainer != null)
+            if (subBarContainer != null)
             {
-                subBarContainer.gameObject.SetActive(mainTab.subTabs.Count > 0);
+                subBarContainer.gameObject.SetActive(hasSections && mainTab.subTabs.Count > 0);
             }
 
             if (mainTab.subTabs.Count == 0)
