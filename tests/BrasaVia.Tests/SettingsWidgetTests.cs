@@ -81,6 +81,21 @@ namespace BrasaVia.Tests
             Assert.Equal(("ULTRA", 3), (text.text, PlayerPrefs.GetInt("settings_shadowQuality")));
         }
 
+        [Fact]
+        public void QualityStepper_StartedEmpty_StepsThroughTheValuesSetLater()
+        {
+            var stepper = SceneObject<QualityStepper>(s =>
+            {
+                s.values.Clear();
+                s.btnNext = Node("BtnNext", s.transform).AddComponent<Button>();
+                s.valueText = Node("Value", s.transform).AddComponent<TextMeshProUGUI>();
+            });
+            EngineLoop.Step();
+            stepper.SetValues(new[] { "1280 × 720", "1920 × 1080" });
+            stepper.btnNext.onClick.Invoke();
+            Assert.Equal("1920 × 1080", stepper.valueText.text);
+        }
+
         // ── 3.18 ────────────────────────────────────────────────────────────
         [Fact]
         public void ResolutionStepper_StepsThroughTheScreenModes_AndAppliesTheChosenOne()

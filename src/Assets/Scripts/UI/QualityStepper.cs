@@ -38,6 +38,13 @@ namespace BrasaVia.UI
         
         void Awake()
         {
+            // Event-Handler registrieren (auch ohne Werte: SetValues kann sie später liefern)
+            if (btnPrev != null)
+                btnPrev.onClick.AddListener(Previous);
+            
+            if (btnNext != null)
+                btnNext.onClick.AddListener(Next);
+            
             // Validierung
             if (values.Count == 0)
             {
@@ -47,13 +54,6 @@ namespace BrasaVia.UI
             
             // Start-Index validieren
             _currentIndex = Mathf.Clamp(defaultIndex, 0, values.Count - 1);
-            
-            // Event-Handler registrieren
-            if (btnPrev != null)
-                btnPrev.onClick.AddListener(Previous);
-            
-            if (btnNext != null)
-                btnNext.onClick.AddListener(Next);
         }
         
         void Start()
