@@ -77,7 +77,7 @@ namespace BrasaVia.Tests
 
         // ── 3.6 General ──────────────────────────────────────────────────────
         [Fact]
-        public void GeneralPanel_SwitchesLocaleLive_SavesOnApply_RestoreReappliesSavedLanguage()
+        public void GeneralPanel_SwitchesLocaleLive_SavesOnApply_RestoreReappliesSavedLanguageAndTutorial()
         {
             var p = Open<GeneralPanelController>(p =>
             {
@@ -96,7 +96,7 @@ namespace BrasaVia.Tests
             Assert.Equal("de", LocalizationSettings.SelectedLocale.Identifier.Code);
             p.RestoreDefaults();
             EngineLoop.Step();
-            Assert.Equal(("en", 1, false), (LocalizationSettings.SelectedLocale.Identifier.Code, p.languageDropdown.value, p.tutorialToggle.value));
+            Assert.Equal(("en", 1, true), (LocalizationSettings.SelectedLocale.Identifier.Code, p.languageDropdown.value, p.tutorialToggle.value));
             Assert.Equal(new[] { true, false, true, false }, _dirty);
         }
 

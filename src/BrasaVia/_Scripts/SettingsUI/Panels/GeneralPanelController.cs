@@ -39,6 +39,7 @@ namespace BrasaVia.Settings
         private bool _isDirty;
         private bool _suppressDirty;
         private int  _restoredLanguageIndex;
+        private bool _restoredTutorial;
 
         private void Awake()
         {
@@ -78,7 +79,8 @@ namespace BrasaVia.Settings
             if (languageDropdown != null)
                 languageDropdown.value = _restoredLanguageIndex;
 
-            tutorialToggle?.SetValue(PlayerPrefs.GetInt("settings_tutorial", 0) == 1);
+            _restoredTutorial = PlayerPrefs.GetInt("settings_tutorial", 0) == 1;
+            tutorialToggle?.SetValue(_restoredTutorial);
 
             _suppressDirty = false;
             ClearDirty();
@@ -89,7 +91,8 @@ namespace BrasaVia.Settings
             int lang = languageDropdown?.value ?? 0;
             PlayerPrefs.SetInt("settings_language", lang);
             _restoredLanguageIndex = lang;
-            PlayerPrefs.SetInt("settings_tutorial", tutorialToggle?.value ?? false ? 1 : 0);
+            _restoredTutorial = tutorialToggle?.value ?? false;
+            PlayerPrefs.SetInt("settings_tutorial", _restoredTutorial ? 1 : 0);
             PlayerPrefs.Save();
             ClearDirty();
         }
@@ -111,7 +114,7 @@ namespace BrasaVia.Settings
                 }
             }
 
-            tutorialToggle?.SetValue(false);
+            tutorialToggle?.SetValue(_restoredTutorial);
 
             _suppressDirty = false;
             ClearDirty();
