@@ -150,6 +150,7 @@ namespace BrasaVia.Tests
             var dof = profile.Add<DepthOfField>();
             var color = profile.Add<ColorAdjustments>();
             chroma.active = false;
+            PlayerPrefs.SetInt("settings_chromaticAberration", 1);   // saved before: applied on the first open too
             Make<Volume>("Vol_Settings").sharedProfile = profile;
             var cam = Make<Camera>("Main Camera");
             cam.tag = "MainCamera";
@@ -164,6 +165,7 @@ namespace BrasaVia.Tests
             });
             Assert.Equal(90f, cam.fieldOfView);
             EngineLoop.Step();
+            Assert.True(chroma.active);
 
             p.motionBlurSlider.SetValue(50f);
             p.chromaticAberrationToggle.SetValue(true);

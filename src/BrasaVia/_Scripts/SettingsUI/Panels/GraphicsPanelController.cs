@@ -184,6 +184,10 @@ namespace BrasaVia.Settings
                 GameObject volGO = GameObject.Find("Vol_Settings");
                 if (volGO != null)
                     settingsVolume = volGO.GetComponent<Volume>();
+
+                // OnEnable lief vor Start noch ohne Volume: gespeicherte Effekte jetzt anwenden
+                if (settingsVolume != null)
+                    LoadSettings();
             }
         }
 
@@ -395,7 +399,8 @@ namespace BrasaVia.Settings
         private void SetRowEnabled(GameObject row, bool enabled)
         {
             if (row == null) return;
-            var cg = row.GetComponent<CanvasGroup>() ?? row.AddComponent<CanvasGroup>();
+            var cg = row.GetComponent<CanvasGroup>();
+            if (cg == null) cg = row.AddComponent<CanvasGroup>();
             cg.interactable  = enabled;
             cg.blocksRaycasts = enabled;
             cg.alpha         = enabled ? 1f : disabledRowAlpha;
