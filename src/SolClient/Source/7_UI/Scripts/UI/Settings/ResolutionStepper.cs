@@ -175,7 +175,7 @@ namespace BrasaVia.UI
         }
 
         /// <summary>
-        /// Entfernt Duplikate mit gleicher Breite×Höhe (behält erste Instanz)
+        /// Entfernt Duplikate mit gleicher Breite×Höhe (behält die mit der höchsten Bildwiederholrate)
         /// </summary>
         private List<Resolution> FilterUniqueResolutions(List<Resolution> resolutions)
         {
@@ -189,6 +189,12 @@ namespace BrasaVia.UI
                 {
                     seen.Add(key);
                     unique.Add(res);
+                }
+                else
+                {
+                    int i = unique.FindIndex(r => r.width == res.width && r.height == res.height);
+                    if (res.refreshRateRatio.value > unique[i].refreshRateRatio.value)
+                        unique[i] = res;
                 }
             }
 
