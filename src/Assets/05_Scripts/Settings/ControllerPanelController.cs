@@ -76,12 +76,13 @@ namespace BrasaVia.Settings
             if (vibrationToggle != null)
             {
                 vibrationToggle.SetValue(PlayerPrefs.GetInt("settings_vibration", 1) == 1);
-                vibrationToggle.OnValueChanged += _ => SetDirty();
+                vibrationToggle.OnValueChanged += OnVibrationChanged;
             }
         }
 
         private void OnDisable()
         {
+            if (vibrationToggle != null) vibrationToggle.OnValueChanged -= OnVibrationChanged;
             _activeRebind?.Cancel();
             _activeRebind?.Dispose();
             _activeRebind = null;
@@ -199,6 +200,8 @@ namespace BrasaVia.Settings
         // ----------------------------------------------------------------
         // Dirty-Tracking intern
         // ----------------------------------------------------------------
+        private void OnVibrationChanged(bool _) => SetDirty();
+
         private void SetDirty()
         {
             if (_isDirty) return;
