@@ -68,12 +68,12 @@ namespace BrasaVia.UI
             // Aktuell gewählter Wert speichern
             _selectedValue = _dropdown.value;
             
-            // Leere bestehende Optionen
-            _dropdown.ClearOptions();
-            
             // Versuche String Table nach Name zu laden
             var tableOp = LocalizationSettings.StringDatabase.GetTableAsync(tableName);
             yield return tableOp;
+            
+            // Leere bestehende Optionen (erst nach dem Laden, sonst füllen überlappende Durchläufe doppelt)
+            _dropdown.ClearOptions();
             
             // Fallback wenn Table nicht existiert
             if (tableOp.Result == null)
