@@ -77,7 +77,7 @@ namespace BrasaVia.Tests
 
         // ── 3.6 General ──────────────────────────────────────────────────────
         [Fact]
-        public void GeneralPanel_SwitchesLocaleLive_SavesOnApply_RestoreReappliesSavedLanguage()
+        public void GeneralPanel_SwitchesLocaleLive_SavesOnApply_RestoreReappliesSavedLanguageAndTutorial()
         {
             var p = Open<GeneralPanelController>(p =>
             {
@@ -96,7 +96,7 @@ namespace BrasaVia.Tests
             Assert.Equal("de", LocalizationSettings.SelectedLocale.Identifier.Code);
             p.RestoreDefaults();
             EngineLoop.Step();
-            Assert.Equal(("en", 1, false), (LocalizationSettings.SelectedLocale.Identifier.Code, p.languageDropdown.value, p.tutorialToggle.value));
+            Assert.Equal(("en", 1, true), (LocalizationSettings.SelectedLocale.Identifier.Code, p.languageDropdown.value, p.tutorialToggle.value));
             Assert.Equal(new[] { true, false, true, false }, _dirty);
         }
 
@@ -150,6 +150,7 @@ namespace BrasaVia.Tests
             var dof = profile.Add<DepthOfField>();
             var color = profile.Add<ColorAdjustments>();
             chroma.active = false;
+            PlayerPrefs.SetInt("settings_chromaticAberration", 1);   // saved before: applied on the first open too
             Make<Volume>("Vol_Settings").sharedProfile = profile;
             var cam = Make<Camera>("Main Camera");
             cam.tag = "MainCamera";
@@ -164,6 +165,7 @@ namespace BrasaVia.Tests
             });
             Assert.Equal(90f, cam.fieldOfView);
             EngineLoop.Step();
+            Assert.True(chroma.active);
 
             p.motionBlurSlider.SetValue(50f);
             p.chromaticAberrationToggle.SetValue(true);
