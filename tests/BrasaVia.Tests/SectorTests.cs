@@ -323,6 +323,24 @@ namespace BrasaVia.Tests
             Assert.True(SceneLoadDone("VoidNexus") && !Loaded(SceneLoader.Game));
         }
 
+        [Fact]
+        public void SectorLoad_CustomSceneFromAnotherScene_LoadsItBesideThePersistentUI_ThenStepsToPlaying()
+        {
+            SceneManager.LoadScene("PersistentUI");
+            SceneManager.LoadScene(SceneLoader.Game, LoadSceneMode.Additive);
+            EngineLoop.Step();
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneLoader.Game));
+            Make<GameStateManager>();
+            Make<GameSession>().CurrentSectorKey = "tutorial";
+            var template = ScriptableObject.CreateInstance<SectorTemplate>();
+            (template.sectorKey, template.hasCustomScene, template.customSceneName) = ("tutorial", true, SceneLoader.Tutorial);
+            SceneObject<SectorLoader>("SectorLoader", l => l.sectorTemplates.Add(template));
+
+            Gsm.TransitionTo(State.LoadingSector, "test");
+            Assert.True(Until(() => Gsm.CurrentState == State.Playing));
+            Assert.True(Loaded(SceneLoader.Tutorial) && Loaded("PersistentUI"));
+        }
+
         // ── 6.7 Atmosphere ───────────────────────────────────────────────────
         private static (AtmosphereController, ParticleSystem, Light, MeshRenderer, Camera) Atmosphere(Material skybox = null)
         {

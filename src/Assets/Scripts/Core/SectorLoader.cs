@@ -278,8 +278,7 @@ namespace BrasaVia.Core
             {
                 // STANDARD CUSTOM SCENE
                 Debug.Log($"[SectorLoader] *** CUSTOM SCENE: {template.customSceneName} ***");
-                SceneManager.LoadScene(template.customSceneName);
-                CompleteLoading(template.sectorKey);
+                StartCoroutine(LoadCustomSceneThenComplete(template));
                 Debug.Log($"[SectorLoader] HINWEIS: PlayerSpawn und Environment aus der Szene selbst!");
             }
             else
@@ -288,6 +287,12 @@ namespace BrasaVia.Core
                 Debug.Log($"[SectorLoader] Szene '{template.customSceneName}' bereits geladen -- spawne nur Objekte.");
                 CompleteLoading(template.sectorKey);
             }
+        }
+
+        private IEnumerator LoadCustomSceneThenComplete(SectorTemplate template)
+        {
+            yield return SceneManager.LoadSceneAsync(template.customSceneName, LoadSceneMode.Additive);
+            CompleteLoading(template.sectorKey);
         }
 
         private IEnumerator LoadHybrid(SectorTemplate template)
