@@ -311,6 +311,21 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
+        public void Jump_CancelWhileTheServerJumps_StillLoadsTheSectorTheServerMovedTo()
+        {
+            var session = Login();
+            var g = Open(GalaxyMap());
+            var j = JumpPopup();
+            Click(g.Node("Void Nexus"));
+            OnLoop(() => { g.Jump.onClick.Invoke(); return System.Threading.Tasks.Task.CompletedTask; });   // where a click comes from: async code goes on on the loop
+            Assert.True(EngineLoop.RunUntil(() => j.countdownLabel.text == "Springe...", 60f));
+
+            j.cancelButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => session.CurrentSectorKey == "void-nexus", 60f));
+            Assert.True(SceneLoadDone(SceneLoader.Game));
+        }
+
+        [Fact]
         public void Jump_InTheTutorial_EverySectorIsInReach_AndTheJumpGoesWithoutTheServer()
         {
             var session = Login(tutorialDone: false);

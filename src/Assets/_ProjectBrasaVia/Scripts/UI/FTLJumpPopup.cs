@@ -282,7 +282,7 @@ namespace BrasaVia.UI
                 if (countdownLabel != null) countdownLabel.text = "Springe...";
                 BackendAPI.JumpResultDto result = await BackendAPI.JumpAsync(session?.CurrentSectorKey ?? "", target.sectorKey);
 
-                if (!_isJumping) return; // Spieler hat während Warten abgebrochen
+                if (!_isJumping && !result.success) return; // Spieler hat während Warten abgebrochen, Server hat nicht gesprungen
 
                 if (!result.success)
                 {
