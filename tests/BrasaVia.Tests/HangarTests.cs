@@ -260,6 +260,16 @@ namespace BrasaVia.Tests
             Assert.Equal(600, (int)Saved(session.Token)["activeShip"]["hullCurrent"]);
         }
 
+        [Fact]
+        public void Undock_WithNoSectorBeforeDocking_LeavesForTheSpawnSector()
+        {
+            var session = Docked();
+            (session.LastSectorBeforeDocking, session.CurrentSectorKey, session.SpawnSectorId) = (null, SceneLoader.Hangar, "alpha-prime");
+            Button undock = null;
+            EnterHangar(h => (undock = Child<Button>("UndockButton", h)).onClick.AddListener(h.Undock));
+            Assert.True(LoadThrough(() => undock.onClick.Invoke(), "AlphaPrime", () => { }));
+        }
+
         // ── 12.6 Ship panel tabs ──
         private static (ShipPanelController, Button[], GameObject[]) ShipPanel(Action<ShipPanelController, GameObject[]> more = null)
         {

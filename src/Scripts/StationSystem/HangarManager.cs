@@ -257,9 +257,9 @@ namespace BrasaVia.UI
             string targetSector = BrasaVia.Core.GameSession.Instance?.LastSectorBeforeDocking;
             if (string.IsNullOrEmpty(targetSector))
             {
-                targetSector = BrasaVia.Core.GameSession.Instance?.CurrentSectorKey
-                               ?? BrasaVia.Core.GameSession.Instance?.SpawnSectorId
-                               ?? "";
+                targetSector = BrasaVia.Core.GameSession.Instance?.CurrentSectorKey;
+                if (string.IsNullOrEmpty(targetSector) || targetSector == BrasaVia.Core.SceneLoader.Hangar)
+                    targetSector = BrasaVia.Core.GameSession.Instance?.SpawnSectorId ?? "";
                 Debug.LogWarning($"[HangarManager] ⚠️ LastSectorBeforeDocking leer - nutze Fallback: '{targetSector}'");
             }
             else
