@@ -359,7 +359,7 @@ namespace BrasaVia.Tests
         }
 
         [Fact]
-        public void Gate_ThePlayerFlyingThroughPlaysTheWarp_AndTheLoadedSectorsGateSetsItsTargetSector()
+        public void Gate_ThePlayerFlyingThroughPlaysTheWarp_TheLoadedSectorsGateSetsItsTargetSector_AnUnknownOneLoadsTheFallback()
         {
             var session = Login(tutorialDone: false, sector: "tutorial");
             var template = ScriptableObject.CreateInstance<SectorTemplate>();   // the tutorial scene holds its gate (hybrid)
@@ -377,9 +377,11 @@ namespace BrasaVia.Tests
             EngineLoop.Run(0.5f);
             Assert.Equal((true, 2), (exit.isPlaying, session.TargetSectorId));   // alpha-prime's id in GET /sectors
 
+            Assert.False(SceneLoader.IsLoading);
             ship.transform.position = new Vector3(200f, 0f, -30f);
-            EngineLoop.Run(0.8f);
-            Assert.Equal((true, 2), (stray.isPlaying, session.TargetSectorId));
+            Assert.True(EngineLoop.RunUntil(() => stray.isPlaying, 0.8f));
+            Assert.Equal(2, session.TargetSectorId);
+            Assert.True(UntilInRealTime(() => !SceneLoader.IsLoading && Loaded(SceneLoader.Hangar)));   // the gate's fallback scene
         }
 
         // ── 10.9

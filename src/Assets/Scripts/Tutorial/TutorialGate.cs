@@ -24,8 +24,13 @@ namespace BrasaVia.Tutorial
 			{
 				int targetSector = session.GetTargetSector(gateName);
 				if (targetSector > 0)
+				{
 					session.TargetSectorId = targetSector;
+					return;
+				}
 			}
+			
+			SceneLoader.Load(fallbackScene);
         }
         
         public void SetActive(bool active)
