@@ -115,6 +115,18 @@ namespace BrasaVia.Tests
             Assert.False(Loaded("TutorialSektor") || Loaded("TutorialUI") || Loaded(SceneLoader.Hangar));
         }
 
+        [Fact]
+        public void LoadAsync_SwitchesToTheScene_AndKeepsPersistentUI()
+        {
+            MenuScenes();
+            var hud = new GameObject("HUD");
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName("MainMenu"));
+            Make<GameStateManager>().StartCoroutine(SceneLoader.LoadAsync(SceneLoader.Hangar));
+            Assert.True(Until(() => Loaded(SceneLoader.Hangar) && !Loaded("MainMenu") && !Loaded("MainMenuUI")));
+            Assert.True(Loaded("PersistentUI") && hud != null && !SceneLoader.IsLoading);
+            Assert.Equal(SceneLoader.Hangar, SceneManager.GetActiveScene().name);
+        }
+
         // ── 6.3 Prefab database ──────────────────────────────────────────────
         [Fact]
         public void PrefabDatabase_FindsByKey_ThenByType_ElseNull_AndLogsDuplicateKeys()

@@ -114,11 +114,20 @@ namespace BrasaVia.Core
                 yield return new WaitUntil(() => saveTask.IsCompleted);
             }
 
-            var op = SceneManager.LoadSceneAsync(sceneName);
+            // Additiv laden und die übrigen Szenen entladen: persistente Szenen bleiben erhalten
+            var op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
             op.allowSceneActivation = false;
             while (op.progress < 0.9f) yield return null;
             op.allowSceneActivation = true;
+            yield return op;
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName(sceneName));
             _isLoading = false;
+            for (int i = SceneManager.sceneCount - 1; i >= 0; i--)
+            {
+                var s = SceneManager.GetSceneAt(i);
+                if (s.isLoaded && s.name != sceneName && !PersistentScenes.Contains(s.name))
+                    SceneManager.UnloadSceneAsync(s);
+            }
         }
 
         /// <summary>
