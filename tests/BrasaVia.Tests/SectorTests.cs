@@ -158,6 +158,7 @@ namespace BrasaVia.Tests
             Assert.Equal(("beta-vortex", 3, true), (obj.TargetSectorKey, obj.MineralId, obj.HasMarket));
             Assert.Equal(120.5f, obj.ParseMetaFloat("radius"));
             Assert.Equal((-1, 9f, "", false), (obj.ParseMetaInt("count"), obj.ParseMetaFloat("count", 9f), obj.ParseMetaString("label"), obj.ParseMetaBool("looted")));
+            Assert.False(SceneObject<SectorObject>("station_8", o => o.Init(8, "station", "station", "Station", "{\"has_market\":1}")).HasMarket);
         }
 
         // ── 6.5 Typed metadata ───────────────────────────────────────────────

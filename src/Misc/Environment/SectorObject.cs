@@ -104,7 +104,7 @@ namespace BrasaVia.Environment
             int idx = Metadata.IndexOf(needle, System.StringComparison.Ordinal);
             if (idx < 0) return false;
             idx += needle.Length;
-            return Metadata.IndexOf("true", idx, 5, System.StringComparison.OrdinalIgnoreCase) == idx;
+            return Metadata.IndexOf("true", idx, Mathf.Min(5, Metadata.Length - idx), System.StringComparison.OrdinalIgnoreCase) == idx;
         }
     }
 }
