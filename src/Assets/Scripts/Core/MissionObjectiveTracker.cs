@@ -189,7 +189,7 @@ namespace BrasaVia.Core
             {
                 foreach (var tagged in GameObject.FindGameObjectsWithTag("Waypoint"))
                 {
-                    if (tagged.name.Contains(spawnId.ToString()))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(tagged.name, $@"(?<!\d){spawnId}(?!\d)"))
                         return tagged.transform;
                 }
             }
