@@ -230,10 +230,9 @@ namespace BrasaVia.Tutorial
             var task = AuthManager.SetFactionAsync(token, factionId);
             yield return new WaitUntil(() => task.IsCompleted);
 
-            SetBusy(false);
-
             if (task.IsFaulted || !task.Result.Success)
             {
+                SetBusy(false);
                 Debug.LogError($"[FactionSelect] Fehler: {(task.IsFaulted ? task.Exception?.GetBaseException().Message : task.Result.Error)}");
                 SetFeedback("Fehler beim Speichern. Nochmal versuchen.", true);
                 yield break;
