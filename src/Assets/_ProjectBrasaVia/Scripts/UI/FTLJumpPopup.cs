@@ -225,6 +225,7 @@ namespace BrasaVia.UI
             }
 
             // Countdown starten
+            if (_jumpCoroutine != null) StopCoroutine(_jumpCoroutine);
             _jumpCoroutine = StartCoroutine(JumpCountdown());
         }
 
