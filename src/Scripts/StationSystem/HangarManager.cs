@@ -69,6 +69,7 @@ namespace BrasaVia.UI
         private AudioSource _musicSource;
         private AudioSource _ambienceSource;
         private GameObject  _displayShip;
+        private bool        _isUndocking;
 
         [Header("Lokale Hangar-Panels")]
         [Tooltip("Hauptmenü mit den Aktions-Buttons (lokal)")]
@@ -189,6 +190,8 @@ namespace BrasaVia.UI
         public void Undock()
         {
             Debug.Log("[HangarManager] Undock() aufgerufen - Button wurde geklickt!");
+            if (_isUndocking) return;
+            _isUndocking = true;
             StartCoroutine(UndockCoroutine());
         }
 
