@@ -289,7 +289,7 @@ namespace BrasaVia.UI
 
             string stationName = BrasaVia.Core.GameSession.Instance.DockedStationName;
             string playerName  = BrasaVia.Core.GameSession.Instance.Username;
-            string sectorKey   = BrasaVia.Core.GameSession.Instance.CurrentSectorKey ?? "Unbekannt";
+            string sectorKey   = BrasaVia.Core.GameSession.Instance.LastSectorBeforeDocking ?? BrasaVia.Core.GameSession.Instance.CurrentSectorKey ?? "Unbekannt";
 
             if (string.IsNullOrEmpty(stationName))
                 stationName = "Raumstation";
