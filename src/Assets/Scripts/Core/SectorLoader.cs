@@ -604,8 +604,8 @@ namespace BrasaVia.Core
             go.transform.localScale = Vector3.one * obj.scale;
 
             // SectorObject-Komponente anhängen
-            var sectorObj = go.GetComponent<BrasaVia.Environment.SectorObject>() ??
-                         go.AddComponent<BrasaVia.Environment.SectorObject>();
+            var sectorObj = go.GetComponent<BrasaVia.Environment.SectorObject>();
+            if (sectorObj == null) sectorObj = go.AddComponent<BrasaVia.Environment.SectorObject>();
             sectorObj.Init(obj.id, obj.objectType, obj.objectKey, obj.displayName, obj.metadata);
 
             // IServerInitializable-Komponenten mit Server-Metadata befüllen.
