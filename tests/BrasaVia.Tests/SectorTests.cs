@@ -115,6 +115,18 @@ namespace BrasaVia.Tests
             Assert.False(Loaded("TutorialSektor") || Loaded("TutorialUI") || Loaded(SceneLoader.Hangar));
         }
 
+        [Fact]
+        public void LoadAsync_SwitchesToTheScene_AndKeepsPersistentUI()
+        {
+            MenuScenes();
+            var hud = new GameObject("HUD");
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName("MainMenu"));
+            Make<GameStateManager>().StartCoroutine(SceneLoader.LoadAsync(SceneLoader.Hangar));
+            Assert.True(Until(() => Loaded(SceneLoader.Hangar) && !Loaded("MainMenu") && !Loaded("MainMenuUI")));
+            Assert.True(Loaded("PersistentUI") && hud != null && !SceneLoader.IsLoading);
+            Assert.Equal(SceneLoader.Hangar, SceneManager.GetActiveScene().name);
+        }
+
         // ── 6.3 Prefab database ──────────────────────────────────────────────
         [Fact]
         public void PrefabDatabase_FindsByKey_ThenByType_ElseNull_AndLogsDuplicateKeys()
@@ -146,6 +158,7 @@ namespace BrasaVia.Tests
             Assert.Equal(("beta-vortex", 3, true), (obj.TargetSectorKey, obj.MineralId, obj.HasMarket));
             Assert.Equal(120.5f, obj.ParseMetaFloat("radius"));
             Assert.Equal((-1, 9f, "", false), (obj.ParseMetaInt("count"), obj.ParseMetaFloat("count", 9f), obj.ParseMetaString("label"), obj.ParseMetaBool("looted")));
+            Assert.False(SceneObject<SectorObject>("station_8", o => o.Init(8, "station", "station", "Station", "{\"has_market\":1}")).HasMarket);
         }
 
         // ── 6.5 Typed metadata ───────────────────────────────────────────────
@@ -321,6 +334,24 @@ namespace BrasaVia.Tests
 
             SceneLoader.LoadSector("void-nexus");
             Assert.True(SceneLoadDone("VoidNexus") && !Loaded(SceneLoader.Game));
+        }
+
+        [Fact]
+        public void SectorLoad_CustomSceneFromAnotherScene_LoadsItBesideThePersistentUI_ThenStepsToPlaying()
+        {
+            SceneManager.LoadScene("PersistentUI");
+            SceneManager.LoadScene(SceneLoader.Game, LoadSceneMode.Additive);
+            EngineLoop.Step();
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneLoader.Game));
+            Make<GameStateManager>();
+            Make<GameSession>().CurrentSectorKey = "tutorial";
+            var template = ScriptableObject.CreateInstance<SectorTemplate>();
+            (template.sectorKey, template.hasCustomScene, template.customSceneName) = ("tutorial", true, SceneLoader.Tutorial);
+            SceneObject<SectorLoader>("SectorLoader", l => l.sectorTemplates.Add(template));
+
+            Gsm.TransitionTo(State.LoadingSector, "test");
+            Assert.True(Until(() => Gsm.CurrentState == State.Playing));
+            Assert.True(Loaded(SceneLoader.Tutorial) && Loaded("PersistentUI"));
         }
 
         // ── 6.7 Atmosphere ───────────────────────────────────────────────────

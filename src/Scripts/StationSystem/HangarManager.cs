@@ -69,6 +69,7 @@ namespace BrasaVia.UI
         private AudioSource _musicSource;
         private AudioSource _ambienceSource;
         private GameObject  _displayShip;
+        private bool        _isUndocking;
 
         [Header("Lokale Hangar-Panels")]
         [Tooltip("Hauptmenü mit den Aktions-Buttons (lokal)")]
@@ -189,6 +190,8 @@ namespace BrasaVia.UI
         public void Undock()
         {
             Debug.Log("[HangarManager] Undock() aufgerufen - Button wurde geklickt!");
+            if (_isUndocking) return;
+            _isUndocking = true;
             StartCoroutine(UndockCoroutine());
         }
 
@@ -257,9 +260,9 @@ namespace BrasaVia.UI
             string targetSector = BrasaVia.Core.GameSession.Instance?.LastSectorBeforeDocking;
             if (string.IsNullOrEmpty(targetSector))
             {
-                targetSector = BrasaVia.Core.GameSession.Instance?.CurrentSectorKey
-                               ?? BrasaVia.Core.GameSession.Instance?.SpawnSectorId
-                               ?? "";
+                targetSector = BrasaVia.Core.GameSession.Instance?.CurrentSectorKey;
+                if (string.IsNullOrEmpty(targetSector) || targetSector == BrasaVia.Core.SceneLoader.Hangar)
+                    targetSector = BrasaVia.Core.GameSession.Instance?.SpawnSectorId ?? "";
                 Debug.LogWarning($"[HangarManager] ⚠️ LastSectorBeforeDocking leer - nutze Fallback: '{targetSector}'");
             }
             else
@@ -286,7 +289,7 @@ namespace BrasaVia.UI
 
             string stationName = BrasaVia.Core.GameSession.Instance.DockedStationName;
             string playerName  = BrasaVia.Core.GameSession.Instance.Username;
-            string sectorKey   = BrasaVia.Core.GameSession.Instance.CurrentSectorKey ?? "Unbekannt";
+            string sectorKey   = BrasaVia.Core.GameSession.Instance.LastSectorBeforeDocking ?? BrasaVia.Core.GameSession.Instance.CurrentSectorKey ?? "Unbekannt";
 
             if (string.IsNullOrEmpty(stationName))
                 stationName = "Raumstation";

@@ -278,8 +278,7 @@ namespace BrasaVia.Core
             {
                 // STANDARD CUSTOM SCENE
                 Debug.Log($"[SectorLoader] *** CUSTOM SCENE: {template.customSceneName} ***");
-                SceneManager.LoadScene(template.customSceneName);
-                CompleteLoading(template.sectorKey);
+                StartCoroutine(LoadCustomSceneThenComplete(template));
                 Debug.Log($"[SectorLoader] HINWEIS: PlayerSpawn und Environment aus der Szene selbst!");
             }
             else
@@ -288,6 +287,12 @@ namespace BrasaVia.Core
                 Debug.Log($"[SectorLoader] Szene '{template.customSceneName}' bereits geladen -- spawne nur Objekte.");
                 CompleteLoading(template.sectorKey);
             }
+        }
+
+        private IEnumerator LoadCustomSceneThenComplete(SectorTemplate template)
+        {
+            yield return SceneManager.LoadSceneAsync(template.customSceneName, LoadSceneMode.Additive);
+            CompleteLoading(template.sectorKey);
         }
 
         private IEnumerator LoadHybrid(SectorTemplate template)
@@ -599,8 +604,8 @@ namespace BrasaVia.Core
             go.transform.localScale = Vector3.one * obj.scale;
 
             // SectorObject-Komponente anhängen
-            var sectorObj = go.GetComponent<BrasaVia.Environment.SectorObject>() ??
-                         go.AddComponent<BrasaVia.Environment.SectorObject>();
+            var sectorObj = go.GetComponent<BrasaVia.Environment.SectorObject>();
+            if (sectorObj == null) sectorObj = go.AddComponent<BrasaVia.Environment.SectorObject>();
             sectorObj.Init(obj.id, obj.objectType, obj.objectKey, obj.displayName, obj.metadata);
 
             // IServerInitializable-Komponenten mit Server-Metadata befüllen.
