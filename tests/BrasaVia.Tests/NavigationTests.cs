@@ -326,12 +326,12 @@ namespace BrasaVia.Tests
             var session = Login();
             var g = Open(GalaxyMap());
             var j = JumpPopup();
-            Click(g.Node("Void Nexus"));
+            Click(g.Node("Corsair Haven"));
             OnLoop(() => { g.Jump.onClick.Invoke(); return System.Threading.Tasks.Task.CompletedTask; });   // where a click comes from: async code goes on on the loop
             Assert.True(EngineLoop.RunUntil(() => j.countdownLabel.text == "Springe...", 60f));
 
             j.cancelButton.onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => session.CurrentSectorKey == "void-nexus", 60f));
+            Assert.True(EngineLoop.RunUntil(() => session.CurrentSectorKey == "corsair-haven", 60f));
             Assert.True(SceneLoadDone(SceneLoader.Game));
         }
 
