@@ -62,23 +62,23 @@ namespace BrasaVia.Boot
             Debug.Log($"[BootController] Platform: {Application.platform}");
             Debug.Log("[BootController] ══════════════════════════════════════");
 
-            // ── Schritt 1: GameStateManager initialisieren ─────────────────────────
+            // ── GameStateManager initialisieren ─────────────────────────
             _stateManager = InitializeStateManager();
             _stateManager.TransitionTo(GameStateManager.GameState.BootingCore, "Boot sequence started");
 
-            // ── Schritt 2: Core-Systeme synchronisiert initialisieren ───────────────
+            // ── Core-Systeme synchronisiert initialisieren ───────────────
             yield return StartCoroutine(InitializeCoreSystems());
 
             Debug.Log("[BootController] ✓ Core systems initialized - GameSession, UI, Chat ready");
 
-            // ── Schritt 3: Gespeicherte Einstellungen anwenden ─────────────────────
+            // ── Gespeicherte Einstellungen anwenden ─────────────────────
             SettingsApplicator.ApplyAll();
             _stateManager.TransitionTo(GameStateManager.GameState.CoreReady, "Core systems ready");
 
             // Mindest-Splash-Dauer einhalten
             yield return new WaitForSeconds(minSplashSeconds);
 
-            // ── Schritt 8: Alle Szenen ADDITIV laden ───────────────────────────────
+            // ── Alle Szenen ADDITIV laden ───────────────────────────────
             Debug.Log("[BootController] Loading scenes additively...");
 
             // PersistentUI zuerst – muss vor GameHUD im Gameplay vorhanden sein
@@ -94,17 +94,17 @@ namespace BrasaVia.Boot
             yield return uiLoad;
             Debug.Log($"[BootController] '{mainMenuUIScene}' loaded.");
 
-            // ── Schritt 9: MainMenu als aktive Scene setzen ─
+            // ── MainMenu als aktive Scene setzen ─
             Scene mainMenu = SceneManager.GetSceneByName(mainMenuScene);
             SceneManager.SetActiveScene(mainMenu);
 
-            // ── Schritt 10: StateManager auf WaitingForLogin → UI sichtbar ─────────
+            // ── StateManager auf WaitingForLogin → UI sichtbar ─────────
             _stateManager.TransitionTo(GameStateManager.GameState.WaitingForLogin, "Loading main menu scene");
 
-            // ── Schritt 11: Splash zu Ende blenden ────────────────────────────────
+            // ── Splash zu Ende blenden ────────────────────────────────
             yield return BootSplash.Instance?.FadeOut();
 
-            // ── Schritt 12: Boot aufräumen ────────────────────────────────────────
+            // ── Boot aufräumen ────────────────────────────────────────
             SceneManager.UnloadSceneAsync("Boot");
 
             Debug.Log("[BootController] MainMenu ready!");
