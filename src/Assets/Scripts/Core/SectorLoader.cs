@@ -641,8 +641,8 @@ namespace BrasaVia.Core
             }
 
             // PRIORITÄT 2: Dictionary-Lookup (Legacy)
-            if (_prefabLookup != null && _prefabLookup.TryGetValue(objectKey, out var prefab2))
-                return prefab2;
+            if (_prefabLookup != null && _prefabLookup.TryGetValue(objectKey, out var legacyPrefab))
+                return legacyPrefab;
 
             // PRIORITÄT 3: Resources.Load als letzter Fallback
             var fromResources = Resources.Load<GameObject>($"SectorObjects/{objectKey}");
