@@ -351,7 +351,7 @@ namespace BrasaVia.Environment
 
             for (int i = 0; i <= steps; i++)
             {
-                float t    = (float)i / (float)Mathf.Max(steps, 1); // 0=Station ... 1=Ende
+                float t    = (float)i / Mathf.Max(steps, 1); // 0=Station ... 1=Ende
                 float side = Mathf.Lerp(innerSideOffset, outerSideOffset, t);
                 Vector3 center = dockPoint.position - fwd * (i * dotSpacing);
                 leftPoints[i]  = center - right * side;
