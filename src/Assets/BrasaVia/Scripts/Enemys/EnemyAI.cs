@@ -269,11 +269,11 @@ namespace BrasaVia.Enemys
         {
             if (config == null) return;
 
-            // --- 3 KI: Suicidal — hat bereits Ziel, kein Ablassen ---
+            // --- Suicidal — hat bereits Ziel, kein Ablassen ---
             if (config.personality == AIPersonality.Suicidal && _target != null)
                 return;
 
-            // --- 5 KI: Feiger — flieht sobald HP unter 50% fällt ---
+            // --- Feiger — flieht sobald HP unter 50% fällt ---
             if (config.personality == AIPersonality.Coward
                 && _hp / maxHp < 0.5f
                 && _target != null
@@ -300,7 +300,7 @@ namespace BrasaVia.Enemys
                 {
                     _target = found;
 
-                    // --- 4 KI: Defensiv — erst nach nahem Angriff reagieren ---
+                    // --- Defensiv — erst nach nahem Angriff reagieren ---
                     if (config.personality == AIPersonality.Defensive)
                     {
                         // Nur aktiv werden wenn Spieler näher als 50% der Detection Range
