@@ -109,7 +109,7 @@ namespace BrasaVia.Weapons
             HandleFireIntent();
         }
 
-        // ── Server-autoritativer PvP (Phase 1): Feuer-Intent an den Server ───
+        // ── Server-autoritativer PvP: Feuer-Intent an den Server ───
         // Tick-Throttle (fireIntentSendHz).
         private void HandleFireIntent()
         {
