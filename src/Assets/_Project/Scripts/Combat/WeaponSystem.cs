@@ -121,8 +121,8 @@ namespace BrasaVia.Weapons
             if (targetGo == null) return; // Ziel-Wechsel ohne neues Ziel → kein Intent
 
             var rps = targetGo.GetComponentInParent<Network.RemotePlayerShip>();
-            var wet = rps == null ? targetGo.GetComponentInParent<Network.WorldEntityGhost>() : null;
-            if (rps == null && wet == null) return;
+            var ghost = rps == null ? targetGo.GetComponentInParent<Network.WorldEntityGhost>() : null;
+            if (rps == null && ghost == null) return;
 
             _fireIntentTimer += Time.deltaTime;
             float interval = fireIntentSendHz > 0f ? 1f / fireIntentSendHz : 0.25f;
@@ -138,7 +138,7 @@ namespace BrasaVia.Weapons
             if (slotMask == 0) return;
 
             if (rps != null) zc.SendFireIntent(rps.PlayerId, slotMask, _fireIntentTick++, 0);
-            else             zc.SendFireIntent(wet.EntityId, slotMask, _fireIntentTick++, (byte)Network.TargetKind.Entity);
+            else             zc.SendFireIntent(ghost.EntityId, slotMask, _fireIntentTick++, (byte)Network.TargetKind.Entity);
         }
 
         // ── Loadout (public API) ──────────────────────────────────────────────
