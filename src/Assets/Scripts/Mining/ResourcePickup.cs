@@ -101,13 +101,13 @@ namespace BrasaVia.Mining
         /// </summary>
         private void HandleTylium(Collider player)
         {
-            var fuelLegacy = player.GetComponentInParent<FuelSystem>();
-            if (fuelLegacy == null)
-                fuelLegacy = player.GetComponent<FuelSystem>();
+            var fuel = player.GetComponentInParent<FuelSystem>();
+            if (fuel == null)
+                fuel = player.GetComponent<FuelSystem>();
 
-            if (fuelLegacy != null)
+            if (fuel != null)
             {
-                fuelLegacy.Refuel(amount);
+                fuel.Refuel(amount);
                 ShowPickupToast("Tylium (Treibstoff)", amount, BrasaVia.UI.NotificationType.Success);
                 Debug.Log($"[ResourcePickup] +{amount:F0} Tylium als Treibstoff aufgenommen.");
                 Destroy(gameObject);
