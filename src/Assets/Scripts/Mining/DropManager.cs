@@ -4,7 +4,7 @@ using BrasaVia.Core;
 namespace BrasaVia.Mining
 {
     /// <summary>
-    /// ERWEITERTE VERSION: Unterstützt Naming Convention UND Fallback-Tabelle!
+    /// Unterstützt Naming Convention UND Fallback-Tabelle!
     /// 
     /// AUTO-LOAD: Lädt Drop-Prefabs automatisch aus Resources-Ordner basierend auf Naming Convention:
     /// - Resources/Drops/tylium_drop.prefab
