@@ -137,7 +137,7 @@ namespace BrasaVia.Weapons
             }
             if (slotMask == 0) return;
 
-            if (rps != null) zc.SendFireIntent(rps.PlayerId, slotMask, _fireIntentTick++, 0);
+            if (rps != null) zc.SendFireIntent(rps.PlayerId, slotMask, _fireIntentTick++, (byte)Network.TargetKind.Player);
             else             zc.SendFireIntent(ghost.EntityId, slotMask, _fireIntentTick++, (byte)Network.TargetKind.Entity);
         }
 
