@@ -297,10 +297,10 @@ namespace BrasaVia.UI
             Transform nameTransform = transform.Find("NameLabel");
             if (nameTransform != null)
             {
-                TMPro.TextMeshProUGUI nameGuileText = nameTransform.GetComponent<TMPro.TextMeshProUGUI>();
-                if (nameGuileText != null)
+                TMPro.TextMeshProUGUI nameText = nameTransform.GetComponent<TMPro.TextMeshProUGUI>();
+                if (nameText != null)
                 {
-                    nameGuileText.text = weapon.DisplayName;
+                    nameText.text = weapon.DisplayName;
                 }
             }
 
