@@ -95,10 +95,10 @@ namespace BrasaVia.UI
             }
             
             // Setup Toast
-            var texts = toast.GetComponentInChildren<TextMeshProUGUI>(true);
+            var messageText = toast.GetComponentInChildren<TextMeshProUGUI>(true);
             var bgImage = toast.GetComponent<Image>();
-            if (texts != null)
-                texts.text = message;
+            if (messageText != null)
+                messageText.text = message;
             if (bgImage != null)
                 bgImage.color = GetColorForType(type);
             
