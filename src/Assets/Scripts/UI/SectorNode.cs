@@ -117,7 +117,6 @@ namespace BrasaVia.UI
             // Background Farbe (PvP/PvE)
             if (background != null)
             {
-                var bgImage = background;
                 Color bgColor = data.sectorType switch
                 {
                     "safe" => pveColor,
@@ -126,7 +125,7 @@ namespace BrasaVia.UI
                     "deep_void" => deepVoidColor,
                     _ => defaultColor
                 };
-                bgImage.color = bgColor;
+                background.color = bgColor;
                 _baseColor = bgColor;
             }
             
