@@ -334,7 +334,7 @@ namespace BrasaVia.UI
                 return;
             }
 
-            Canvas parent = notificationsCanvas != null ? notificationsCanvas : null;
+            Canvas parent = notificationsCanvas;
             if (parent == null)
             {
                 UnityEngine.Debug.LogWarning("[PersistentUIManager] notificationsCanvas ist null — Popup wird nicht gespawnt.");
