@@ -206,9 +206,9 @@ namespace BrasaVia.UI
                     GameStateManager.Instance.OnStateChanged += OnGameStateChanged;
                     _gameStateSubscribed = true;
                     UnityEngine.Debug.Log("[PersistentUIManager] GameState-Subscription in Start() nachgeholt.");
-                    var state0 = GameStateManager.Instance.CurrentState;
-                    if (state0 != GameStateManager.GameState.Initializing)
-                        OnGameStateChanged(state0, state0);
+                    var currentState = GameStateManager.Instance.CurrentState;
+                    if (currentState != GameStateManager.GameState.Initializing)
+                        OnGameStateChanged(currentState, currentState);
                 }
                 else
                 {
@@ -269,9 +269,9 @@ namespace BrasaVia.UI
             // WICHTIG: Initial-State aus dem Manager ziehen. GameStateManager.Initialize() feuert
             // seinen ERSTEN OnStateChanged in der Regel, BEVOR wir subscriben — sonst sehen wir
             // den Login / Boot-State nie und das ganze HUD bleibt unsichtbar.
-            var state0 = GameStateManager.Instance.CurrentState;
-            if (state0 != GameStateManager.GameState.Initializing)
-                OnGameStateChanged(state0, state0);
+            var currentState = GameStateManager.Instance.CurrentState;
+            if (currentState != GameStateManager.GameState.Initializing)
+                OnGameStateChanged(currentState, currentState);
         }
 
         private void OnEnable()
@@ -290,9 +290,9 @@ namespace BrasaVia.UI
                 GameStateManager.Instance.OnStateChanged += OnGameStateChanged;
                 _gameStateSubscribed = true;
                 UnityEngine.Debug.Log("[PersistentUIManager] GameState-Subscription in OnEnable().");
-                var state0 = GameStateManager.Instance.CurrentState;
-                if (state0 != GameStateManager.GameState.Initializing)
-                    OnGameStateChanged(state0, state0);
+                var currentState = GameStateManager.Instance.CurrentState;
+                if (currentState != GameStateManager.GameState.Initializing)
+                    OnGameStateChanged(currentState, currentState);
             }
             TrySubscribeToMissionManager();
         }
