@@ -208,7 +208,7 @@ namespace BrasaVia.UI
 
         private void Update()
         {
-            // FOOTER_08: Tastatur/Gamepad Back — Esc oder Gamepad B (East)
+            // Tastatur/Gamepad Back — Esc oder Gamepad B (East)
             bool escPressed = Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame;
             bool gamepadBPressed = Gamepad.current != null && Gamepad.current.buttonEast.wasPressedThisFrame;
 
