@@ -125,7 +125,6 @@ namespace BrasaVia.Settings
                         _rows.Add(row);
 
                         int bindingIndex                = b;
-                        InputAction capturedAction      = action;
 
                         var actionLabel  = row.transform.Find("ActionLabel")?.GetComponent<TMP_Text>();
                         var bindingLabel = row.transform.Find("BindingLabel")?.GetComponent<TMP_Text>();
@@ -137,16 +136,16 @@ namespace BrasaVia.Settings
 
                         var rebindBtn = row.transform.Find("RebindButton")?.GetComponent<Button>();
                         if (rebindBtn != null)
-                            rebindBtn.onClick.AddListener(() => StartRebind(capturedAction, bindingIndex, bindingLabel));
+                            rebindBtn.onClick.AddListener(() => StartRebind(action, bindingIndex, bindingLabel));
 
                         var resetBtn = row.transform.Find("ResetButton")?.GetComponent<Button>();
                         if (resetBtn != null)
                             resetBtn.onClick.AddListener(() =>
                             {
-                                capturedAction.RemoveBindingOverride(bindingIndex);
+                                action.RemoveBindingOverride(bindingIndex);
                                 if (bindingLabel != null)
                                     bindingLabel.text = InputControlPath.ToHumanReadableString(
-                                        capturedAction.bindings[bindingIndex].effectivePath,
+                                        action.bindings[bindingIndex].effectivePath,
                                         InputControlPath.HumanReadableStringOptions.OmitDevice);
                                 SetDirty();
                             });

@@ -141,9 +141,7 @@ namespace BrasaVia.UI
                 if (menuButton.button != null)
                 {
                     // Verdrahte Button.onClick() → OnMenuButtonClicked(menuButton)
-                    // Wichtig: Local copy für Closure
-                    var localMenuButton = menuButton;
-                    menuButton.button.onClick.AddListener(() => OnMenuButtonClicked(localMenuButton));
+                    menuButton.button.onClick.AddListener(() => OnMenuButtonClicked(menuButton));
                 }
             }
         }

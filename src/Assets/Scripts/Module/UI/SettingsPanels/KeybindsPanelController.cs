@@ -139,7 +139,6 @@ namespace BrasaVia.Settings
                         _rows.Add(row);
 
                         int capturedIndex = bindingIndex;
-                        InputAction capturedAction = action;
 
                         // Labels
                         TMP_Text actionLabel = row.transform.Find("ActionLabel")?.GetComponent<TMP_Text>();
@@ -156,7 +155,7 @@ namespace BrasaVia.Settings
                         if (rebindBtn != null)
                         {
                             rebindBtn.onClick.AddListener(() =>
-                                StartRebind(capturedAction, capturedIndex, bindingLabel));
+                                StartRebind(action, capturedIndex, bindingLabel));
                         }
 
                         // Reset-Button
@@ -165,10 +164,10 @@ namespace BrasaVia.Settings
                         {
                             resetBtn.onClick.AddListener(() =>
                             {
-                                capturedAction.RemoveBindingOverride(capturedIndex);
+                                action.RemoveBindingOverride(capturedIndex);
                                 if (bindingLabel != null)
                                     bindingLabel.text = InputControlPath.ToHumanReadableString(
-                                        capturedAction.bindings[capturedIndex].effectivePath,
+                                        action.bindings[capturedIndex].effectivePath,
                                         InputControlPath.HumanReadableStringOptions.OmitDevice);
                                 SetDirty();
                             });
