@@ -7,7 +7,7 @@ namespace BrasaVia.UI
     /// <summary>
     /// Meldet sich bei Hover/Focus an SettingsDescriptionPanel.Instance mit festem Titel und Body-Text.
     ///
-    /// Texte koennen direkt eingegeben (titleFallback/body) oder ueber eine Unity Localization
+    /// Texte koennen direkt eingegeben (title/body) oder ueber eine Unity Localization
     /// String Table bezogen werden (localizationTable + titleKey/bodyKey).
     /// </summary>
     public class SettingsRowHoverInfo : MonoBehaviour,
