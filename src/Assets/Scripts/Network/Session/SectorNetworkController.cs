@@ -53,7 +53,6 @@ namespace BrasaVia.Network
         private uint _tick;
         private float _sendTimer;
         private bool _connecting;
-        private float HeartbeatIntervalSec => heartbeatIntervalSec;
         private bool _sendLogged;
         private float _noShipWarnTimer;
 
@@ -245,7 +244,7 @@ namespace BrasaVia.Network
                     Debug.LogWarning("[SectorNetwork] Verbunden, aber kein PlayerShip → sende Heartbeat statt Position.");
                 }
                 _sendTimer += Time.deltaTime;
-                if (_sendTimer < HeartbeatIntervalSec) return;
+                if (_sendTimer < heartbeatIntervalSec) return;
                 _sendTimer = 0f;
                 zone.SendHeartbeat();
                 return;
