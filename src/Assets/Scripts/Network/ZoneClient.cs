@@ -381,10 +381,10 @@ namespace BrasaVia.Network
                 snaps[i] = new RemotePlayerSnapshot
                 {
                     PlayerId = id,
-                    X = F(p, "x"), Y = F(p, "y"), Z = F(p, "z"),
-                    RotX = F(p, "rx"), RotY = F(p, "ry"), RotZ = F(p, "rz"),
-                    Hull = Mathf.RoundToInt(F(p, "hull")),
-                    Energy = Mathf.RoundToInt(F(p, "energy")),
+                    X = ReadFloat(p, "x"), Y = ReadFloat(p, "y"), Z = ReadFloat(p, "z"),
+                    RotX = ReadFloat(p, "rx"), RotY = ReadFloat(p, "ry"), RotZ = ReadFloat(p, "rz"),
+                    Hull = Mathf.RoundToInt(ReadFloat(p, "hull")),
+                    Energy = Mathf.RoundToInt(ReadFloat(p, "energy")),
                 };
                 present.Add(id);
 
@@ -431,8 +431,8 @@ namespace BrasaVia.Network
                     TemplateKey = (string)e["templateKey"] ?? "",
                     NpcType = (string)e["npcType"] ?? "",
                     Kind = (string)e["kind"] ?? "",
-                    Position = new Vector3(F(e, "x"), F(e, "y"), F(e, "z")),
-                    Yaw = F(e, "yaw"),
+                    Position = new Vector3(ReadFloat(e, "x"), ReadFloat(e, "y"), ReadFloat(e, "z")),
+                    Yaw = ReadFloat(e, "yaw"),
                 };
             }
             var wem = WorldEntityManager.Instance;
@@ -455,7 +455,7 @@ namespace BrasaVia.Network
         {
             uint targetId = (uint?)msg["targetId"] ?? 0;
             int kind = (int?)msg["targetKind"] ?? 0;
-            float damage = F(msg, "damage");
+            float damage = ReadFloat(msg, "damage");
             if (kind != (int)TargetKind.Player || targetId != _myPlayerId || damage <= 0f) return;
 
             GameObject ship = GameObject.FindWithTag("Player");
@@ -488,7 +488,7 @@ namespace BrasaVia.Network
             catch (Exception ex) { Debug.LogException(ex); }
         }
 
-        private static float F(JToken o, string key) => (float?)o[key] ?? 0f;
+        private static float ReadFloat(JToken o, string key) => (float?)o[key] ?? 0f;
         private static string Json(JObject o) => o.ToString(Formatting.None);
 
         // =====================================================================
