@@ -63,6 +63,7 @@ namespace UnityEngine
                 Step();
                 double ahead = (Time.unscaledTime - start) / MaxSpeedUp - clock.Elapsed.TotalSeconds;
                 Thread.Sleep(ahead > 0 ? (int)Math.Ceiling(ahead * 1000) : 0);
+                if (ahead < -0.1) { start = Time.unscaledTime; clock.Restart(); }   // a stalled machine earns no burst ahead
             }
             return true;
         }
